@@ -19,7 +19,7 @@ using UnityEngine;
 
 namespace CombatStats.Collect
 {
-    internal sealed class DamageCollector
+    internal sealed partial class DamageCollector
     {
         /// <summary>
         /// Set by ObserveContact for the length of an RPC_Damage call, so that a damage-over-time

@@ -124,6 +124,9 @@ public sealed class Encounter
     public Dictionary<long, string> Participants = [];
     public Dictionary<long, Combatant> Damage = [], Taken = [], Healing = [];
     public Dictionary<long, int> Deaths = [];
+    public Dictionary<long, double> Joined = [], LastDeath = [], LastSpawn = [];
+    public double ClosedAt;
+    public string ExitReason;
 
     public bool Active => Result == "Active";
     /// <summary>

@@ -14,130 +14,10 @@ using CombatStats.Stats;
 using CombatStats.Ui;
 
 /// <summary>Route network events and normalized combat observations through the server.</summary>
-internal sealed class FightSync : MonoBehaviour
+internal sealed partial class FightSync : MonoBehaviour
 {
-    private static readonly Stopwatch Clock = Stopwatch.StartNew();
     private static readonly Func<ZRoutedRpc, long> ServerPeerOf =
         AccessTools.MethodDelegate<Func<ZRoutedRpc, long>>(AccessTools.Method(typeof(ZRoutedRpc), "GetServerPeerID"));
-    private static readonly JsonSerializerSettings Json = new() { MaxDepth = 20 };
-    private const string HelloRpc = "Sylerel.CombatStats.Hello.1";
-    private const string ClockRpc = "Sylerel.CombatStats.Clock.1";
-    private const string EventsRpc = "Sylerel.CombatStats.Events.1";
-    private const string FeedRpc = "Sylerel.CombatStats.Feed.1";
-    private readonly List<Observation> pending = [];
-    private readonly Dictionary<long, PlayerIdentity> players = [];
-    private List<KnownPlayer> known = [];
-    private readonly Dictionary<long, Dictionary<long, long>> published = [];
-    private EncounterRecorder recorder = new();
-    private static double offset;
-    private ZRoutedRpc bound;
-    private long sequence;
-    private string session = "";
-    private double nextSend;
-    private double nextHello;
-    private bool synchronized;
-    private string historyPath = "";
-
-    /// <summary>Time on the world server's clock.</summary>
-    internal static double Now => Clock.Elapsed.TotalSeconds + offset;
-
-    /// <summary>Queue an observation for the connected server.</summary>
-    internal void Queue(Observation report)
-    {
-        if (bound == null) return;
-        report.Sequence = ++sequence;
-        pending.Add(report);
-    }
-
-    /// <summary>Find an unambiguous name in the server's cached player list.</summary>
-    internal DamageCollector.Source FindPlayer(string name)
-    {
-        if (string.IsNullOrEmpty(name)) return null;
-        var matches = known.Where(x => x.Name == name).ToList();
-        return matches.Count == 1 ? Source(matches[0]) : null;
-    }
-
-    /// <summary>Find an exact character name in the server's cached player list for a narrow fallback.</summary>
-    internal DamageCollector.Source FindCharacter(string character)
-    {
-        var match = known.FirstOrDefault(x => x.Character == character);
-        return match == null ? null : Source(match);
-    }
-
-    private static DamageCollector.Source Source(KnownPlayer player) =>
-        new() { Id = player.Id, Name = player.Name };
-
-    private void Update()
-    {
-        var net = ZNet.instance;
-        var rpc = ZRoutedRpc.instance;
-        if (!net || rpc == null)
-        {
-            if (bound != null) EndSession();
-            return;
-        }
-        if (!ReferenceEquals(bound, rpc)) Bind(rpc, net);
-        if (Player.m_localPlayer)
-        {
-            var path = Path.Combine(BepInEx.Paths.BepInExRootPath, "combat-stats-state",
-                $"world-{net.GetWorldUID()}-player-{DamageCollector.LocalId()}.dat");
-            if (path != historyPath) OpenHistory(path);
-            if (Clock.Elapsed.TotalSeconds >= nextHello)
-            {
-                nextHello = Clock.Elapsed.TotalSeconds + (synchronized ? 2.0 : 0.25);
-                var player = Player.m_localPlayer;
-                var location = player.transform.position;
-                var value = new PlayerIdentity
-                {
-                    Id = player.GetPlayerID(), Name = player.GetPlayerName(), Character = DamageCollector.Key(player),
-                    Sent = Clock.Elapsed.TotalSeconds, X = location.x, Y = location.y, Z = location.z
-                };
-                if (net.IsServer()) players[ZNet.GetUID()] = value;
-                else rpc.InvokeRoutedRPC(ServerPeerOf(rpc), HelloRpc, Encode(value));
-            }
-        }
-        if (Clock.Elapsed.TotalSeconds < nextSend) return;
-        nextSend = Clock.Elapsed.TotalSeconds + 0.25;
-        Plugin.Collector.Engagement();
-        Flush(net, rpc);
-        if (net.IsServer())
-        {
-            recorder.Tick(Now);
-            Publish(net, rpc);
-        }
-        else if (synchronized) Plugin.History.Now = Now;
-    }
-
-    private void Bind(ZRoutedRpc rpc, ZNet net)
-    {
-        EndSession();
-        bound = rpc;
-        session = net.IsServer() ? Guid.NewGuid().ToString("N") : "";
-        synchronized = net.IsServer();
-        offset = 0;
-        rpc.Register<string>(HelloRpc, Hello);
-        rpc.Register<string>(ClockRpc, SetClock);
-        rpc.Register<string>(EventsRpc, Events);
-        rpc.Register<string>(FeedRpc, Feed);
-        Plugin.Debug("Fight sync registered for a new world.");
-    }
-
-    private void EndSession()
-    {
-        CloseHistory();
-        recorder = new();
-        pending.Clear();
-        players.Clear();
-        known.Clear();
-        published.Clear();
-        sequence = 0;
-        bound = null;
-        synchronized = false;
-        nextHello = 0;
-        nextSend = 0;
-        Plugin.Collector?.Clear();
-        DetailWindow.Instance?.Close();
-    }
 
     private void Hello(long sender, string json)
     {
@@ -176,14 +56,6 @@ internal sealed class FightSync : MonoBehaviour
         }
     }
 
-    private void Events(long sender, string json)
-    {
-        if (!ZNet.instance.IsServer() || !players.ContainsKey(sender) || ZNet.instance.GetPeer(sender) == null) return;
-        var value = Decode<CombatBatch>(json);
-        if (value == null || value.Session != session || value.Events == null || value.Events.Count > 128 || value.Events.Any(x => x == null)) return;
-        recorder.Receive(sender, value.Events, Now);
-    }
-
     private void Publish(ZNet net, ZRoutedRpc rpc)
     {
         var connected = new HashSet<long>(net.GetPeers().Select(x => x.m_uid)) { ZNet.GetUID() };
@@ -216,44 +88,5 @@ internal sealed class FightSync : MonoBehaviour
         var feed = Decode<CombatFeed>(json);
         if (feed == null || feed.Session != session) return;
         AcceptFeed(feed);
-    }
-
-    private void AcceptFeed(CombatFeed feed)
-    {
-        if (feed == null || historyPath.Length == 0) return;
-        if (!ZNet.instance.IsServer()) known = feed.Players ?? [];
-        Plugin.History.Receive(feed.Session, feed.Time, feed.Fights, feed.Redirects);
-    }
-
-    private void OpenHistory(string path)
-    {
-        CloseHistory();
-        historyPath = path;
-        Plugin.History = CombatHistory.Load(path, out var problem);
-        if (problem != null) Plugin.Log.LogError(problem);
-        Plugin.History.Changed += SaveHistory;
-    }
-
-    private void CloseHistory()
-    {
-        SaveHistory();
-        Plugin.History.Changed -= SaveHistory;
-        Plugin.History = new();
-        historyPath = "";
-    }
-
-    private static void SaveHistory()
-    {
-        var problem = Plugin.History.Save();
-        if (problem != null) Plugin.Log.LogWarning(problem);
-    }
-
-    internal static string Encode(object value) => JsonConvert.SerializeObject(value, Json);
-
-    private static T Decode<T>(string value) where T : class
-    {
-        if (value == null || value.Length > 1048576) return null;
-        try { return JsonConvert.DeserializeObject<T>(value, Json); }
-        catch (JsonException exception) { Plugin.Log.LogWarning("Invalid combat packet: " + exception.Message); return null; }
     }
 }

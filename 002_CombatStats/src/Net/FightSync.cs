@@ -28,7 +28,7 @@ using Object = UnityEngine.Object;
 
 namespace CombatStats.Net
 {
-    internal sealed class FightSync : MonoBehaviour
+    internal sealed partial class FightSync : MonoBehaviour
     {
         /// <summary>
         /// Connection registers these names per peer: hello and events go from clients to the host,

@@ -19,7 +19,7 @@ namespace CombatStats.Stats
     /// Keeps the active encounters and the saved recent and overall history.
     /// An explicit reset waits until every active encounter ends.
     /// </summary>
-    public sealed class CombatHistory
+    public sealed partial class CombatHistory
     {
         /// <summary>
         /// Caps the index a history view can pick; Recent itself may hold more fights, since

@@ -18,7 +18,7 @@ namespace CombatStats.Stats
     /// Each tick is apportioned among the actors by their share of that
     /// remainder.
     /// </summary>
-    public sealed class DotLedger
+    public sealed partial class DotLedger
     {
         /// <summary>
         /// Credit holds one actor's result from a single Tick: amounts by kind index and per-pet

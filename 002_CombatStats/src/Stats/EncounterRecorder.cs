@@ -13,7 +13,7 @@ using CombatStats.Model;
 
 namespace CombatStats.Stats
 {
-    public sealed class EncounterRecorder
+    public sealed partial class EncounterRecorder
     {
         /// <summary>
         /// Reports older than this many seconds before now are rejected, and closed fights past
@@ -223,7 +223,7 @@ namespace CombatStats.Stats
                 dots.Clear(hit.Target, hit.DotKind);
                 return;
             }
-            bool attacker = hit.Kind == ObservationKind.Swing || hit.Kind == ObservationKind.Damage;
+            bool attacker = hit.Kind == ObservationKind.Activity || hit.Kind == ObservationKind.Damage;
             // The && operators bind tighter than ?:, so the ledger is consulted only for periodic
             // damage with no actor. It returns per-player credits.
             var periodic = hit.Kind == ObservationKind.Damage && hit.Periodic &&
