@@ -236,8 +236,8 @@ public partial class ZNet : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        if (s_uid == 0) s_uid = Random.Shared.NextInt64(1, long.MaxValue);
-        if (m_worldUID == 0) m_worldUID = Random.Shared.NextInt64(1, long.MaxValue);
+        if (s_uid == 0) s_uid = System.Random.Shared.NextInt64(1, long.MaxValue);
+        if (m_worldUID == 0) m_worldUID = System.Random.Shared.NextInt64(1, long.MaxValue);
         ZDOMan.instance = new ZDOMan();
         ZRoutedRpc.instance = new ZRoutedRpc();
     }

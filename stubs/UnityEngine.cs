@@ -70,6 +70,12 @@ namespace UnityEngine
     {
         public float x, y, z, w;
         public static Quaternion identity => new() { w = 1 };
+        public static Vector3 operator *(Quaternion q, Vector3 v)
+        {
+            Vector3 u = new(q.x, q.y, q.z), t = Cross(u, v) * 2;
+            return v + t * q.w + Cross(u, t);
+        }
+        static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Quaternion Euler(float x, float y, float z)
         {
             float r = MathF.PI / 360f, cx = MathF.Cos(x * r), sx = MathF.Sin(x * r), cy = MathF.Cos(y * r), sy = MathF.Sin(y * r), cz = MathF.Cos(z * r), sz = MathF.Sin(z * r);
@@ -112,6 +118,11 @@ namespace UnityEngine
         public static bool operator ==(Color a, Color b) => a.r == b.r && a.g == b.g && a.b == b.b && a.a == b.a;
         public static bool operator !=(Color a, Color b) => !(a == b);
         public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
+        public static Color Lerp(Color a, Color b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+        }
         public bool Equals(Color other) => this == other;
         public override bool Equals(object obj) => obj is Color c && this == c;
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
@@ -162,12 +173,13 @@ namespace UnityEngine
     using System.Collections;
     using System.Reflection;
 
+    public enum FindObjectsSortMode { None, InstanceID }
     public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
 
     public class Object
     {
         static int lastId;
-        readonly int id = ++lastId;
+        int id = ++lastId;
         internal bool destroyed;
         public virtual string name { get; set; }
         public HideFlags hideFlags { get; set; }
@@ -206,6 +218,7 @@ namespace UnityEngine
             {
                 var copy = (Object)typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(original, null);
                 copy.name = original.name + "(Clone)";
+                copy.id = ++lastId;
                 return copy;
             }
             var source = original as GameObject ?? ((Component)original).gameObject;
@@ -213,7 +226,10 @@ namespace UnityEngine
             var root = Copy(source, map);
             root.name = source.name + "(Clone)";
             foreach (var (from, to) in map)
+            {
                 if (from is Component c && c is not Transform) CopyFields(c, (Component)to, map);
+                if (from is Behaviour b) ((Behaviour)to).enabled_ = b.enabled_;
+            }
             place?.Invoke(root.transform);
             root.activeSelf = source.activeSelf;
             root.Refresh();
@@ -243,6 +259,7 @@ namespace UnityEngine
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     var v = f.GetValue(from);
+                    if (IsEvent(v)) continue;
                     if (v is Object o && map.TryGetValue(o, out var mapped)) v = mapped;
                     else if (v is Array a) v = a.Clone();
                     else if (v is IList && v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>)) v = Activator.CreateInstance(v.GetType(), v);
@@ -250,6 +267,14 @@ namespace UnityEngine
                 }
         }
 
+        /// <summary>A UnityEvent: the copy keeps its own, empty one.</summary>
+        static bool IsEvent(object v)
+        {
+            for (var t = v?.GetType(); t != null; t = t.BaseType) if (t.Namespace == "UnityEngine.Events") return true;
+            return false;
+        }
+
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>();
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object =>
             Scene.objects.Where(g => !g.destroyed && g.activeInHierarchy).SelectMany(g => g.components.Prepend<Object>(g)).OfType<T>()
@@ -329,7 +354,7 @@ namespace UnityEngine
         {
             foreach (var c in components.ToArray()) c.Kill();
             foreach (Transform child in transform) child.gameObject.Kill(false);
-            if (detach) transform.SetParent(null, false);
+            if (detach && transform.parent_ is { } parent) { parent.children.Remove(transform); transform.parent_ = null; }
             destroyed = true;
         }
 
@@ -376,7 +401,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        bool enabled_ = true;
+        internal bool enabled_ = true;
         internal bool live;
         public bool enabled { get => enabled_; set { if (enabled_ == value) return; enabled_ = value; Refresh(); } }
         public bool isActiveAndEnabled => live && !destroyed;
@@ -439,8 +464,8 @@ namespace UnityEngine
             catch (TargetInvocationException e) { FrameLoop.Report(e.InnerException); }
         }
 
-        public void Invoke(string methodName, float time) => invokes.Add((methodName, Time.time + time, -1));
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => invokes.Add((methodName, Time.time + time, repeatRate));
+        public void Invoke(string methodName, float time) => invokes.Add((methodName, Time.now + time, -1));
+        public void InvokeRepeating(string methodName, float time, float repeatRate) => invokes.Add((methodName, Time.now + time, repeatRate));
         public void CancelInvoke(string methodName) => invokes.RemoveAll(i => i.method == methodName);
         public void CancelInvoke() => invokes.Clear();
         public bool IsInvoking(string methodName) => invokes.Any(i => i.method == methodName);
@@ -450,7 +475,7 @@ namespace UnityEngine
             for (var i = 0; i < invokes.Count && isActiveAndEnabled; i++)
             {
                 var (method, at, repeat) = invokes[i];
-                if (at > Time.time) continue;
+                if (at > Time.now + 1e-6) continue;
                 if (repeat > 0) invokes[i] = (method, at + repeat, repeat); else invokes.RemoveAt(i--);
                 var m = GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
                 if (m != null) Call(m); else Debug.LogError($"Trying to Invoke method: {GetType().Name}.{method} couldn't be called.");
@@ -476,6 +501,7 @@ namespace UnityEngine
         };
 
         public Vector3 position { get => parent_ == null ? localPosition : parent_.TransformPoint(localPosition); set => localPosition = parent_ == null ? value : parent_.InverseTransformPoint(value); }
+        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 lossyScale => parent_ == null ? localScale : Scale(parent_.lossyScale, localScale);
         static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
         static float Div(float a, float b) => b == 0 ? 0 : a / b;
@@ -763,9 +789,11 @@ namespace UnityEngine
         /// <summary>Game seconds per frame; the host may set it.</summary>
         public static float deltaTime { get; set; } = 1 / 30f;
         public static float unscaledDeltaTime => deltaTime;
-        public static float time { get; internal set; }
-        public static float unscaledTime { get; internal set; }
-        public static float realtimeSinceStartup { get; internal set; }
+        internal static double now;
+        /// <summary>Game seconds since the start; the frame loop advances it, and the host may set it.</summary>
+        public static float time { get => (float)now; set => now = value; }
+        public static float unscaledTime { get => (float)now; set => now = value; }
+        public static float realtimeSinceStartup { get => (float)now; set => now = value; }
         public static int frameCount { get; internal set; }
     }
 
@@ -815,15 +843,14 @@ namespace UnityEngine
         static IEnumerable<MonoBehaviour> Running()
         {
             Scene.behaviours.RemoveAll(b => b.destroyed);
+            Scene.objects.RemoveAll(g => g.destroyed);
             return Scene.behaviours.ToArray();
         }
 
         public static void Frame()
         {
             Time.frameCount++;
-            Time.time += Time.deltaTime;
-            Time.unscaledTime += Time.deltaTime;
-            Time.realtimeSinceStartup += Time.deltaTime;
+            Time.now += Time.deltaTime;
             var all = Running();
             foreach (var b in all)
                 if (b.isActiveAndEnabled && !b.started) { b.started = true; b.Send(Message.Start); }
@@ -838,8 +865,8 @@ namespace UnityEngine
         /// <summary>Runs frames until this many game seconds have passed (at least one frame).</summary>
         public static void Run(double seconds)
         {
-            var end = Time.time + seconds - 1e-4;
-            do Frame(); while (Time.time < end);
+            var end = Time.now + seconds - 1e-6;
+            do Frame(); while (Time.now < end);
         }
 
         public static void Quit()
@@ -854,11 +881,13 @@ namespace UnityEngine
             Scene.objects.Clear();
             Scene.behaviours.Clear();
             Errors.Clear();
-            (Time.time, Time.unscaledTime, Time.realtimeSinceStartup, Time.frameCount, Time.deltaTime) = (0, 0, 0, 0, 1 / 30f);
+            (Time.now, Time.frameCount, Time.deltaTime) = (0, 0, 1 / 30f);
             Input.Reset();
             (Screen.width, Screen.height) = (1920, 1080);
             (Cursor.lockState, Cursor.visible) = (CursorLockMode.None, true);
             SystemInfo.graphicsDeviceType = Rendering.GraphicsDeviceType.Vulkan;
+            EventSystems.EventSystem.current = null;
+            GUIUtility.systemCopyBuffer = "";
         }
 
         /// <summary>Marks an object as a prefab asset: never active, awake or updated; Object.Instantiate makes live copies of it.</summary>

@@ -106,7 +106,7 @@ internal sealed class CompactMeter : MonoBehaviour
         Show(caption.gameObject, settings.CompactCaption.Value);
         if (settings.CompactCaption.Value)
         {
-            caption.text = MeterFormat.Caption(snapshot, MeterFormat.Plain(snapshot.Name));
+            caption.text = MeterFormat.Caption(snapshot, MeterFormat.Plain(Localization.instance.Localize(snapshot.Name)));
             top += CaptionHeight;
         }
         Show(empty.gameObject, visible.Count == 0);
@@ -126,7 +126,7 @@ internal sealed class CompactMeter : MonoBehaviour
             if (i >= visible.Count) continue;
             var data = visible[i];
             UiStyle.PlaceTopStretch(row.Rect, 0f, 0f, top + i * rowHeight, rowHeight);
-            row.Name.text = data.Name;
+            row.Name.text = Localization.instance.Localize(data.Name);
             row.Name.color = data.Id == local ? UiStyle.Mine : UiStyle.FontColor;
             row.Total.text = MeterFormat.Number(data.Total);
             row.Dps.text = MeterFormat.Number(data.Dps);

@@ -95,9 +95,9 @@ internal sealed class DetailWindow : MonoBehaviour
     /// <summary>Positive delta (wheel up) moves towards the first row.</summary>
     public static void FeedScrollWheel(float delta)
     {
-        if (!Instance || Instance.rows == null) return;
         var window = Instance;
-        window.first = Mathf.Clamp(window.first + (delta > 0f ? -1 : 1), 0, Mathf.Max(0, window.count - window.rows.Length));
+        if (window && window.rows != null)
+            window.first = Mathf.Clamp(window.first + (delta > 0f ? -1 : 1), 0, Mathf.Max(0, window.count - window.rows.Length));
     }
 
     void Create(RectTransform panel)
@@ -157,9 +157,9 @@ internal sealed class DetailWindow : MonoBehaviour
             var name = UiStyle.LabelOf(row.Button);
             name.alignment = TextAlignmentOptions.MidlineLeft;
             name.rectTransform.offsetMax = new Vector2(-(UiStyle.TotalFrom + 4f), 0f);
-            row.Total = Column(rect, "Total", UiStyle.TotalFrom, UiStyle.TotalTo, UiStyle.FontColor);
-            row.Dps = Column(rect, "Dps", UiStyle.RateFrom, UiStyle.RateTo, UiStyle.FontColor);
-            row.Share = Column(rect, "Share", UiStyle.ShareFrom, 4f, UiStyle.FontColor);
+            row.Total = Column(rect, "Total", UiStyle.TotalFrom, UiStyle.TotalTo);
+            row.Dps = Column(rect, "Dps", UiStyle.RateFrom, UiStyle.RateTo);
+            row.Share = Column(rect, "Share", UiStyle.ShareFrom, 4f);
         }
 
         UiStyle.PlaceTopStretch(UiStyle.Line("Rule", panel).rectTransform, Pad, Pad, detailTop - Gap / 2f, 1f);
@@ -183,9 +183,9 @@ internal sealed class DetailWindow : MonoBehaviour
         return rect;
     }
 
-    static TMP_Text Column(RectTransform parent, string name, float from, float to, Color color)
+    static TMP_Text Column(RectTransform row, string name, float from, float to)
     {
-        var text = UiStyle.Text(name, parent, UiStyle.RowSize, TextAlignmentOptions.MidlineRight, color);
+        var text = UiStyle.Text(name, row, UiStyle.RowSize, TextAlignmentOptions.MidlineRight, UiStyle.FontColor);
         UiStyle.PinRight(text.rectTransform, from, to, 0f, RowHeight);
         return text;
     }
@@ -217,7 +217,7 @@ internal sealed class DetailWindow : MonoBehaviour
         // The note stays up only while the fight that refused the reset is still running.
         refused &= log.Active.Count > 0;
         Show(note.gameObject, refused);
-        caption.text = MeterFormat.Caption(snapshot, MeterFormat.Plain(snapshot.Name));
+        caption.text = MeterFormat.Caption(snapshot, MeterFormat.Plain(Localization.instance.Localize(snapshot.Name)));
         empty.text = MeterFormat.EmptyText(snapshot, channel);
         Show(empty.gameObject, snapshot.Rows.Count == 0);
 
@@ -231,7 +231,7 @@ internal sealed class DetailWindow : MonoBehaviour
             Show(row.Button.gameObject, data != null);
             if (data == null) continue;
             row.Id = data.Id;
-            UiStyle.LabelOf(row.Button).text = data.Name;
+            UiStyle.LabelOf(row.Button).text = Localization.instance.Localize(data.Name);
             UiStyle.MarkSelected(row.Button, data == chosen);
             row.Total.text = MeterFormat.Number(data.Total);
             row.Dps.text = MeterFormat.Number(data.Dps);
@@ -256,9 +256,9 @@ internal sealed class DetailWindow : MonoBehaviour
                 for (var k = 0; k < row.ByKind.Length; k++)
                     if (row.ByKind[k] > 0f) columns[0].Add((((DamageKind)k).ToString(), MeterFormat.Number(row.ByKind[k]), UiStyle.Colors[k]));
             // For damage taken the targets are the sources of the damage.
-            Section(columns[1], channel == CombatChannel.DamageTaken ? "Sources" : "Targets", row.Targets, name => name);
+            Section(columns[1], channel == CombatChannel.DamageTaken ? "Sources" : "Targets", row.Targets, Localization.instance.Localize);
             Section(columns[2], "Skills", row.Skills, MeterFormat.Skill);
-            Section(columns[2], "Pets", row.Pets, name => name);
+            Section(columns[2], "Pets", row.Pets, Localization.instance.Localize);
         }
         for (var i = 0; i < lines.Length; i++)
         {

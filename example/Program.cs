@@ -1,0 +1,140 @@
+// The start: builds the world, loads the plug-ins and runs typed commands, one a line, until the
+// input ends. `help` lists the commands.
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using UnityEngine;
+
+namespace Example;
+
+public static class Program
+{
+    const string Help = """
+        Commands (each runs at least one frame):
+          key [Ctrl+][Alt+][Shift+]KEY   press a key, e.g. key F11, key Alt+Shift+E
+          click LABEL | rclick LABEL      click or right-click a shown control by its label
+          wheel N [LABEL]                 turn the mouse wheel (positive is up), over LABEL if given
+          wait SECONDS                    let game time pass
+          show                            print what is on screen
+          hit CREATURE AMOUNT [KIND]      you hit a creature (slash by default; fire burns, poison poisons)
+          burn CREATURE AMOUNT            you set a creature on fire
+          poison CREATURE AMOUNT          you poison a creature
+          attack CREATURE AMOUNT          a creature hits you
+          heal AMOUNT                     you are healed
+          set [SECTION.]KEY = VALUE       change a setting as the configuration manager would
+          quit                            leave the world
+        """;
+
+    public static int Main(string[] args)
+    {
+        var folder = args.SkipWhile(x => x != "--folder").Skip(1).FirstOrDefault()
+            ?? Path.Combine(Path.GetTempPath(), "example-" + Environment.ProcessId);
+        var world = World.Build(folder);
+        world.LoadPlugins();
+        world.Wait(Time.deltaTime);
+        System.Console.WriteLine($"World {World.WorldId} with {world.Me.GetPlayerName()}; files under {folder}. Loaded: "
+            + string.Join(", ", world.Plugins.Select(x => x.Info.Metadata.Name)) + ". Type help for the commands.");
+        string line;
+        while ((line = System.Console.ReadLine()) != null && line.Trim() != "quit")
+        {
+            if (line.Trim().Length == 0 || line.TrimStart().StartsWith('#')) continue;
+            try { System.Console.Write(Run(world, line.Trim())); }
+            catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException)
+            {
+                System.Console.WriteLine("Error: " + e.Message);
+            }
+        }
+        world.Quit();
+        System.Console.WriteLine("Left the world.");
+        return 0;
+    }
+
+    /// <summary>Runs one command and returns what it did.</summary>
+    public static string Run(World world, string line)
+    {
+        var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var rest = line.Substring(words[0].Length).Trim();
+        string said;
+        switch (words[0].ToLowerInvariant())
+        {
+            case "help": return Help + "\n";
+            case "key": said = Key(world, rest); break;
+            case "click": world.Wait(Time.deltaTime); said = Shown.Click(rest, false); break;
+            case "rclick": world.Wait(Time.deltaTime); said = Shown.Click(rest, true); break;
+            case "wheel": said = Wheel(words[1], string.Join(' ', words.Skip(2))); break;
+            case "wait": world.Wait(double.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture)); return $"Waited {words[1]} s.\n";
+            case "show": world.Wait(Time.deltaTime); return Shown.Screen();
+            case "hit": said = Strike(world, world.Me, Creature(world, words[1]), Amount(words), words.Length > 3 ? words[3] : "slash"); break;
+            case "burn": said = Strike(world, world.Me, Creature(world, words[1]), Amount(words), "fire"); break;
+            case "poison": said = Strike(world, world.Me, Creature(world, words[1]), Amount(words), "poison"); break;
+            case "attack": said = Strike(world, Creature(world, words[1]), world.Me, Amount(words), "blunt"); break;
+            case "heal":
+                world.Me.Heal(float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture));
+                said = $"You are healed: health {world.Me.GetHealth():0.#}.";
+                break;
+            case "set": said = Set(world, rest); break;
+            default: throw new ArgumentException($"Unknown command \"{words[0]}\"; type help.");
+        }
+        world.Wait(Time.deltaTime);
+        return said + "\n";
+    }
+
+    static float Amount(string[] words) => words.Length > 2
+        ? float.Parse(words[2], System.Globalization.CultureInfo.InvariantCulture)
+        : throw new ArgumentException("Give an amount.");
+
+    static Character Creature(World world, string name) =>
+        world.Creatures.FirstOrDefault(x => string.Equals(x.Key, name, StringComparison.OrdinalIgnoreCase)).Value
+        ?? throw new ArgumentException($"No creature \"{name}\"; there are {string.Join(", ", world.Creatures.Keys)}.");
+
+    static string Strike(World world, Character attacker, Character target, float amount, string kind)
+    {
+        if (!target) return "It is gone.";
+        var before = target.GetHealth();
+        target.Damage(World.Hit(attacker, amount, kind));
+        var name = target == world.Me ? "you" : Localization.instance.Localize(target.m_name);
+        var by = attacker == world.Me ? "You hit" : Localization.instance.Localize(attacker.m_name) + " hits";
+        return $"{by} {name} for {amount} {kind}: health {before:0.#} -> {(target ? target.GetHealth() : 0):0.#}"
+            + (!target || target.IsDead() ? ", dead." : ".");
+    }
+
+    static string Key(World world, string chord)
+    {
+        var parts = chord.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        if (parts.Length == 0) throw new ArgumentException("Name a key.");
+        var mods = parts[..^1].Select(x => x.ToLowerInvariant() switch
+        {
+            "ctrl" or "control" => KeyCode.LeftControl,
+            "alt" => KeyCode.LeftAlt,
+            "shift" => KeyCode.LeftShift,
+            _ => throw new ArgumentException($"Unknown modifier \"{x}\"."),
+        }).ToList();
+        if (!Enum.TryParse<KeyCode>(parts[^1], true, out var key) || key == KeyCode.None)
+            throw new ArgumentException($"Unknown key \"{parts[^1]}\".");
+        foreach (var mod in mods) Input.Press(mod);
+        Input.Tap(key);
+        world.Wait(Time.deltaTime);
+        foreach (var mod in mods) Input.Release(mod);
+        return $"Pressed {chord}.";
+    }
+
+    static string Wheel(string amount, string over)
+    {
+        var delta = float.Parse(amount, System.Globalization.CultureInfo.InvariantCulture);
+        if (over.Length > 0) return Shown.Scroll(over, delta);
+        Input.mouseScrollDelta = new Vector2(0, delta);
+        return $"Turned the wheel by {delta}.";
+    }
+
+    static string Set(World world, string text)
+    {
+        var parts = text.Split('=', 2, StringSplitOptions.TrimEntries);
+        if (parts.Length != 2) throw new ArgumentException("Write set KEY = VALUE.");
+        var entry = world.Plugins.SelectMany(x => x.Config.Entries)
+            .FirstOrDefault(x => parts[0] == x.Definition.Section + "." + x.Definition.Key || parts[0] == x.Definition.Key)
+            ?? throw new ArgumentException($"No setting \"{parts[0]}\".");
+        entry.SetSerializedValue(parts[1]);
+        return $"{entry.Definition.Section}.{entry.Definition.Key} = {entry.GetSerializedValue()}";
+    }
+}
