@@ -143,8 +143,11 @@ public sealed class World
         return hit;
     }
 
+    /// <summary>Leaves the world as the game does (the network goes, a frame runs), then quits.</summary>
     public void Quit()
     {
+        if (Net) Object.Destroy(Net.gameObject);
+        FrameLoop.Frame();
         FrameLoop.Quit();
         foreach (var plugin in Plugins.Where(x => x)) Object.Destroy(plugin.gameObject);
     }

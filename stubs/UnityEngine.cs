@@ -488,8 +488,8 @@ namespace UnityEngine
         internal Transform parent_;
         internal readonly List<Transform> children = new();
         Vector3 localPosition_;
-        public Vector3 localScale = Vector3.one;
-        public Quaternion localRotation = Quaternion.identity;
+        public Vector3 localScale { get; set; } = Vector3.one;
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
 
         public virtual Vector3 localPosition { get => localPosition_; set => localPosition_ = value; }
         public Quaternion rotation { get => parent_ == null ? localRotation : Multiply(parent_.rotation, localRotation); set => localRotation = parent_ == null ? value : Multiply(Inverse(parent_.rotation), value); }
@@ -566,7 +566,11 @@ namespace UnityEngine
     /// <summary>A UI rectangle laid out against its parent's rect as Unity does; a root one covers the screen.</summary>
     public sealed class RectTransform : Transform
     {
-        public Vector2 anchorMin = new(0.5f, 0.5f), anchorMax = new(0.5f, 0.5f), pivot = new(0.5f, 0.5f), anchoredPosition, sizeDelta = new(100, 100);
+        public Vector2 anchorMin { get; set; } = new(0.5f, 0.5f);
+        public Vector2 anchorMax { get; set; } = new(0.5f, 0.5f);
+        public Vector2 pivot { get; set; } = new(0.5f, 0.5f);
+        public Vector2 anchoredPosition { get; set; }
+        public Vector2 sizeDelta { get; set; } = new(100, 100);
         float z;
 
         bool ScreenRoot => parent_ is not RectTransform;
@@ -706,10 +710,7 @@ namespace UnityEngine
         public Font(string name) => this.name = name;
     }
 
-    public class Material : Object
-    {
-        public Material(Material source) => name = source.name;
-    }
+    public class Material : Object { }
 
     public enum TextureFormat { ARGB32 = 5, RGBA32 = 4 }
     public enum TextureWrapMode { Repeat, Clamp }
