@@ -1,6 +1,8 @@
 // The start: builds the world, loads the plug-ins and runs typed commands, one a line, until the
-// input ends. `help` lists the commands.
+// input ends. `help` lists the commands. With --host or --join it is one of two games on 127.0.0.1,
+// and it keeps running frames while it waits for a command, so that it answers the other game.
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
@@ -11,6 +13,7 @@ namespace Example;
 public static class Program
 {
     const string Help = """
+        Options: [--folder DIR] [--host [PORT] | --join [PORT]] [--player ID NAME]   (port 2456 on 127.0.0.1)
         Commands (each runs at least one frame):
           key [Ctrl+][Alt+][Shift+]KEY   press a key, e.g. key F11, key Alt+Shift+E
           click LABEL | rclick LABEL      click or right-click a shown control by its label
@@ -30,13 +33,29 @@ public static class Program
     {
         var folder = args.SkipWhile(x => x != "--folder").Skip(1).FirstOrDefault()
             ?? Path.Combine(Path.GetTempPath(), "example-" + Environment.ProcessId);
-        var world = World.Build(folder);
+        int? host = Port(args, "--host"), join = Port(args, "--join");
+        var player = Array.IndexOf(args, "--player");
+        var world = World.Build(folder, player >= 0 ? long.Parse(args[player + 1]) : join != null ? 8 : 7,
+            player >= 0 ? args[player + 2] : join != null ? "Bob" : "Ann", server: join == null);
         world.LoadPlugins();
+        try
+        {
+            if (host is int listen) world.Host(listen);
+            if (join is int port) world.Join(port);
+        }
+        catch (Exception e) when (e is IOException || e is System.Net.Sockets.SocketException)
+        {
+            System.Console.WriteLine("Error: " + e.Message);
+            world.Quit();
+            return 1;
+        }
         world.Wait(Time.deltaTime);
         System.Console.WriteLine($"World {World.WorldId} with {world.Me.GetPlayerName()}; files under {folder}. Loaded: "
-            + string.Join(", ", world.Plugins.Select(x => x.Info.Metadata.Name)) + ". Type help for the commands.");
+            + string.Join(", ", world.Plugins.Select(x => x.Info.Metadata.Name)) + ". Type help for the commands."
+            + (host != null ? $"\nHosting the world on 127.0.0.1:{host}." : join != null ? $"\nJoined the host on 127.0.0.1:{join}." : ""));
+        var networked = host != null || join != null;
         string line;
-        while ((line = System.Console.ReadLine()) != null && line.Trim() != "quit")
+        while ((line = networked ? Next(world) : System.Console.ReadLine()) != null && line.Trim() != "quit")
         {
             if (line.Trim().Length == 0 || line.TrimStart().StartsWith('#')) continue;
             try { System.Console.Write(Run(world, line.Trim())); }
@@ -48,6 +67,37 @@ public static class Program
         world.Quit();
         System.Console.WriteLine("Left the world.");
         return 0;
+    }
+
+    static int? Port(string[] args, string option)
+    {
+        var at = Array.IndexOf(args, option);
+        return at < 0 ? null : at + 1 < args.Length && int.TryParse(args[at + 1], out var port) ? port : ZNet.DefaultPort;
+    }
+
+    static BlockingCollection<string> lines;
+
+    /// <summary>The next typed line; frames run while none is there, and other players coming or leaving are told.</summary>
+    static string Next(World world)
+    {
+        if (lines == null)
+        {
+            lines = new BlockingCollection<string>();
+            new System.Threading.Thread(() =>
+            {
+                string typed;
+                while ((typed = System.Console.ReadLine()) != null) lines.Add(typed);
+                lines.CompleteAdding();
+            }) { IsBackground = true }.Start();
+        }
+        string line;
+        while (!lines.TryTake(out line))
+        {
+            if (lines.IsCompleted) return null;
+            world.Wait(Time.deltaTime);
+            System.Console.Write(world.News());
+        }
+        return line;
     }
 
     /// <summary>Runs one command and returns what it did.</summary>
@@ -93,6 +143,8 @@ public static class Program
         if (!target) return "It is gone.";
         var before = target.GetHealth();
         target.Damage(World.Hit(attacker, amount, kind));
+        // A target another game owns takes the hit there; its health comes back with its object.
+        if (!target.IsOwner() && amount > 0) world.WaitFor(() => !target || target.GetHealth() != before, 3);
         var name = target == world.Me ? "you" : Localization.instance.Localize(target.m_name);
         var by = attacker == world.Me ? "You hit" : Localization.instance.Localize(attacker.m_name) + " hits";
         return $"{by} {name} for {amount} {kind}: health {before:0.#} -> {(target ? target.GetHealth() : 0):0.#}"

@@ -1,6 +1,7 @@
 // The host's part: a small fixed world of the game (the network, the HUD and inventory canvas, the
 // local player and creatures to fight), the plug-ins loaded as the mod loader loads them, and game
-// time that runs in step with the clock.
+// time that runs in step with the clock. A game can host the world on 127.0.0.1 or join a host:
+// the host's creatures then come from the host, and each game sees the other's player.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -26,9 +27,10 @@ public sealed class World
     public readonly Dictionary<string, Character> Creatures = new();
     public readonly List<BaseUnityPlugin> Plugins = new();
     readonly Stopwatch clock = Stopwatch.StartNew();
+    readonly Dictionary<long, string> met = new();
     double shown;
 
-    /// <summary>Builds the world afresh, with the loader's folders under folder.</summary>
+    /// <summary>Builds the world afresh, with the loader's folders under folder; a game that joins a host (server false) gets the creatures from it.</summary>
     public static World Build(string folder, long playerId = 7, string playerName = "Ann", bool server = true)
     {
         FrameLoop.Reset();
@@ -43,6 +45,8 @@ public sealed class World
         game.AddComponent<Menu>();
         game.AddComponent<GameCamera>();
         game.AddComponent<Chat>();
+        // The world's host runs the server-side modules that answer the plug-ins' hellos.
+        if (server) game.AddComponent<ServerModules>();
         BuildCanvas();
         foreach (var word in new[] { "boar:Boar", "wolf:Wolf", "troll:Troll", "eikthyr:Eikthyr", "neck:Neck" })
             Localization.instance.AddWord("enemy_" + word.Split(':')[0], word.Split(':')[1]);
@@ -52,12 +56,12 @@ public sealed class World
         Prefab("Troll", "$enemy_troll", 600, typeof(Character), typeof(MonsterAI));
         Prefab("Neck", "$enemy_neck", 30, typeof(Character), typeof(AnimalAI));
         Prefab("Eikthyr", "$enemy_eikthyr", 500, typeof(Character), typeof(MonsterAI)).m_boss = true;
-        world.Me = ZNetScene.instance.Spawn("Player", Vector3.zero).GetComponent<Player>();
+        world.Me = ZNetScene.instance.Spawn("Player", server ? Vector3.zero : new Vector3(2, 0, 0)).GetComponent<Player>();
         world.Me.SetPlayerID(playerId, playerName);
         Player.m_localPlayer = world.Me;
         var x = 4f;
         foreach (var name in new[] { "Boar", "Wolf", "Troll", "Neck", "Eikthyr" })
-            world.Creatures[name] = ZNetScene.instance.Spawn(name, new Vector3(x += 3, 0, 5)).GetComponent<Character>();
+            if (server) world.Creatures[name] = ZNetScene.instance.Spawn(name, new Vector3(x += 3, 0, 5)).GetComponent<Character>();
         return world;
     }
 
@@ -112,6 +116,49 @@ public sealed class World
                 Plugins.Add(plugin);
             }
         }
+    }
+
+    /// <summary>Hosts the world for other games on 127.0.0.1 and port.</summary>
+    public void Host(int port) => Net.Listen(port);
+
+    /// <summary>Joins the host on 127.0.0.1 and port, and waits until the host's objects are here.</summary>
+    public void Join(int port)
+    {
+        Net.Connect(port);
+        ZNetPeer host = null;
+        if (!WaitFor(() => (host = Net.GetServerPeer()) != null && host.IsReady() && ZNetScene.instance.FindInstance(host.m_characterID), 10))
+            throw new IOException($"The host on 127.0.0.1:{port} did not answer.");
+        foreach (var character in Character.GetAllCharacters().Where(x => !x.IsPlayer()))
+            Creatures[character.name.Replace("(Clone)", "")] = character;
+    }
+
+    /// <summary>Says which other games' players came or left since the last call, and which game owns each.</summary>
+    public string News()
+    {
+        var said = "";
+        var here = Net ? Net.GetPeers().Where(x => x.IsReady()).ToList() : new List<ZNetPeer>();
+        foreach (var peer in here.Where(x => !met.ContainsKey(x.m_uid)))
+        {
+            var zdo = ZDOMan.instance.GetZDO(peer.m_characterID);
+            if (zdo == null) continue;
+            met[peer.m_uid] = zdo.GetString(ZDOVars.s_playerName);
+            said += $"{met[peer.m_uid]} (player {zdo.GetLong(ZDOVars.s_playerID)}) is here; its game {zdo.GetOwner()} owns it"
+                + (peer.m_server ? ", and hosts the world.\n" : ".\n");
+        }
+        foreach (var gone in met.Keys.Where(x => here.All(y => y.m_uid != x)).ToList())
+        {
+            said += $"{met[gone]} left.\n";
+            met.Remove(gone);
+        }
+        return said;
+    }
+
+    /// <summary>Runs frames until done holds or this many seconds pass; true when it held.</summary>
+    public bool WaitFor(Func<bool> done, double seconds)
+    {
+        for (var end = clock.Elapsed.TotalSeconds + seconds; !done(); Wait(Time.deltaTime))
+            if (clock.Elapsed.TotalSeconds > end) return false;
+        return true;
     }
 
     /// <summary>Runs frames for this many game seconds, in step with the clock, since the plug-ins time their sends by it.</summary>

@@ -19,7 +19,7 @@ namespace BepInEx
     {
         public string GUID { get; } = GUID;
         public string Name { get; } = Name;
-        public Version Version { get; } = System.Version.Parse(Version);
+        public System.Version Version { get; } = System.Version.Parse(Version);
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]

@@ -147,7 +147,7 @@ public partial class Character : MonoBehaviour
 }
 
 // Id and name are kept in the player's ZDO, where the host and other games read them.
-public partial class Player : Character
+public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
 

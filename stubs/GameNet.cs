@@ -1,10 +1,13 @@
 // Stand-in for the game's network layer (global namespace): ZNet and its peers, per-peer ZRpc and
 // routed ZRoutedRpc calls, ZDO objects with their ids, values and owners, ZDOMan, ZNetScene prefabs
-// and instances, ZNetView, ZDOVars and the stable string hash. One game runs in-process; every call
-// between games goes through ZRpc.m_send, the seam a transport to another game process replaces.
+// and instances, ZNetView, ZDOVars and the stable string hash. Every call between games goes through
+// ZRpc.m_send: in-process pairs deliver at once, GameTransport.cs carries it to another game process.
+// ZDOMan sends each peer the objects that changed since it last got them, and the ones destroyed.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -44,6 +47,49 @@ public readonly partial struct ZDOID : IEquatable<ZDOID>
     public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
 }
 
+// A byte buffer read and written in order, as the game packs its calls and saved data.
+public partial class ZPackage
+{
+    private readonly MemoryStream m_stream = new();
+    private readonly BinaryWriter m_writer;
+    private readonly BinaryReader m_reader;
+
+    public ZPackage() { m_writer = new BinaryWriter(m_stream); m_reader = new BinaryReader(m_stream); }
+    public ZPackage(byte[] data) : this() { m_writer.Write(data); m_stream.Position = 0; }
+
+    public void Write(int data) => m_writer.Write(data);
+    public void Write(long data) => m_writer.Write(data);
+    public void Write(bool data) => m_writer.Write(data);
+    public void Write(byte data) => m_writer.Write(data);
+    public void Write(float data) => m_writer.Write(data);
+    public void Write(string data) => m_writer.Write(data ?? "");
+    public void Write(byte[] data) { m_writer.Write(data.Length); m_writer.Write(data); }
+    public void Write(ZPackage data) => Write(data.GetArray());
+    public void Write(ZDOID id) { m_writer.Write(id.UserID); m_writer.Write(id.ID); }
+    public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
+
+    public int ReadInt() => m_reader.ReadInt32();
+    public long ReadLong() => m_reader.ReadInt64();
+    public bool ReadBool() => m_reader.ReadBoolean();
+    public byte ReadByte() => m_reader.ReadByte();
+    public float ReadSingle() => m_reader.ReadSingle();
+    public string ReadString() => m_reader.ReadString();
+    public byte[] ReadByteArray()
+    {
+        int length = m_reader.ReadInt32();
+        if (length < 0 || length > m_stream.Length - m_stream.Position) throw new EndOfStreamException();
+        return m_reader.ReadBytes(length);
+    }
+    public ZPackage ReadPackage() => new(ReadByteArray());
+    public ZDOID ReadZDOID() => new(m_reader.ReadInt64(), m_reader.ReadUInt32());
+    public Vector3 ReadVector3() => new(ReadSingle(), ReadSingle(), ReadSingle());
+
+    public byte[] GetArray() => m_stream.ToArray();
+    public int Size() => (int)m_stream.Length;
+    public int GetPos() => (int)m_stream.Position;
+    public void SetPos(int pos) => m_stream.Position = pos;
+}
+
 public static partial class ZDOVars
 {
     public static int s_playerID = "playerID".GetStableHashCode();
@@ -56,6 +102,7 @@ public static partial class ZDOVars
 public partial class ZDO
 {
     public ZDOID m_uid;
+    internal Vector3 m_position;
     private long m_owner;
     private readonly int m_prefab;
     private readonly Dictionary<int, object> m_values = new();
@@ -82,6 +129,34 @@ public partial class ZDO
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     internal void SetOwnerInternal(long uid) => m_owner = uid;
+
+    // Id, prefab, owner, position and the values in key order: the same bytes in every game that has it.
+    internal byte[] Serialize()
+    {
+        ZNetView view = ZNetScene.instance ? ZNetScene.instance.FindInstance(m_uid) : null;
+        if (view) m_position = view.transform.position;
+        ZPackage package = new();
+        package.Write(m_uid);
+        package.Write(m_prefab);
+        package.Write(m_owner);
+        package.Write(m_position);
+        package.Write(m_values.Count);
+        foreach (KeyValuePair<int, object> pair in m_values.OrderBy(pair => pair.Key))
+        {
+            package.Write(pair.Key);
+            ZRpc.WriteValue(package, pair.Value);
+        }
+        return package.GetArray();
+    }
+
+    // Takes another game's copy: an owner change goes through SetOwnerInternal.
+    internal void Deserialize(ZPackage package, long owner)
+    {
+        if (m_owner != owner) SetOwnerInternal(owner);
+        m_position = package.ReadVector3();
+        m_values.Clear();
+        for (int count = package.ReadInt(); count > 0; count--) m_values[package.ReadInt()] = ZRpc.ReadValue(package);
+    }
 }
 
 public partial class ZDOMan
@@ -103,7 +178,9 @@ public partial class ZDOMan
 
     public void DestroyZDO(ZDO zdo)
     {
-        if (zdo != null) HandleDestroyedZDO(zdo.m_uid);
+        if (zdo == null) return;
+        HandleDestroyedZDO(zdo.m_uid);
+        SendDestroyed(zdo.m_uid, null);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -112,6 +189,103 @@ public partial class ZDOMan
         if (!m_objectsByID.TryGetValue(uid, out ZDO zdo)) return;
         if (ZNetScene.instance) ZNetScene.instance.OnDestroyed(zdo);
         m_objectsByID.Remove(uid);
+        m_deadZDOs.Add(uid);
+        foreach (Dictionary<ZDOID, byte[]> sent in m_sent.Values) sent.Remove(uid);
+    }
+
+    // What each peer last got of each object: a change since goes out on the next frame.
+    private readonly Dictionary<ZNetPeer, Dictionary<ZDOID, byte[]>> m_sent = new();
+    private readonly HashSet<ZDOID> m_deadZDOs = new();
+
+    internal void AddPeer(ZNetPeer peer)
+    {
+        m_sent[peer] = new();
+        peer.m_rpc.Register<ZPackage>("ZDOData", (rpc, package) => RPC_ZDOData(peer, package));
+        peer.m_rpc.Register<ZPackage>("DestroyZDO", (rpc, package) => RPC_DestroyZDO(peer, package));
+        SendZDOs(peer, m_objectsByID.Values, false);
+    }
+
+    // Objects a departed game made and owned go with it; the host takes over the others it owned.
+    internal void RemovePeer(ZNetPeer peer)
+    {
+        if (!m_sent.Remove(peer)) return;
+        foreach (ZDO zdo in m_objectsByID.Values.Where(zdo => zdo.GetOwner() == peer.m_uid).ToList())
+            if (zdo.m_uid.UserID == peer.m_uid) DestroyZDO(zdo);
+            else if (ZNet.instance && ZNet.instance.IsServer()) zdo.SetOwner(ZNet.GetUID());
+    }
+
+    internal void Update()
+    {
+        foreach (ZNetPeer peer in m_sent.Keys.ToList()) SendZDOs(peer, m_objectsByID.Values, false);
+    }
+
+    // Sends the object's data and owner to every peer now.
+    public void ForceSendZDO(ZDOID id)
+    {
+        ZDO zdo = GetZDO(id);
+        if (zdo != null) foreach (ZNetPeer peer in m_sent.Keys.ToList()) SendZDOs(peer, new[] { zdo }, true);
+    }
+
+    private void SendZDOs(ZNetPeer peer, IEnumerable<ZDO> zdos, bool force)
+    {
+        Dictionary<ZDOID, byte[]> sent = m_sent[peer];
+        List<byte[]> changed = new();
+        foreach (ZDO zdo in zdos)
+        {
+            byte[] data = zdo.Serialize();
+            if (!force && sent.TryGetValue(zdo.m_uid, out byte[] last) && last.AsSpan().SequenceEqual(data)) continue;
+            sent[zdo.m_uid] = data;
+            changed.Add(data);
+        }
+        if (changed.Count == 0) return;
+        ZPackage package = new();
+        package.Write(changed.Count);
+        foreach (byte[] data in changed) package.Write(data);
+        peer.m_rpc.Invoke("ZDOData", package);
+    }
+
+    // A new object gets its live instance here; the peer that sent it already has it as it is now.
+    private void RPC_ZDOData(ZNetPeer from, ZPackage package)
+    {
+        for (int count = package.ReadInt(); count > 0; count--)
+        {
+            ZPackage data = package.ReadPackage();
+            ZDOID id = data.ReadZDOID();
+            int prefab = data.ReadInt();
+            long owner = data.ReadLong();
+            if (m_deadZDOs.Contains(id)) continue;
+            ZDO zdo = GetZDO(id);
+            bool created = zdo == null;
+            if (created) m_objectsByID[id] = zdo = new ZDO(id, prefab, owner);
+            zdo.Deserialize(data, owner);
+            ZNetView view = ZNetScene.instance ? ZNetScene.instance.FindInstance(id) : null;
+            if (created && ZNetScene.instance) ZNetScene.instance.CreateObject(zdo, zdo.m_position);
+            else if (view && !zdo.IsOwner()) view.transform.position = zdo.m_position;
+            if (m_sent.TryGetValue(from, out Dictionary<ZDOID, byte[]> sent)) sent[id] = zdo.Serialize();
+        }
+    }
+
+    private void RPC_DestroyZDO(ZNetPeer from, ZPackage package)
+    {
+        for (int count = package.ReadInt(); count > 0; count--)
+        {
+            ZDOID id = package.ReadZDOID();
+            HandleDestroyedZDO(id);
+            SendDestroyed(id, from);
+        }
+    }
+
+    // The host passes a destruction on to the other games.
+    private void SendDestroyed(ZDOID id, ZNetPeer from)
+    {
+        if (from != null && (!ZNet.instance || !ZNet.instance.IsServer())) return;
+        foreach (ZNetPeer peer in m_sent.Keys.Where(peer => peer != from).ToList())
+        {
+            ZPackage package = new();
+            package.Write(1);
+            package.Write(id);
+            peer.m_rpc.Invoke("DestroyZDO", package);
+        }
     }
 }
 
@@ -167,8 +341,9 @@ public partial class ZRoutedRpc
         public object[] m_parameters;
     }
 
+    // A name registered twice throws, as the game does.
     public void Register<T>(string name, Action<long, T> function) =>
-        m_functions[name] = (sender, args) => function(sender, (T)args[0]);
+        m_functions.Add(name, (sender, args) => function(sender, (T)args[0]));
 
     public void InvokeRoutedRPC(long target, string method, params object[] parameters) =>
         InvokeRoutedRPC(target, ZDOID.None, method, parameters);
@@ -219,8 +394,9 @@ public partial class ZRoutedRpc
             ZNetView view = ZNetScene.instance ? ZNetScene.instance.FindInstance(data.m_targetZDO) : null;
             if (view) view.HandleRoutedRPC(data);
         }
+        // Each handler reads its own copy of a package from the start, as if it had crossed the wire.
         else if (m_functions.TryGetValue(data.m_methodName, out Action<long, object[]> function))
-            function(data.m_senderPeerID, data.m_parameters);
+            function(data.m_senderPeerID, data.m_parameters.Select(x => x is ZPackage package ? new ZPackage(package.GetArray()) : x).ToArray());
     }
 }
 
@@ -244,6 +420,7 @@ public partial class ZNet : MonoBehaviour
 
     private void OnDestroy()
     {
+        CloseSockets();
         if (instance != this) return;
         instance = null;
         ZRoutedRpc.instance = null;
@@ -264,10 +441,17 @@ public partial class ZNet : MonoBehaviour
         peer.m_ready = true;
     }
 
-    public void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
+    public void RemovePeer(ZNetPeer peer)
+    {
+        if (m_peers.Remove(peer)) ZDOMan.instance?.RemovePeer(peer);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnNewConnection(ZNetPeer peer) => ZRoutedRpc.instance?.AddPeer(peer);
+    private void OnNewConnection(ZNetPeer peer)
+    {
+        ZRoutedRpc.instance?.AddPeer(peer);
+        ZDOMan.instance?.AddPeer(peer);
+    }
 }
 
 // Prefabs by name hash, and the live instance of each ZDO.
@@ -289,8 +473,12 @@ public partial class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
 
     // owner 0: an object of this game; another uid stands for an object another game made.
-    public GameObject Spawn(string prefab, Vector3 position, long owner = 0) =>
-        CreateObject(ZDOMan.instance.CreateNewZDO(prefab.GetStableHashCode(), owner), position);
+    public GameObject Spawn(string prefab, Vector3 position, long owner = 0)
+    {
+        ZDO zdo = ZDOMan.instance.CreateNewZDO(prefab.GetStableHashCode(), owner);
+        zdo.m_position = position;
+        return CreateObject(zdo, position);
+    }
 
     // The live instance of a ZDO: a copy of its prefab whose ZNetView binds that ZDO.
     public GameObject CreateObject(ZDO zdo, Vector3 position)
@@ -330,6 +518,7 @@ public partial class ZNetView : MonoBehaviour
     {
         m_functions = new();
         m_zdo = m_initZDO ?? ZDOMan.instance?.CreateNewZDO(name.Replace("(Clone)", "").GetStableHashCode());
+        if (m_initZDO == null && m_zdo != null) m_zdo.m_position = transform.position;
         m_initZDO = null;
         if (m_zdo != null && ZNetScene.instance) ZNetScene.instance.AddInstance(m_zdo, this);
     }

@@ -247,9 +247,9 @@ namespace UnityEngine.UI
 
         /// <summary>Interactable, and no CanvasGroup above it forbids it.</summary>
         public virtual bool IsInteractable() =>
-            interactable && GetComponentsInParent().All(g => !g.enabled || g.interactable);
+            interactable && Groups().All(g => !g.enabled || g.interactable);
 
-        CanvasGroup[] GetComponentsInParent()
+        CanvasGroup[] Groups()
         {
             var groups = new List<CanvasGroup>();
             for (var t = transform; t != null; t = t.parent) groups.AddRange(t.GetComponents<CanvasGroup>());

@@ -277,12 +277,12 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>();
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object =>
-            Scene.objects.Where(g => !g.destroyed && g.activeInHierarchy).SelectMany(g => g.components.Prepend<Object>(g)).OfType<T>()
-                .Where(o => o is not Behaviour b || b.enabled).ToArray();
+            Registry.objects.Where(g => !g.destroyed && g.activeInHierarchy).SelectMany(g => g.components.Prepend<Object>(g)).OfType<T>()
+.ToArray();
     }
 
     /// <summary>The scene registry: every live GameObject and MonoBehaviour, in creation order.</summary>
-    static class Scene
+    static class Registry
     {
         internal static readonly List<GameObject> objects = new();
         internal static readonly List<MonoBehaviour> behaviours = new();
@@ -292,7 +292,7 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new();
-        internal bool activeSelf_ = true, asset;
+        internal bool asset;
         internal SceneManagement.Scene scene_;
         public Transform transform { get; private set; }
         public GameObject gameObject => this;
@@ -305,29 +305,29 @@ namespace UnityEngine
             this.name = name;
             scene_ = SceneManagement.SceneManager.GetActiveScene();
             transform = (Transform)Attach(components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform), false);
-            Scene.objects.Add(this);
+            Registry.objects.Add(this);
             foreach (var t in components) if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
 
-        public bool activeSelf { get => activeSelf_; internal set => activeSelf_ = value; }
-        public bool activeInHierarchy => activeSelf_ && !asset && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeSelf { get; internal set; } = true;
+        public bool activeInHierarchy => activeSelf && !asset && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
         {
-            if (activeSelf_ == value || destroyed) return;
-            activeSelf_ = value;
+            if (activeSelf == value || destroyed) return;
+            activeSelf = value;
             Refresh();
         }
 
         internal Component Attach(Type type, bool refresh)
         {
-            Scene.pendingOwner = this;
+            Registry.pendingOwner = this;
             Component c;
             try { c = (Component)Activator.CreateInstance(type, true); }
-            finally { Scene.pendingOwner = null; }
+            finally { Registry.pendingOwner = null; }
             c.gameObject = this;
             components.Add(c);
-            if (c is MonoBehaviour m) Scene.behaviours.Add(m);
+            if (c is MonoBehaviour m) Registry.behaviours.Add(m);
             if (refresh) c.Refresh();
             return c;
         }
@@ -383,7 +383,7 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        protected Component() => gameObject = Scene.pendingOwner;
+        protected Component() => gameObject = Registry.pendingOwner;
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
@@ -530,13 +530,14 @@ namespace UnityEngine
         {
             if (parent == parent_ || destroyed) return;
             for (var t = parent; t != null; t = t.parent_) if (t == this) throw new InvalidOperationException("A transform can't be its own ancestor.");
-            var (world, scale) = (position, lossyScale);
+            var (world, scale, turn) = (position, lossyScale, rotation);
             parent_?.children.Remove(this);
             parent_ = parent;
             parent?.children.Add(this);
             if (worldPositionStays)
             {
                 position = world;
+                rotation = turn;
                 if (parent != null) { var s = parent.lossyScale; localScale = new(Div(scale.x, s.x), Div(scale.y, s.y), Div(scale.z, s.z)); }
             }
             gameObject.Refresh();
@@ -843,9 +844,9 @@ namespace UnityEngine
 
         static IEnumerable<MonoBehaviour> Running()
         {
-            Scene.behaviours.RemoveAll(b => b.destroyed);
-            Scene.objects.RemoveAll(g => g.destroyed);
-            return Scene.behaviours.ToArray();
+            Registry.behaviours.RemoveAll(b => b.destroyed);
+            Registry.objects.RemoveAll(g => g.destroyed);
+            return Registry.behaviours.ToArray();
         }
 
         public static void Frame()
@@ -878,9 +879,9 @@ namespace UnityEngine
         /// <summary>Destroys every object and puts time, input, screen and cursor back as they start.</summary>
         public static void Reset()
         {
-            foreach (var g in Scene.objects.ToArray()) if (!g.destroyed && g.transform.parent == null) Object.DestroyImmediate(g);
-            Scene.objects.Clear();
-            Scene.behaviours.Clear();
+            foreach (var g in Registry.objects.ToArray()) if (!g.destroyed && g.transform.parent == null) Object.DestroyImmediate(g);
+            Registry.objects.Clear();
+            Registry.behaviours.Clear();
             Errors.Clear();
             (Time.now, Time.frameCount, Time.deltaTime) = (0, 0, 1 / 30f);
             Input.Reset();

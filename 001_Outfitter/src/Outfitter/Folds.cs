@@ -18,7 +18,7 @@ namespace Outfitter
         // <summary>Folds are live with this ConfigurationManager at least as new as LiveFrom.</summary>
         private const string LiveManagerGuid = "_shudnal.ConfigurationManager";
 
-        private static readonly Version LiveFrom = new Version(1, 1, 22);
+        private static readonly System.Version LiveFrom = new System.Version(1, 1, 22);
 
         private static readonly List<Fold> folds = new List<Fold>();
         private static bool decided;
@@ -98,8 +98,8 @@ namespace Outfitter
 
         private static bool ManagerFoldsLive()
         {
-            if (!Chainloader.PluginInfos.TryGetValue(LiveManagerGuid, out PluginInfo plugin) || plugin == null) return false;
-            Version version = plugin.Metadata?.Version;
+            if (!Chainloader.PluginInfos.TryGetValue(LiveManagerGuid, out BepInEx.PluginInfo plugin) || plugin == null) return false;
+            System.Version version = plugin.Metadata?.Version;
             return version != null && version >= LiveFrom;
         }
 

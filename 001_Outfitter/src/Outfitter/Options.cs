@@ -116,6 +116,18 @@ namespace Outfitter
         PutAway,
     }
 
+    internal enum OntoAnother
+    {
+        SwapThem,
+        AskThenReplace,
+    }
+
+    internal enum OthersStands
+    {
+        LeaveThemAlone,
+        IMayPutTheirLoadoutOn,
+    }
+
     /// <summary>
     /// Both is the zero value.
     /// </summary>
@@ -150,16 +162,62 @@ namespace Outfitter
         Detailed,
     }
 
+    internal enum ShowLacks
+    {
+        OnMyStands,
+        OnEveryMarkedStand,
+        Off,
+    }
+
+    internal enum StandMode
+    {
+        AsOutfittersSetting,
+        FullyReplace,
+        SwapGearOnly,
+        SwapGearAndAddTheRest,
+    }
+
+    internal enum StandNaming
+    {
+        Ask,
+        UseTheNameFilledIn,
+    }
+
+    internal enum StandSaves
+    {
+        EverythingICarryAndWear,
+        WhatIWear,
+        TheCellsIPicked,
+    }
+
+    internal enum StandSaving
+    {
+        RecordsIt,
+        RecordsItAndHangsMyGearNow,
+    }
+
     internal enum TopUp
     {
         PerItem,
         PerSavedStack,
     }
 
+    internal enum WhatIWoreGoes
+    {
+        Home,
+        OntoThisStand,
+    }
+
     internal enum WhichChests
     {
         AnyChestICanOpen,
         OnlyChestsIBuilt,
+    }
+
+    internal enum WhichStands
+    {
+        AnyICanUse,
+        OnlyOnesIBuilt,
     }
 
     /// <summary>

@@ -269,7 +269,7 @@ namespace Outfitter
           return false;
         default:
           // AzuCraftyBoxes, when installed: its "Leave One Item" switch.
-          if (!Chainloader.PluginInfos.TryGetValue(AzuCraftyBoxes, out PluginInfo azu) || azu.Instance == null)
+          if (!Chainloader.PluginInfos.TryGetValue(AzuCraftyBoxes, out BepInEx.PluginInfo azu) || azu.Instance == null)
           {
             return true;
           }

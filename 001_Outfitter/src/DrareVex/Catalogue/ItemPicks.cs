@@ -1,4 +1,5 @@
 using System;
+using static DrareVex.Catalogue.ItemPick;
 
 namespace DrareVex.Catalogue
 {

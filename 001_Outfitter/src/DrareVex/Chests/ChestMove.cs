@@ -8,7 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using ItemDrop = global::ItemDrop;
 
 namespace DrareVex.Chests
 {

@@ -573,6 +573,7 @@ namespace DrareVex.Chests
                 result.Status = code == Gave ? ShareStatus.Done
                     : code == NotMine ? ShareStatus.ChestMoved
                     : code == NotLoaded ? ShareStatus.ChestGone
+                    : code == NoAccess ? ShareStatus.Refused
                     : ShareStatus.NotSharing;
             }
             catch (Exception error)

@@ -210,7 +210,7 @@ namespace Outfitter.Equip
             // The saves each cell holds, by want.
             Dictionary<Vector2i, List<(Want, LoadoutItem)>> kinds = SavedKinds(plan, grid);
 
-            if (rules.Places == ArrangePlaces.Saved)
+            if (rules.Places == PlacesKept.AsSaved)
                 foreach (bool gear in new[] { true, false })
                     foreach (Want want in plan.Wants)
                         if (want.Gear == gear && want.Have.Count > 0)

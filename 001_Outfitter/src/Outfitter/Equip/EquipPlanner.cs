@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Outfitter.Loadouts;
-using Outfitter.Match;
-using Outfitter.Settings;
 using UnityEngine;
 using LoadoutItem = Outfitter.Loadouts.LoadoutItem;
 
@@ -102,7 +100,7 @@ namespace Outfitter.Equip
             int counted = want.HaveCount + want.TakeCount;
             int missing = want.Count - counted;
             if (missing > 0 && want.IsFoodSlot && want.Template != null
-                && want.First.Food.First == DrareVex.AutoEat.SortBy.Highest
+                && want.First.Food.First == FoodFirst.Stat
                 && counted >= FoodPick.Enough(want.First, want.Template, input.Rules.FoodStatAtLeast))
                     return 0;
             return missing;
@@ -152,7 +150,7 @@ namespace Outfitter.Equip
                     continue;
                 bool gear = template != null && Matching.Single(template);
 
-                if (!gear && template != null && rules.TopUp == WhatCounts.Exactly)
+                if (!gear && template != null && rules.TopUp == TopUp.PerItem)
                 {
                     bool leveled = template.m_shared.m_maxQuality > 1;
                     string recipe = li.Prefab + "@" + (leveled ? li.Quality : 0);
@@ -180,7 +178,7 @@ namespace Outfitter.Equip
                 {
                     string name = template.m_shared.m_name;
                     want.Key = template.m_shared.m_maxQuality > 1 ? name + "@" + li.Quality : name;
-                    if (!gear && rules.TopUp == WhatCounts.Exactly)
+                    if (!gear && rules.TopUp == TopUp.PerItem)
                         recipes[li.Prefab + "@" + (template.m_shared.m_maxQuality > 1 ? li.Quality : 0)] = want;
                 }
                 plan.Wants.Add(want);
@@ -250,7 +248,7 @@ namespace Outfitter.Equip
             ItemDrop.ItemData best = null;
             foreach (ItemDrop.ItemData item in carried)
             {
-                if (used.ContainsKey(item) || item.m_stack <= 0 || !SameKind(input, item, want)) continue;
+                if (used.ContainsKey(item) || item.m_stack <= 0 || !SameKind(input, item, want) || item.m_worldLevel < input.Rules.WorldLevel) continue;
                 if (!Matching.Answers(item, li, input.Rules)) continue;
                 if (want.Worn != WornAs.None && Matching.Broken(item)) continue;
                 if (best == null || Better(input, want, item, best)) best = item;
@@ -727,7 +725,7 @@ namespace Outfitter.Equip
             if (take.Chest.Contents != null)
                 foreach (ItemDrop.ItemData item in take.Chest.Contents.GetAllItems())
                 {
-                    if (!OfKey(item, take.Want, input.Rules.WorldLevel)) continue;
+                    if (!OfKey(item, take.Want, IsLent(take.Chest) ? 0 : input.Rules.WorldLevel)) continue;
                     takenFrom.TryGetValue(item, out int claimed);
                     if (item.m_stack - claimed > 0) ofIt.Add(new KeyValuePair<ItemDrop.ItemData, int>(item, item.m_stack - claimed));
                 }

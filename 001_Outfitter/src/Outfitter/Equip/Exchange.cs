@@ -505,7 +505,7 @@ namespace Outfitter.Equip
                         touched.Add(each.Chest);
                     }
 
-                    int done = ChestPut.Put(each.Chest, inventory, each.Away.Item, each.Amount, each.TopUpOnly);
+                    int done = ChestPut.Put(each.Chest, inventory, each.Away.Item, each.Amount, each.TopUpOnly, false);
 
                     if (done > 0) {
                         this.Result.PutAway += done;

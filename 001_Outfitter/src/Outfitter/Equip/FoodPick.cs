@@ -73,7 +73,7 @@ namespace Outfitter.Equip
         internal static int Enough(LoadoutItem slot, ItemData template, int statAtLeast)
         {
             var limit = Target(slot, template);
-            return slot.Food != null && slot.Food.First == FoodMode.FromList ? Math.Min(limit, Math.Max(1, statAtLeast)) : limit;
+            return slot.Food != null && slot.Food.First == FoodFirst.Stat ? Math.Min(limit, Math.Max(1, statAtLeast)) : limit;
         }
 
         // Why no food nearby could be put on a slot: a list whose foods this game doesn't

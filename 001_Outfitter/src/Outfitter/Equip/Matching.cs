@@ -74,7 +74,7 @@ namespace Outfitter.Equip
 
             var wornA = Worn(a);
             var wornB = Worn(b);
-            if (wornA != wornB) return rules.Prefer == WornPreference.Less ? wornA.CompareTo(wornB) : wornB.CompareTo(wornA);
+            if (wornA != wornB) return rules.Prefer == PreferCopy.LeastWorn ? wornA.CompareTo(wornB) : wornB.CompareTo(wornA);
 
             return 0;
         }

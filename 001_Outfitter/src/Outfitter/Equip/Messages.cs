@@ -122,7 +122,7 @@ namespace Outfitter.Equip
                 missing.Items.Add(new ListedItem { Name = NameOf(want.First), Count = want.Missing, Why = want.Why ?? "none nearby", Template = want.Template });
             }
 
-            if (mode == EquipMode.TakeOut && putAway > 0)
+            if (mode == EquipMode.FullyReplace && putAway > 0)
                 missing.After.Add($"{Stacks(plan, putAway)} of what you carry go{(putAway == 1 ? "es" : string.Empty)} into the chests (what none has room for stays with you).");
             if (plan.CellsShort > 0) missing.After.Add($"Your inventory is {plan.CellsShort} cell{(plan.CellsShort == 1 ? string.Empty : "s")} short of room for all of it.");
 

@@ -113,7 +113,7 @@ namespace Outfitter.Equip
 
             foreach (LoadoutItem li in loadout.Items)
             {
-                if (li.Worn == WornSlot.Off || li.Food != null)
+                if (li.Worn == WornAs.None || li.Food != null)
                     continue;
                 any = true;
 

@@ -32,7 +32,7 @@ namespace Outfitter.Equip
         ////
         internal static ItemPicks Of(string text)
         {
-            if (string.IsNullOrEmpty(text))
+            if (string.IsNullOrEmpty(text) || !ItemPicks.LooksLikeSetup(text))
                 return null;
 
             ItemPicks picks;

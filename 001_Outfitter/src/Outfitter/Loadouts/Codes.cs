@@ -1,5 +1,4 @@
 using System;
-using Outfitter.Catalogue;
 using UnityEngine;
 
 namespace Outfitter.Loadouts;

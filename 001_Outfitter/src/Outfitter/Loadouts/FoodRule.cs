@@ -25,12 +25,6 @@ internal enum FoodPrefer
     Least,
 }
 
-internal enum FoodFirst
-{
-    Refuse,
-    Best,
-}
-
 internal struct FoodRange
 {
     internal FoodRange(int? from, int? to) { From = from; To = to; }
@@ -71,7 +65,7 @@ internal sealed class FoodRule
 
     internal FoodPrefer Prefer = FoodPrefer.Most;
 
-    internal FoodFirst First = FoodFirst.Refuse;
+    internal FoodFirst First = FoodFirst.Stat;
 
     internal FoodStat Of = FoodStat.All;
 

@@ -172,9 +172,9 @@ namespace Outfitter.Loadouts
             if (cell == CellKind.Slot ? !LoadoutText.IsSlotId(fields[4]) : fields[4].Length != 0) return null;
             var rule = new FoodRule
             {
-                Mode = fields[6] == "L" ? FoodMode.FromList : FoodMode.Condition,
+                Mode = fields[6] == "L" ? FoodMode.FromList : FoodMode.ByStats,
                 Health = new FoodRange(healthFrom, healthTo), Stamina = new FoodRange(stamFrom, stamTo), Eitr = new FoodRange(eitrFrom, eitrTo),
-                Prefer = fields[13] == "L" || fields[13] == "l" ? FoodPrefer.Least : FoodPrefer.Magic, Of = of,
+                Prefer = fields[13] == "L" || fields[13] == "l" ? FoodPrefer.Least : FoodPrefer.Most, Of = of,
                 First = fields[13] == "m" || fields[13] == "l" ? FoodFirst.Amount : FoodFirst.Stat
             };
             for (int i = 15; i < fields.Count; i++) rule.Foods.Add(fields[i]);

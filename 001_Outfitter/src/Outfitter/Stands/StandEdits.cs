@@ -234,7 +234,7 @@ namespace Outfitter.Stands
             {
                 bool mine;
                 Loadout other = StandLoadouts.Of(there, me, out mine);
-                if (from != null && StandSettings.Onto.Value == OntoOther.MoveSwap)
+                if (from != null && StandSettings.Onto.Value == OntoAnother.SwapThem)
                 {
                     Swap(from, target, loadout, other, there);
                     return;

@@ -251,7 +251,7 @@ internal static class StandJob
 		if (!mark.Marked) { Stands.Say("This stand holds no loadout: " + StandInput.Text(StandSettings.SaveKey.Value) + " saves what you carry and wear to it.", true); return; }
 
 		Loadout loadout = StandLoadouts.Of(mark, Stands.Me(), out bool mine);
-		if (!mine && StandSettings.Others.Value == StandOthers.ItDoesNothing)
+		if (!mine && StandSettings.Others.Value == OthersStands.LeaveThemAlone)
 		{
 			Stands.Say("This stand holds " + Whose(mark) + Named(mark) + ": your settings leave others' stands alone.", true);
 			return;
@@ -1298,7 +1298,7 @@ internal static class StandJob
 	{
 		if (!Stands.Active || !StandSettings.ChangePose.Value || stand == null || !stand.Valid) { return; }
 		StandMark mark = StandMark.Read(stand);
-		if (!mark.Marked || StandPersonal.Refused(stand) || mark.By != Stands.Me() && StandSettings.Others.Value == StandOthers.ItDoesNothing) { return; }
+		if (!mark.Marked || StandPersonal.Refused(stand) || mark.By != Stands.Me() && StandSettings.Others.Value == OthersStands.LeaveThemAlone) { return; }
 		if (!stand.MayUse(StandSettings.Which.Value == WhichStands.OnlyOnesIBuilt, true)) { Stands.Say("You may not use this stand.", true); return; }
 		int max = Math.Max(1, stand.PoseCount);
 		stand.SetPose((stand.Pose + 1) % max);

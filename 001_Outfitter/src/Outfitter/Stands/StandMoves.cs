@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Outfitter.Equip;
+using Outfitter.Loadouts;
 
 namespace Outfitter.Stands
 {
@@ -361,7 +362,7 @@ namespace Outfitter.Stands
                 wearer.ClearQueued(from);
                 if (unequip)
                 {
-                    if (wearer.WornAs(from) != EquipSlot.None
+                    if (wearer.WornAs(from) != WornAs.None
                         || from == wearer.HiddenRight || from == wearer.HiddenLeft)
                     {
                         wearer.Unequip(from, effects);
@@ -476,7 +477,7 @@ namespace Outfitter.Stands
             bool Free(ItemDrop.ItemData stack)
             {
                 return stack != null && inventory.ContainsItem(stack) && stack.m_stack >= 1
-                    && wearer.WornAs(stack) == EquipSlot.None
+                    && wearer.WornAs(stack) == WornAs.None
                     && stack != wearer.HiddenRight && stack != wearer.HiddenLeft
                     && !wearer.Queued(stack);
             }

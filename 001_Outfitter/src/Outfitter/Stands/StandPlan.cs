@@ -86,7 +86,7 @@ internal static class StandPlan
                 if (taken.Contains(piece)) continue;
                 if (skip != null && skip.Contains(piece)) continue;
                 // A piece with a worn style only counts when it is worn.
-                if (!onHim && piece.Item.Worn != WornStyle.Off) continue;
+                if (!onHim && piece.Item.Worn != WornAs.None) continue;
                 if (!Answers(item, piece.Item, rules)) continue;
                 taken.Add(piece);
                 found[item] = piece;
@@ -123,7 +123,7 @@ internal static class StandPlan
         var worn = new List<ItemDrop.ItemData>();
         foreach (var item in wearer.Inventory.GetAllItemsInGridOrder())
         {
-            if (wearer.WornAs(item) != WornStyle.Off || item == wearer.HiddenRight || item == wearer.HiddenLeft) worn.Add(item);
+            if (wearer.WornAs(item) != WornAs.None || item == wearer.HiddenRight || item == wearer.HiddenLeft) worn.Add(item);
         }
         return worn;
     }
@@ -139,7 +139,7 @@ internal static class StandPlan
             if (!carried.Contains(entry.Value) && Wearable(stand.Read(entry.Key), rules)) return StandAction.PutOn;
         }
         var worn = new HashSet<StandPiece>(OnHim(wearer, pieces, rules, null, false).Values);
-        var anyWorn = pieces.Exists(piece => piece.Item.Worn != WornStyle.Off);
+        var anyWorn = pieces.Exists(piece => piece.Item.Worn != WornAs.None);
         foreach (var piece in carried)
         {
             if (onStand.Contains(piece)) continue;
@@ -197,3 +197,6 @@ internal static class StandPlan
         return lacks;
     }
 }
+
+/// <summary>What the stand key does at a stand: put its loadout on, or hang the carried pieces back onto it.</summary>
+internal enum StandAction { PutOn, HangBack }

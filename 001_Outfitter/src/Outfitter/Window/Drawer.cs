@@ -12,6 +12,8 @@ using UnityEngine.UI;
 
 namespace Outfitter.Window
 {
+	using Text = UnityEngine.UI.Text;
+
 	// The nearby items drawer: what the chests in reach (and, if set, the
 	// player's own bag) hold, to be dragged or clicked onto the loadout.
 	// Built inside the watcher's panel.
@@ -225,7 +227,7 @@ namespace Outfitter.Window
 			{
 				searchDue = -1f;
 				DrawerView current = ViewNow();
-				if (current.Query.Length > 0 && current.Pick.Pick != Catalogue.SelectionKind.All)
+				if (current.Query.Length > 0 && current.Pick.Pick != Catalogue.Pick.All)
 				{
 					current.Pick = Catalogue.Selection.All;
 				}
@@ -819,7 +821,7 @@ namespace Outfitter.Window
 		{
 			hoverIcon.enabled = false;
 			hoverName.text = "Drag an item onto a cell of the loadout.";
-			hoverWhere.text = Settings.DrawerClicks.Value == DrawerClick.FirstFree ? "A click puts it in the first free cell." : string.Empty;
+			hoverWhere.text = Settings.DrawerClicks.Value == DrawerClick.FirstFreeCell ? "A click puts it in the first free cell." : string.Empty;
 		}
 
 		private static Sprite IconOf(ItemDrop.ItemData item)

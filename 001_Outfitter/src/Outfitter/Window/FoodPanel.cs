@@ -12,6 +12,8 @@ using UnityEngine.UI;
 
 namespace Outfitter.Window
 {
+    using Text = UnityEngine.UI.Text;
+
     /// <summary>
     /// Where a food slot's food is told: found by the food's own stats (Health, Stamina and
     /// Eitr, each a range), or one of the foods it is ticked from. The foods are listed as
@@ -23,6 +25,7 @@ namespace Outfitter.Window
         private static readonly InputField[] froms = new InputField[3], tos = new InputField[3];
         private static readonly Button[] statButtons = new Button[4], sortButtons = new Button[4];
         private static readonly string[] SortNames = { "Biome", "Health", "Stamina", "Eitr" };
+        private static readonly FoodStat[] StatAt = { FoodStat.Health, FoodStat.Stamina, FoodStat.Eitr, FoodStat.All };
         private const float ListTop = 300f;
         private const float RowHeight = 34f;
 
@@ -151,7 +154,7 @@ namespace Outfitter.Window
             string[] statNames = { "Health", "Stamina", "Eitr", "All three" };
             for (int stat = 0; stat < 4; stat++)
             {
-                FoodStat value = (FoodStat)stat;
+                FoodStat value = StatAt[stat];
                 statButtons[stat] = Ui.Button(root, statNames[stat], 270f + stat * 88f, 244f, 84f, 30f, () =>
                     Module.Guard("a food slot's preference", () => Edit(rule => rule.Of = value)));
                 Ui.Help(statButtons[stat], stat == 3 ? "Prefers by Health, Stamina and Eitr added together." : "Prefers by " + statNames[stat] + ".");
@@ -284,14 +287,14 @@ namespace Outfitter.Window
             Edit(rule =>
             {
                 bool wasEmpty = !rule.Health.Given && !rule.Stamina.Given && !rule.Eitr.Given;
-                FoodRange range = rule.RangeOf((FoodStat)stat);
+                FoodRange range = rule.RangeOf(StatAt[stat]);
                 range = from ? new FoodRange(value, range.To) : new FoodRange(range.From, value);
-                rule.SetRange((FoodStat)stat, range);
+                rule.SetRange(StatAt[stat], range);
                 // REASON: the first range a food rule is ever given aims its preference
                 // at that stat, so "Prefer = Most" without also picking a stat says what
                 // the next read means instead of silently meaning all three.
                 if (wasEmpty && range.Given && rule.Mode == FoodMode.ByStats && rule.Of == FoodStat.All)
-                    rule.Of = (FoodStat)stat;
+                    rule.Of = StatAt[stat];
             });
         }
 
@@ -349,7 +352,7 @@ namespace Outfitter.Window
             Ui.Set(fromListButton, rule.Mode == FoodMode.FromList ? Ui.Look.Picked : Ui.Look.Plain);
             for (int stat = 0; stat < 3; stat++)
             {
-                FoodRange range = rule.RangeOf((FoodStat)stat);
+                FoodRange range = rule.RangeOf(StatAt[stat]);
                 bool live = rule.Mode == FoodMode.ByStats;
                 SetField(froms[stat], range.From, live);
                 SetField(tos[stat], range.To, live);
@@ -362,7 +365,7 @@ namespace Outfitter.Window
                 ? $"Its preferred food, if at least {Mathf.Min(Mathf.Max(1, Settings.FoodStatAtLeast.Value), item.Count)} are nearby."
                 : "A food that fills its count, then its preference.";
             for (int stat = 0; stat < statButtons.Length; stat++)
-                Ui.Set(statButtons[stat], rule.Of == (FoodStat)stat ? Ui.Look.Picked : Ui.Look.Plain);
+                Ui.Set(statButtons[stat], rule.Of == StatAt[stat] ? Ui.Look.Picked : Ui.Look.Plain);
             ShowList(rule);
             nowText.text = nowOf?.Invoke(item) ?? string.Empty;
         }
@@ -499,7 +502,7 @@ namespace Outfitter.Window
                     rows[index].Root.transform.SetSiblingIndex(index);
                 return;
             }
-            FoodStat stat = (FoodStat)(sortBy - 1);
+            FoodStat stat = (FoodStat)sortBy;
             int sibling = 0;
             foreach (FoodRow row in rows.Where(each => !each.IsHeading)
                          .OrderBy(each => leastFirst ? Value(each.Template, stat) : -Value(each.Template, stat))

@@ -8,6 +8,8 @@ using UnityEngine.UI;
 
 namespace Outfitter.Window
 {
+    using Text = UnityEngine.UI.Text;
+
     /// <summary>
     /// The player's own inventory, drawn as a grid of cells: up to eight columns and nine rows,
     /// with up to three slot rows set apart below them.
@@ -324,7 +326,7 @@ namespace Outfitter.Window
         private static float nextLook;
         private static Vector2i? hovered;
 
-        /// <summary>A cell was left-clicked. Module supplies it.</summary>
+        /// <summary>A cell was left-clicked. The window supplies it.</summary>
         internal static Action<Vector2i> Clicked;
 
         internal static float Width => 640f;
@@ -332,7 +334,7 @@ namespace Outfitter.Window
         /// <summary>Whether the panel is built and open.</summary>
         internal static bool Shown => panel != null && panel.activeSelf;
 
-        /// <summary>Whether clicks highlight cells. Module supplies it.</summary>
+        /// <summary>Whether clicks highlight cells. The window supplies it.</summary>
         internal static Func<bool> Highlighting = () => false;
 
         internal static void Build(Transform windowRoot, float x, float y, float height)

@@ -9,6 +9,8 @@ using UnityEngine.UI;
 
 namespace Outfitter.Window
 {
+    using Text = UnityEngine.UI.Text;
+
     /// <summary>Stand slot listing.</summary>
     internal static class StandPanel
     {

@@ -5,6 +5,8 @@ using UnityEngine.UI;
 
 namespace Outfitter.Window
 {
+    using Text = UnityEngine.UI.Text;
+
     /// <summary>One hover tip.</summary>
     internal sealed class Tip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler,
         IPointerClickHandler

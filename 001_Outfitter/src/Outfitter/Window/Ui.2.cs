@@ -7,6 +7,8 @@ using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 
 namespace Outfitter.Window {
+    using Text = UnityEngine.UI.Text;
+
     /// <summary>
     /// The pieces every window is made of — frames, lines of writing, buttons
     /// — built out of the game's own, so they look like the game's own, not a
@@ -79,7 +81,7 @@ namespace Outfitter.Window {
         /// </summary>
         internal static Color Orange => GUIManager.Instance.ValheimOrange;
 
-        internal enum Look { Off, On, Lit }
+        internal enum Look { Off, On, Lit, Dim = Off, Normal = On, Plain = On, Picked = Lit }
 
         /// <summary>
         /// The size a window is drawn at: the game's own canvas scale, times
@@ -160,7 +162,7 @@ namespace Outfitter.Window {
         internal static Text Label(Transform parent, string text,
                 float x, float y, float width, float height,
                 int size = 16, TextAnchor align = TextAnchor.MiddleLeft,
-                Color? color = null, bool bold = false) {
+                Color? color = null, bool bold = false, bool wrap = true) {
             GameObject thing = GUIManager.Instance.CreateText(
                 text, parent, new Vector2(0f, 1f), new Vector2(0f, 1f), Vector2.zero,
                 bold ? GUIManager.Instance.AveriaSerifBold : GUIManager.Instance.AveriaSerif,
@@ -168,7 +170,7 @@ namespace Outfitter.Window {
             Place(thing, x, y, width, height);
             Text note = thing.GetComponent<Text>();
             note.alignment = align;
-            note.horizontalOverflow = HorizontalWrapMode.Wrap;
+            note.horizontalOverflow = wrap ? HorizontalWrapMode.Wrap : HorizontalWrapMode.Overflow;
             note.verticalOverflow = VerticalWrapMode.Truncate;
             note.raycastTarget = false;
             note.supportRichText = false;
@@ -197,7 +199,7 @@ namespace Outfitter.Window {
         /// writer on a screen that moves, and so silent while nothing changes.
         /// </summary>
         internal static void SetButtonText(Button button, string text) {
-            Text writing = button != null ? button.GetComponentInChildren<Text>() : null;
+            Text writing = button != null ? button.GetComponentInChildren<Text>(true) : null;
             if (writing != null && writing.text != text) {
                 writing.text = text;
             }
