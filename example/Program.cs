@@ -16,10 +16,17 @@ public static class Program
         Options: [--folder DIR] [--host [PORT] | --join [PORT]] [--player ID NAME]   (port 2456 on 127.0.0.1)
         Commands (each runs at least one frame):
           key [Ctrl+][Alt+][Shift+]KEY   press a key, e.g. key F11, key Alt+Shift+E
-          click LABEL | rclick LABEL      click or right-click a shown control by its label
+          click LABEL | rclick LABEL      click or right-click a shown control by its label (the last one shown)
+          type LABEL = TEXT               type into a shown field found by its label, placeholder or text
+          drag A > B                      drag one shown element onto another
           wheel N [LABEL]                 turn the mouse wheel (positive is up), over LABEL if given
           wait SECONDS                    let game time pass
-          show                            print what is on screen
+          show                            print what is on screen, the messages and an open IMGUI window
+          look NAME                       look at an object (stand 1, chest 2, Boar ...); look alone: at nothing
+          open CHEST | close              open a chest's window (chest 1 ...), close it
+          give ITEM [N]                   put N of an item (Wood, $item_wood or Wood's shown name) into your inventory
+          equip ITEM                      equip an item you carry
+          console TEXT                    run a console command and print what it says
           hit CREATURE AMOUNT [KIND]      you hit a creature (slash by default; fire burns, poison poisons)
           burn CREATURE AMOUNT            you set a creature on fire
           poison CREATURE AMOUNT          you poison a creature
@@ -114,7 +121,24 @@ public static class Program
             case "rclick": world.Wait(Time.deltaTime); said = Shown.Click(rest, true); break;
             case "wheel": said = Wheel(words[1], string.Join(' ', words.Skip(2))); break;
             case "wait": world.Wait(double.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture)); return $"Waited {words[1]} s.\n";
-            case "show": world.Wait(Time.deltaTime); return Shown.Screen();
+            case "type": world.Wait(Time.deltaTime); said = Shown.Type(rest); break;
+            case "drag": world.Wait(Time.deltaTime); said = Shown.Drag(rest); break;
+            case "show": GUI.Drawn.Clear(); world.Wait(Time.deltaTime); return Shown.Screen();
+            case "look": said = Look(world, rest); break;
+            case "open": said = Open(world, rest); break;
+            case "close":
+                InventoryGui.instance.Hide();
+                said = "Closed the chest's window.";
+                break;
+            case "give":
+                var count = 1;
+                var counted = words.Length > 2 && int.TryParse(words[^1], out count);
+                var given = World.NewItem(Item(counted ? rest[..rest.LastIndexOf(' ')].Trim() : rest).name, counted ? count : 1);
+                said = $"Gave you {given.m_stack} {Named(given)}";
+                said += world.Me.GetInventory().AddItem(given) ? "." : "; not all of it fitted.";
+                break;
+            case "equip": said = Equip(world, rest); break;
+            case "console": said = Console(world, rest); break;
             case "hit": said = Strike(world, world.Me, Creature(world, words[1]), Amount(words), words.Length > 3 ? words[3] : "slash"); break;
             case "burn": said = Strike(world, world.Me, Creature(world, words[1]), Amount(words), "fire"); break;
             case "poison": said = Strike(world, world.Me, Creature(world, words[1]), Amount(words), "poison"); break;
@@ -128,6 +152,66 @@ public static class Program
         }
         world.Wait(Time.deltaTime);
         return said + "\n";
+    }
+
+    static string Named(ItemDrop.ItemData item) => Localization.instance.Localize(item.m_shared.m_name);
+
+    /// <summary>The catalogue's item by prefab name, $item_ token or shown name.</summary>
+    static GameObject Item(string name) =>
+        ObjectDB.instance.m_items.FirstOrDefault(x => Is(x.name, name) || Is(x.GetComponent<ItemDrop>().m_itemData.m_shared.m_name, name)
+            || Is(Localization.instance.Localize(x.GetComponent<ItemDrop>().m_itemData.m_shared.m_name), name))
+        ?? throw new ArgumentException($"No item \"{name}\".");
+
+    static bool Is(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>An object of the world by name: stand N, chest N or a creature.</summary>
+    static GameObject Thing(World world, string name)
+    {
+        var words = name.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 2 && int.TryParse(words[1], out var n) && (Is(words[0], "stand") || Is(words[0], "chest")))
+        {
+            var all = Is(words[0], "stand") ? world.Stands.Cast<Component>().ToList() : world.Chests.Cast<Component>().ToList();
+            return n >= 1 && n <= all.Count && all[n - 1] ? all[n - 1].gameObject
+                : throw new ArgumentException($"No {words[0]} {n}; there are {all.Count}.");
+        }
+        return Creature(world, name).gameObject;
+    }
+
+    static string Look(World world, string name)
+    {
+        world.Me.m_hovering = name.Length == 0 ? null : Thing(world, name);
+        return name.Length == 0 ? "You look at nothing." : $"You look at {name} ({world.Me.m_hovering.name}).";
+    }
+
+    // As the game opens a chest: at once when this game has it, else it asks the chest's owner.
+    static string Open(World world, string name)
+    {
+        var chest = Thing(world, name).GetComponent<Container>() ?? throw new ArgumentException($"{name} is no chest.");
+        if (chest.IsOwner()) InventoryGui.instance.Show(chest);
+        else
+        {
+            chest.GetComponent<ZNetView>().InvokeRPC("RPC_RequestOpen", world.Me.GetPlayerID());
+            world.WaitFor(InventoryGui.IsVisible, 3);
+        }
+        world.Wait(Time.deltaTime);
+        return !InventoryGui.IsVisible() ? $"{name} did not open."
+            : $"Opened {name}: " + string.Join(", ", chest.GetInventory().GetAllItemsInGridOrder().Select(x => $"{x.m_stack} {Named(x)}")) + ".";
+    }
+
+    static string Equip(World world, string name)
+    {
+        var shared = Item(name).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+        var item = world.Me.GetInventory().GetAllItems().Where(x => x.m_shared.m_name == shared).OrderBy(x => x.m_equipped).FirstOrDefault()
+            ?? throw new ArgumentException($"You carry no {name}.");
+        return world.Me.EquipItem(item) ? $"You equip {Named(item)}." : $"{Named(item)} can't be equipped.";
+    }
+
+    static string Console(World world, string text)
+    {
+        var from = world.Terminal.m_chatBuffer.Count;
+        world.Terminal.TryRunCommand(text);
+        world.Wait(Time.deltaTime);
+        return $"Ran \"{text}\"." + string.Concat(world.Terminal.m_chatBuffer.Skip(from).Select(x => "\n  " + x));
     }
 
     static float Amount(string[] words) => words.Length > 2

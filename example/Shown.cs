@@ -1,5 +1,5 @@
-// What the host's screen shows: the texts of the shown UI in order, and the controls a player may
-// click, drag onto or scroll, found by their label.
+// What the host's screen shows: the texts of the shown UI in order, the HUD's messages and an open
+// IMGUI window, and the controls a player may click, type into, drag onto or scroll, found by their label.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,8 +26,10 @@ public static class Shown
         foreach (var canvas in Roots())
             foreach (var text in canvas.GetComponentsInChildren<Component>(false).Where(IsText))
             {
+                if (MessageHud.instance && (text == MessageHud.instance.m_messageText || text == MessageHud.instance.m_messageCenterText)) continue;
                 var value = Plain(TextOf(text));
                 if (value.Length == 0) continue;
+                value = value.Replace("\n", " / ");
                 lines.Add(Clickable(text.gameObject) != null ? "[" + value + "]" : value);
             }
         return lines;
@@ -37,7 +39,15 @@ public static class Shown
     {
         var text = new StringBuilder();
         foreach (var line in Texts()) text.Append("  ").Append(line).Append('\n');
-        return text.Length == 0 ? "  (nothing shown)\n" : text.ToString();
+        if (text.Length == 0) text.Append("  (nothing shown)\n");
+        if (MessageHud.instance is { } hud)
+        {
+            if (Plain(hud.m_messageCenterText.text).Length > 0) text.Append("Centre: ").Append(Plain(hud.m_messageCenterText.text)).Append('\n');
+            foreach (var line in Plain(hud.m_messageText.text).Split('\n', StringSplitOptions.RemoveEmptyEntries))
+                text.Append("Top left: ").Append(line).Append('\n');
+        }
+        if (GUI.Drawn.Count > 0) text.Append("Window:\n").Append(string.Concat(GUI.Drawn.Select(x => "  " + x + "\n")));
+        return text.ToString();
     }
 
     static IEnumerable<Canvas> Roots() =>
@@ -55,13 +65,60 @@ public static class Shown
         return null;
     }
 
-    /// <summary>The shown element whose text is label (markup and case aside), or null.</summary>
-    public static GameObject Find(string label)
+    /// <summary>The last shown element whose text is label (markup and case aside), or null: a pop-up drawn on top comes later.</summary>
+    public static GameObject Find(string label, Func<GameObject, bool> takes = null)
     {
-        var texts = Roots().SelectMany(x => x.GetComponentsInChildren<Component>(false)).Where(IsText).ToList();
-        var match = texts.FirstOrDefault(x => string.Equals(Plain(TextOf(x)), label, StringComparison.OrdinalIgnoreCase))
-            ?? texts.FirstOrDefault(x => Plain(TextOf(x)).StartsWith(label, StringComparison.OrdinalIgnoreCase));
+        var texts = Roots().SelectMany(x => x.GetComponentsInChildren<Component>(false)).Where(IsText).Where(x => takes == null || takes(x.gameObject)).ToList();
+        var match = texts.LastOrDefault(x => string.Equals(Plain(TextOf(x)), label, StringComparison.OrdinalIgnoreCase))
+            ?? texts.LastOrDefault(x => Plain(TextOf(x)).StartsWith(label, StringComparison.OrdinalIgnoreCase));
         return match?.gameObject;
+    }
+
+    /// <summary>The shown input field whose placeholder or text is label, or the last one at or under a shown label's nearest holder of one.</summary>
+    static InputField Field(string label)
+    {
+        bool Named(Component text) => text && string.Equals(Plain(TextOf(text)), label, StringComparison.OrdinalIgnoreCase);
+        var fields = Roots().SelectMany(x => x.GetComponentsInChildren<InputField>(false)).ToList();
+        var field = fields.LastOrDefault(x => Named(x.placeholder) || Named(x.textComponent));
+        for (var t = field ? null : Find(label)?.transform; t != null && !field; t = t.parent) field = t.GetComponentsInChildren<InputField>(false).LastOrDefault();
+        return field ?? throw new ArgumentException($"No shown field is labelled \"{label}\".");
+    }
+
+    /// <summary>Types into a field as a player does: it takes focus, gets the text, and the edit ends.</summary>
+    public static string Type(string line)
+    {
+        var parts = line.Split('=', 2, StringSplitOptions.TrimEntries);
+        if (parts.Length != 2) throw new ArgumentException("Write type LABEL = TEXT.");
+        var field = Field(parts[0]);
+        if (!field.IsInteractable()) throw new ArgumentException($"\"{parts[0]}\" takes no typing.");
+        field.ActivateInputField();
+        field.text = parts[1];
+        field.DeactivateInputField();
+        return $"Typed \"{field.text}\" into \"{parts[0]}\".";
+    }
+
+    /// <summary>Drags one shown element onto another: begin and drag on the first, drop on the second, end on the first.</summary>
+    public static string Drag(string line)
+    {
+        var parts = line.Split('>', 2, StringSplitOptions.TrimEntries);
+        if (parts.Length != 2) throw new ArgumentException("Write drag A > B.");
+        var from = Find(parts[0], x => Handler<IBeginDragHandler>(x) != null || Handler<IDragHandler>(x) != null) ?? Find(parts[0]) ?? throw new ArgumentException($"Nothing shown is labelled \"{parts[0]}\".");
+        var to = Find(parts[1], x => Handler<IDropHandler>(x) != null) ?? Find(parts[1]) ?? throw new ArgumentException($"Nothing shown is labelled \"{parts[1]}\".");
+        var begin = Handler<IBeginDragHandler>(from);
+        var drag = Handler<IDragHandler>(from);
+        if (begin == null && drag == null) throw new ArgumentException($"\"{parts[0]}\" can't be dragged.");
+        var drop = Handler<IDropHandler>(to) ?? throw new ArgumentException($"\"{parts[1]}\" takes no drop.");
+        var data = Pointer(PointerEventData.InputButton.Left, from);
+        data.pointerDrag = ((Component)((object)begin ?? drag)).gameObject;
+        data.pointerPress = from;
+        data.dragging = true;
+        begin?.OnBeginDrag(data);
+        drag?.OnDrag(data);
+        data.pointerEnter = to;
+        drop.OnDrop(data);
+        data.dragging = false;
+        Handler<IEndDragHandler>(from)?.OnEndDrag(data);
+        return $"Dragged \"{parts[0]}\" onto \"{parts[1]}\".";
     }
 
     static T Handler<T>(GameObject go) where T : class
@@ -76,7 +133,7 @@ public static class Shown
 
     public static string Click(string label, bool right)
     {
-        var go = Find(label) ?? throw new ArgumentException($"Nothing shown is labelled \"{label}\".");
+        var go = Find(label, x => Handler<IPointerClickHandler>(x) != null) ?? Find(label) ?? throw new ArgumentException($"Nothing shown is labelled \"{label}\".");
         var handler = Handler<IPointerClickHandler>(go) ?? throw new ArgumentException($"\"{label}\" takes no click.");
         handler.OnPointerClick(Pointer(right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left, go));
         return $"{(right ? "Right-clicked" : "Clicked")} \"{label}\".";

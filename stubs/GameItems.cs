@@ -190,7 +190,13 @@ public partial class Inventory
         return true;
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item) => RemoveItem(item, item.m_stack);
+    // Takes the stack away whole, whatever it holds (an emptied stack too).
+    public bool RemoveItem(ItemDrop.ItemData item)
+    {
+        if (!m_inventory.Remove(item)) return false;
+        Changed();
+        return true;
+    }
 
     private bool FindEmptySlot(out Vector2i cell)
     {

@@ -165,6 +165,7 @@ public sealed class CatalogueTests : IDisposable
         grid.transform.SetParent(gui.transform, false);
         gui.m_playerGrid = grid;
         var wood = db.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.Clone();
+        world.Me.GetInventory().GetAllItems().Clear();
         world.Me.GetInventory().AddItem(wood);
         wood = world.Me.GetInventory().GetAllItems().Single();
 

@@ -25,6 +25,9 @@ public sealed class ChestTests : IDisposable
 
     public ChestTests()
     {
+        // The tests place chests of their own and start with an empty bag.
+        foreach (var chest in world.Chests) UnityEngine.Object.Destroy(chest.gameObject);
+        world.Me.GetInventory().GetAllItems().Clear();
         var missing = new List<string>();
         ChestHooks.Resolve(missing, user);
         Assert.Empty(missing);
