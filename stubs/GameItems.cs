@@ -331,6 +331,7 @@ public partial class InventoryGrid
             var cell = new GameObject("Element" + m_elements.Count, typeof(RectTransform));
             cell.transform.SetParent(transform, false);
             m_elements.Add(cell.AddComponent<InventoryElement>());
+            cell.AddComponent<UIInputHandler>().m_onLeftDown = OnLeftDown;
         }
         for (int i = 0; i < cells; i++) m_elements[i].Position = new Vector2i(i % width, i / width);
     }
@@ -347,6 +348,8 @@ public partial class InventoryGui
     private void LateUpdate()
     {
         Player player = Player.m_localPlayer;
+        foreach (InventoryGrid grid in new[] { m_playerGrid, m_containerGrid })
+            if (grid && grid.m_onSelected == null) grid.m_onSelected = OnSelectedItem;
         if (m_playerGrid) m_playerGrid.UpdateInventory(player ? player.GetInventory() : null, player, m_dragItem);
         if (m_containerGrid) m_containerGrid.UpdateInventory(m_currentContainer ? m_currentContainer.GetInventory() : null, player, m_dragItem);
     }
