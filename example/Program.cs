@@ -33,6 +33,7 @@ public static class Program
           attack CREATURE AMOUNT          a creature hits you
           heal AMOUNT                     you are healed
           set [SECTION.]KEY = VALUE       change a setting as the configuration manager would
+          settings                        open (or close) the configuration manager's window and print what it drew
           quit                            leave the world
         """;
 
@@ -117,7 +118,7 @@ public static class Program
         {
             case "help": return Help + "\n";
             case "key": said = Key(world, rest); break;
-            case "click": world.Wait(Time.deltaTime); said = Shown.Click(rest, false); break;
+            case "click": world.Wait(Time.deltaTime); said = Shown.Find(rest) == null && Drawn(rest) is { } drawn ? ClickDrawn(world, drawn) : Shown.Click(rest, false); break;
             case "rclick": world.Wait(Time.deltaTime); said = Shown.Click(rest, true); break;
             case "wheel": said = Wheel(words[1], string.Join(' ', words.Skip(2))); break;
             case "wait": world.Wait(double.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture)); return $"Waited {words[1]} s.\n";
@@ -148,6 +149,11 @@ public static class Program
                 said = $"You are healed: health {world.Me.GetHealth():0.#}.";
                 break;
             case "set": said = Set(world, rest); break;
+            case "settings":
+                var manager = (ConfigurationManager.ConfigurationManager)BepInEx.Bootstrap.Chainloader.PluginInfos[ConfigurationManager.ConfigurationManager.GUID].Instance;
+                manager.DisplayingWindow = !manager.DisplayingWindow;
+                world.Wait(Time.deltaTime);
+                return (manager.DisplayingWindow ? "Opened the settings window:\n" + string.Concat(GUI.Drawn.Select(x => "  " + x + "\n")) : "Closed the settings window.\n");
             default: throw new ArgumentException($"Unknown command \"{words[0]}\"; type help.");
         }
         world.Wait(Time.deltaTime);
@@ -261,6 +267,17 @@ public static class Program
         if (over.Length > 0) return Shown.Scroll(over, delta);
         Input.mouseScrollDelta = new Vector2(0, delta);
         return $"Turned the wheel by {delta}.";
+    }
+
+    /// <summary>The text of the IMGUI button or toggle drawn with label ([ ] marks aside), or null.</summary>
+    static string Drawn(string label) => GUI.Drawn.Where(x => x.StartsWith('[')).Select(x => x.StartsWith("[x]") || x.StartsWith("[ ]") ? x[3..] : x.EndsWith(']') ? x[1..^1] : null)
+        .FirstOrDefault(x => x != null && string.Equals(x.Trim(), label, StringComparison.OrdinalIgnoreCase));
+
+    static string ClickDrawn(World world, string text)
+    {
+        GUI.Click(text);
+        world.Wait(Time.deltaTime);
+        return $"Clicked \"{text.Trim()}\".";
     }
 
     static string Set(World world, string text)

@@ -261,7 +261,7 @@ public sealed class World
     /// <summary>Loads every built plug-in as the loader does: a GameObject, its plug-in class, PluginInfos.</summary>
     public void LoadPlugins()
     {
-        foreach (var name in PluginAssemblies)
+        foreach (var name in PluginAssemblies.Append("Stubs"))   // Stubs: the configuration manager's stand-in
         {
             var assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(x => x.GetName().Name == name)
                 ?? System.Reflection.Assembly.Load(name);

@@ -59,6 +59,7 @@ internal static class ChestSettings
 
     internal static void Bind(DrareVex.Kit.ModuleSettings settings)
     {
+        distances.Clear(); // a new load registers its distances afresh
         Range = settings.BindShared(Section, "Range", DefaultRange,
             "Chest range (metres)",
             to: 30, how: "How far from you a chest may be for the pack's mods to count, take from and put " +
