@@ -16,7 +16,9 @@ public static class Program
         Options: [--folder DIR] [--host [PORT] | --join [PORT]] [--player ID NAME]   (port 2456 on 127.0.0.1)
         Commands (each runs at least one frame):
           key [Ctrl+][Alt+][Shift+]KEY   press a key, e.g. key F11, key Alt+Shift+E
-          click LABEL | rclick LABEL      click or right-click a shown control by its label (the last one shown)
+          hold KEY | release KEY          hold a key down across commands (e.g. hold RightAlt), let it go
+          click LABEL | rclick LABEL      click or right-click a shown control by its label (the last one shown);
+                                          a grid cell: cell X,Y (the window's), my cell X,Y, inventory cell X,Y, chest cell X,Y
           type LABEL = TEXT               type into a shown field found by its label, placeholder or text
           drag A > B                      drag one shown element onto another
           wheel N [LABEL]                 turn the mouse wheel (positive is up), over LABEL if given
@@ -118,6 +120,8 @@ public static class Program
         {
             case "help": return Help + "\n";
             case "key": said = Key(world, rest); break;
+            case "hold": Input.Press(KeyOf(rest)); said = $"Holding {rest}."; break;
+            case "release": Input.Release(KeyOf(rest)); said = $"Let go of {rest}."; break;
             case "click": world.Wait(Time.deltaTime); said = Shown.Find(rest) == null && Drawn(rest) is { } drawn ? ClickDrawn(world, drawn) : Shown.Click(rest, false); break;
             case "rclick": world.Wait(Time.deltaTime); said = Shown.Click(rest, true); break;
             case "wheel": said = Wheel(words[1], string.Join(' ', words.Skip(2))); break;
@@ -252,14 +256,16 @@ public static class Program
             "shift" => KeyCode.LeftShift,
             _ => throw new ArgumentException($"Unknown modifier \"{x}\"."),
         }).ToList();
-        if (!Enum.TryParse<KeyCode>(parts[^1], true, out var key) || key == KeyCode.None)
-            throw new ArgumentException($"Unknown key \"{parts[^1]}\".");
+        var key = KeyOf(parts[^1]);
         foreach (var mod in mods) Input.Press(mod);
         Input.Tap(key);
         world.Wait(Time.deltaTime);
         foreach (var mod in mods) Input.Release(mod);
         return $"Pressed {chord}.";
     }
+
+    static KeyCode KeyOf(string name) => Enum.TryParse<KeyCode>(name, true, out var key) && key != KeyCode.None ? key
+        : throw new ArgumentException($"Unknown key \"{name}\".");
 
     static string Wheel(string amount, string over)
     {

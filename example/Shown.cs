@@ -68,10 +68,30 @@ public static class Shown
     /// <summary>The last shown element whose text is label (markup and case aside), or null: a pop-up drawn on top comes later.</summary>
     public static GameObject Find(string label, Func<GameObject, bool> takes = null)
     {
+        if (Cell.Match(label) is { Success: true } cell) return CellAt(cell.Groups[1].Value.Trim().ToLowerInvariant(), int.Parse(cell.Groups[2].Value), int.Parse(cell.Groups[3].Value));
         var texts = Roots().SelectMany(x => x.GetComponentsInChildren<Component>(false)).Where(IsText).Where(x => takes == null || takes(x.gameObject)).ToList();
         var match = texts.LastOrDefault(x => string.Equals(Plain(TextOf(x)), label, StringComparison.OrdinalIgnoreCase))
             ?? texts.LastOrDefault(x => Plain(TextOf(x)).StartsWith(label, StringComparison.OrdinalIgnoreCase));
         return match?.gameObject;
+    }
+
+    static readonly Regex Cell = new(@"^(my |inventory |chest )?cell (\d+) *, *(\d+)$", RegexOptions.IgnoreCase);
+
+    /// <summary>
+    /// A grid cell, which has no text: "cell X,Y" the window's loadout grid, "my cell X,Y" its My inventory panel,
+    /// "inventory cell X,Y" and "chest cell X,Y" the game's own grids.
+    /// </summary>
+    static GameObject CellAt(string grid, int x, int y)
+    {
+        if (grid is "inventory" or "chest")
+        {
+            var game = grid == "chest" ? InventoryGui.instance.m_containerGrid : InventoryGui.instance.m_playerGrid;
+            return game.GetComponentsInChildren<InventoryElement>(false).FirstOrDefault(e => e.Position.x == x && e.Position.y == y)?.gameObject
+                ?? throw new ArgumentException($"The {grid} grid shows no cell {x},{y}.");
+        }
+        var cells = Roots().SelectMany(r => r.GetComponentsInChildren<Transform>(false)).Where(t => t.name == $"Outfitter_Cell_{x}_{y}").ToList();
+        return (grid == "my" ? cells.Skip(1).LastOrDefault() : cells.FirstOrDefault())?.gameObject
+            ?? throw new ArgumentException($"No {grid}cell {x},{y} is shown.");
     }
 
     /// <summary>The shown input field whose placeholder or text is label, or the last one at or under a shown label's nearest holder of one.</summary>
@@ -134,6 +154,11 @@ public static class Shown
     public static string Click(string label, bool right)
     {
         var go = Find(label, x => Handler<IPointerClickHandler>(x) != null) ?? Find(label) ?? throw new ArgumentException($"Nothing shown is labelled \"{label}\".");
+        if (Handler<IPointerClickHandler>(go) == null && !right && Handler<IPointerDownHandler>(go) is { } press)
+        {
+            press.OnPointerDown(Pointer(PointerEventData.InputButton.Left, go));
+            return $"Clicked \"{label}\".";
+        }
         var handler = Handler<IPointerClickHandler>(go) ?? throw new ArgumentException($"\"{label}\" takes no click.");
         handler.OnPointerClick(Pointer(right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left, go));
         return $"{(right ? "Right-clicked" : "Clicked")} \"{label}\".";
