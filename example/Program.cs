@@ -122,7 +122,7 @@ public static class Program
             case "key": said = Key(world, rest); break;
             case "hold": Input.Press(KeyOf(rest)); said = $"Holding {rest}."; break;
             case "release": Input.Release(KeyOf(rest)); said = $"Let go of {rest}."; break;
-            case "click": world.Wait(Time.deltaTime); said = Shown.Find(rest) == null && Drawn(rest) is { } drawn ? ClickDrawn(world, drawn) : Shown.Click(rest, false); break;
+            case "click": world.Wait(Time.deltaTime); said = Shown.Find(rest) == null && Drawn(rest) is >= 0 and var at ? ClickDrawn(world, at) : Shown.Click(rest, false); break;
             case "rclick": world.Wait(Time.deltaTime); said = Shown.Click(rest, true); break;
             case "wheel": said = Wheel(words[1], string.Join(' ', words.Skip(2))); break;
             case "wait": world.Wait(double.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture)); return $"Waited {words[1]} s.\n";
@@ -275,13 +275,15 @@ public static class Program
         return $"Turned the wheel by {delta}.";
     }
 
-    /// <summary>The text of the IMGUI button or toggle drawn with label ([ ] marks aside), or null.</summary>
-    static string Drawn(string label) => GUI.Drawn.Where(x => x.StartsWith('[')).Select(x => x.StartsWith("[x]") || x.StartsWith("[ ]") ? x[3..] : x.EndsWith(']') ? x[1..^1] : null)
-        .FirstOrDefault(x => x != null && string.Equals(x.Trim(), label, StringComparison.OrdinalIgnoreCase));
+    /// <summary>The line of the last IMGUI button or toggle drawn with label ([ ] marks aside), or -1.</summary>
+    static int Drawn(string label) => GUI.Drawn.FindLastIndex(x => string.Equals(DrawnText(x)?.Trim(), label, StringComparison.OrdinalIgnoreCase));
 
-    static string ClickDrawn(World world, string text)
+    static string DrawnText(string line) => !line.StartsWith('[') ? null : line.StartsWith("[x]") || line.StartsWith("[ ]") ? line[3..] : line.EndsWith(']') ? line[1..^1] : null;
+
+    static string ClickDrawn(World world, int at)
     {
-        GUI.Click(text);
+        var text = DrawnText(GUI.Drawn[at]);
+        GUI.Click(text, at);
         world.Wait(Time.deltaTime);
         return $"Clicked \"{text.Trim()}\".";
     }

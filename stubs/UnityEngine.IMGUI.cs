@@ -37,10 +37,10 @@ namespace UnityEngine
         /// <summary>What the latest drawing frame drew: labels as they are, buttons as [text], toggles as [x] text.</summary>
         public static readonly List<string> Drawn = new();
         static int frame = -1;
-        static readonly HashSet<string> clicks = new();
+        static readonly HashSet<(string, int)> clicks = new();
 
-        /// <summary>The host clicks the button or toggle with this text when it is next drawn (and enabled).</summary>
-        public static void Click(string text) => clicks.Add(text);
+        /// <summary>The host clicks the button or toggle with this text when it is next drawn (and enabled); with at, only the one drawn as line at of Drawn.</summary>
+        public static void Click(string text, int at = -1) => clicks.Add((text, at));
 
         internal static void Record(string line)
         {
@@ -48,7 +48,7 @@ namespace UnityEngine
             Drawn.Add(line);
         }
 
-        internal static bool Clicked(string text) => enabled && clicks.Remove(text);
+        internal static bool Clicked(string text) => enabled && (clicks.Remove((text, -1)) || clicks.Remove((text, Drawn.Count - 1)));
     }
 
     public static class GUILayout

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using CombatStats;
 using CombatStats.Ui;
 using DrareVex.Chests;
@@ -28,6 +29,18 @@ public sealed class SettingsTests : IDisposable
     public void Dispose() => world.Quit();
 
     string Run(string line) => Program.Run(world, line);
+
+    static string Texts() => string.Join("\n", Shown.Texts());
+
+    ItemDrop.ItemData Carried(string prefab) => world.Me.GetInventory().GetAllItems().FirstOrDefault(x => x.m_dropPrefab.name == prefab);
+
+    void SaveMySet()
+    {
+        Run("key F4");
+        Run("click Save new");
+        Run("type Name = My set");
+        Run("click Save");
+    }
 
     [Fact]
     public void AFoldOpensShowsItsSettingsAndMarksAChange()
@@ -86,5 +99,96 @@ public sealed class SettingsTests : IDisposable
     {
         Run("set Colors = Fire=#ff7733");
         Assert.Equal(new Color(1f, 0x77 / 255f, 0x33 / 255f, 1f), UiStyle.Colors[5]);
+    }
+
+    [Fact]
+    public void AnotherWindowKeyOpensTheWindow()
+    {
+        Run("set WindowKey = F6");
+        Run("key F4");
+        Assert.DoesNotContain("Outfitter", Texts());
+        Run("key F6");
+        Assert.Contains("Outfitter", Texts());
+    }
+
+    [Fact]
+    public void ConfirmBeforeEquippingAsksFirst()
+    {
+        Run("click [+] Equipping");
+        Run("click Confirm before equipping: Off");
+        SaveMySet();
+        Run("click Equip");
+        Assert.Contains("Put My set on? 0 items come from chests, 0 items of yours go away.", Texts());
+    }
+
+    [Fact]
+    public void LeavingNothingInChestsTakesTheWholeStack()
+    {
+        Run("set LeaveOneInChests = Never");
+        Run("give Resin 10");
+        SaveMySet();
+        world.Me.GetInventory().RemoveItem(Carried("Resin"));
+        Run("click Equip");
+        world.Wait(3);
+        Assert.Equal(10, Carried("Resin").m_stack);
+    }
+
+    [Fact]
+    public void ToolsThatAreNoGearStayInASwap()
+    {
+        Run("click [+] Which copy");
+        Run("click Tools count as gear: On");
+        SaveMySet();
+        Run("give PickaxeAntler");
+        Run("equip PickaxeAntler");
+        Run("click Swap gear only");
+        Run("click Equip");
+        world.Wait(3);
+        Assert.NotNull(Carried("PickaxeAntler"));
+    }
+
+    [Fact]
+    public void PlacesKeptAnywhereLeavesAMovedItemWhereItIs()
+    {
+        Run("click [+] Places");
+        Run("click Places kept: AsSaved");
+        SaveMySet();
+        Carried("Wood").m_gridPos = new Vector2i(7, 3);
+        Run("click Equip");
+        world.Wait(3);
+        Assert.Equal(new Vector2i(7, 3), Carried("Wood").m_gridPos);
+    }
+
+    [Fact]
+    public void LoadoutsKeptOnThisPcGoToTheirFile()
+    {
+        Run("click [+] Saving and codes");
+        Run("click Where loadouts are kept: WithTheCharacter");
+        SaveMySet();
+        Assert.Contains("My set", File.ReadAllText(Path.Combine(folder, "config", "modprojects.outfitter.loadouts.txt")));
+    }
+
+    [Fact]
+    public void SavingToAStandCanHangMyGearAtOnce()
+    {
+        Run("click [+] Loadout Stands");
+        Run("click Saving to a stand: RecordsIt");
+        Run("look stand 1");
+        Run("key Alt+Shift+E");
+        Run("click Save");
+        Assert.Contains("Saved Stand 1 to this stand; 4 pieces went onto", Run("show"));
+        Assert.DoesNotContain(world.Me.GetInventory().GetAllItems(), x => x.m_equipped);
+    }
+
+    [Fact]
+    public void TheSharedRangeMakesTheFarChestCount()
+    {
+        Run("set Chests (every mod).Range = 250");
+        Run("give Club");
+        SaveMySet();
+        world.Me.GetInventory().RemoveItem(Carried("Club"));
+        Run("click Equip");
+        world.Wait(3);
+        Assert.NotNull(Carried("Club"));
     }
 }
