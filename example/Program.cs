@@ -18,10 +18,12 @@ public static class Program
           key [Ctrl+][Alt+][Shift+]KEY   press a key, e.g. key F11, key Alt+Shift+E
           hold KEY | release KEY          hold a key down across commands (e.g. hold RightAlt), let it go
           click LABEL | rclick LABEL      click or right-click a shown control by its label (the last one shown);
-                                          a grid cell: cell X,Y (the window's), my cell X,Y, inventory cell X,Y, chest cell X,Y
-          type LABEL = TEXT               type into a shown field found by its label, placeholder or text
+                                          a grid cell: cell X,Y (the window's), my cell X,Y, inventory cell X,Y, chest cell X,Y;
+                                          an item's icon: item NAME (e.g. item Wood); LABEL #N: the N-th so labelled
+          type LABEL = TEXT               type into a shown field found by its placeholder or text, or the first after a label
           drag A > B                      drag one shown element onto another
           wheel N [LABEL]                 turn the mouse wheel (positive is up), over LABEL if given
+          hover [LABEL]                   rest the pointer on a shown element (no label: on nothing)
           wait SECONDS                    let game time pass
           show                            print what is on screen, the messages and an open IMGUI window
           look NAME                       look at an object (stand 1, chest 2, Boar ...); look alone: at nothing
@@ -124,6 +126,7 @@ public static class Program
             case "release": Input.Release(KeyOf(rest)); said = $"Let go of {rest}."; break;
             case "click": world.Wait(Time.deltaTime); said = Shown.Find(rest) == null && Drawn(rest) is { } drawn ? ClickDrawn(world, drawn) : Shown.Click(rest, false); break;
             case "rclick": world.Wait(Time.deltaTime); said = Shown.Click(rest, true); break;
+            case "hover": said = Shown.Hover(rest); break;
             case "wheel": said = Wheel(words[1], string.Join(' ', words.Skip(2))); break;
             case "wait": world.Wait(double.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture)); return $"Waited {words[1]} s.\n";
             case "type": world.Wait(Time.deltaTime); said = Shown.Type(rest); break;

@@ -69,10 +69,24 @@ public static class Shown
     public static GameObject Find(string label, Func<GameObject, bool> takes = null)
     {
         if (Cell.Match(label) is { Success: true } cell) return CellAt(cell.Groups[1].Value.Trim().ToLowerInvariant(), int.Parse(cell.Groups[2].Value), int.Parse(cell.Groups[3].Value));
+        if (label.StartsWith("item ", StringComparison.OrdinalIgnoreCase)) return Icon(label[5..].Trim(), takes);
+        var nth = Nth(ref label);
         var texts = Roots().SelectMany(x => x.GetComponentsInChildren<Component>(false)).Where(IsText).Where(x => takes == null || takes(x.gameObject)).ToList();
-        var match = texts.LastOrDefault(x => string.Equals(Plain(TextOf(x)), label, StringComparison.OrdinalIgnoreCase))
+        var named = texts.Where(x => string.Equals(Plain(TextOf(x)), label, StringComparison.OrdinalIgnoreCase)).ToList();
+        var match = (nth > 0 ? named.ElementAtOrDefault(nth - 1) : named.LastOrDefault())
             ?? texts.LastOrDefault(x => Plain(TextOf(x)).StartsWith(label, StringComparison.OrdinalIgnoreCase));
         return match?.gameObject;
+    }
+
+    static readonly Regex Numbered = new(@" #(\d+)$");
+
+    /// <summary>"LABEL #N": the N-th of the shown things so labelled, in screen order (the label loses its #N); 0 without one.</summary>
+    static int Nth(ref string label)
+    {
+        var n = Numbered.Match(label);
+        if (!n.Success) return 0;
+        label = label[..n.Index];
+        return int.Parse(n.Groups[1].Value);
     }
 
     static readonly Regex Cell = new(@"^(my |inventory |chest )?cell (\d+) *, *(\d+)$", RegexOptions.IgnoreCase);
@@ -94,12 +108,28 @@ public static class Shown
             ?? throw new ArgumentException($"No {grid}cell {x},{y} is shown.");
     }
 
-    /// <summary>The shown input field whose placeholder or text is label, or the last one at or under a shown label's nearest holder of one.</summary>
+    /// <summary>"item NAME": the last shown icon of that item (a nearby item, a loadout's cell), or null.</summary>
+    static GameObject Icon(string name, Func<GameObject, bool> takes) =>
+        Roots().SelectMany(x => x.GetComponentsInChildren<Image>(false))
+            .LastOrDefault(x => x.enabled && x.sprite && string.Equals(x.sprite.name, name, StringComparison.OrdinalIgnoreCase) && (takes == null || takes(x.gameObject)))?.gameObject;
+
+    /// <summary>The shown input field whose placeholder or text is label (the last, or the N-th for "LABEL #N"), or the first after a shown label under its nearest holder of fields, or the last there.</summary>
     static InputField Field(string label)
     {
+        var nth = Nth(ref label);
         bool Named(Component text) => text && string.Equals(Plain(TextOf(text)), label, StringComparison.OrdinalIgnoreCase);
-        var fields = Roots().SelectMany(x => x.GetComponentsInChildren<InputField>(false)).ToList();
-        var field = fields.LastOrDefault(x => Named(x.placeholder) || Named(x.textComponent));
+        var fields = Roots().SelectMany(x => x.GetComponentsInChildren<InputField>(false)).Where(x => Named(x.placeholder) || Named(x.textComponent)).ToList();
+        var field = nth > 0 ? fields.ElementAtOrDefault(nth - 1) : fields.LastOrDefault();
+        // Else a label (plain texts before buttons' texts) with a field after it under its nearest holder of fields.
+        InputField After(Component text)
+        {
+            for (var t = text.transform; t != null; t = t.parent)
+                if (t.GetComponentsInChildren<Component>(false).ToList() is var under && under.OfType<InputField>().Any())
+                    return under.Skip(under.IndexOf(text) + 1).OfType<InputField>().FirstOrDefault();
+            return null;
+        }
+        if (!field) field = Roots().SelectMany(x => x.GetComponentsInChildren<Component>(false)).Where(x => IsText(x) && Named(x)).Reverse()
+            .OrderBy(x => Clickable(x.gameObject) != null).Select(After).FirstOrDefault(x => x);
         for (var t = field ? null : Find(label)?.transform; t != null && !field; t = t.parent) field = t.GetComponentsInChildren<InputField>(false).LastOrDefault();
         return field ?? throw new ArgumentException($"No shown field is labelled \"{label}\".");
     }
@@ -127,7 +157,7 @@ public static class Shown
         var begin = Handler<IBeginDragHandler>(from);
         var drag = Handler<IDragHandler>(from);
         if (begin == null && drag == null) throw new ArgumentException($"\"{parts[0]}\" can't be dragged.");
-        var drop = Handler<IDropHandler>(to) ?? throw new ArgumentException($"\"{parts[1]}\" takes no drop.");
+        var drop = Handler<IDropHandler>(to); // none: let go over it, the drag only ends
         var data = Pointer(PointerEventData.InputButton.Left, from);
         data.pointerDrag = ((Component)((object)begin ?? drag)).gameObject;
         data.pointerPress = from;
@@ -135,10 +165,10 @@ public static class Shown
         begin?.OnBeginDrag(data);
         drag?.OnDrag(data);
         data.pointerEnter = to;
-        drop.OnDrop(data);
+        drop?.OnDrop(data);
         data.dragging = false;
         Handler<IEndDragHandler>(from)?.OnEndDrag(data);
-        return $"Dragged \"{parts[0]}\" onto \"{parts[1]}\".";
+        return $"Dragged \"{parts[0]}\" onto \"{parts[1]}\"" + (drop == null ? " (it takes no drop)." : ".");
     }
 
     static T Handler<T>(GameObject go) where T : class
@@ -159,9 +189,34 @@ public static class Shown
             press.OnPointerDown(Pointer(PointerEventData.InputButton.Left, go));
             return $"Clicked \"{label}\".";
         }
-        var handler = Handler<IPointerClickHandler>(go) ?? throw new ArgumentException($"\"{label}\" takes no click.");
+        var handler = Handler<IPointerClickHandler>(go) ?? Beside(go) ?? throw new ArgumentException($"\"{label}\" takes no click.");
         handler.OnPointerClick(Pointer(right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left, go));
         return $"{(right ? "Right-clicked" : "Clicked")} \"{label}\".";
+    }
+
+    /// <summary>The one control that takes a click beside a label that doesn't (a list row's checkbox), under the label's nearest holder of any; or null.</summary>
+    static IPointerClickHandler Beside(GameObject label)
+    {
+        for (var t = label.transform.parent; t != null; t = t.parent)
+        {
+            var clicks = t.GetComponentsInChildren<Component>(false).Where(x => x is IPointerClickHandler && x is not Behaviour { enabled: false }).ToList();
+            if (clicks.Count > 0) return clicks.Count == 1 ? (IPointerClickHandler)clicks[0] : null;
+        }
+        return null;
+    }
+
+    static GameObject over;
+
+    /// <summary>The pointer moves onto a shown element (or, with no label, off the last one): its holders are told it left or came.</summary>
+    public static string Hover(string label)
+    {
+        var to = label.Length == 0 ? null : Find(label, x => Handler<IPointerEnterHandler>(x) != null) ?? Find(label) ?? throw new ArgumentException($"Nothing shown is labelled \"{label}\".");
+        List<GameObject> Chain(GameObject go) { var all = new List<GameObject>(); for (var t = go ? go.transform : null; t != null; t = t.parent) all.Add(t.gameObject); return all; }
+        List<GameObject> left = Chain(over), came = Chain(to);
+        foreach (var go in left.Except(came)) foreach (var x in go.GetComponents<Component>().OfType<IPointerExitHandler>().ToList()) x.OnPointerExit(Pointer(PointerEventData.InputButton.Left, to));
+        foreach (var go in came.Except(left)) foreach (var x in go.GetComponents<Component>().OfType<IPointerEnterHandler>().ToList()) x.OnPointerEnter(Pointer(PointerEventData.InputButton.Left, to));
+        over = to;
+        return label.Length == 0 ? "The pointer rests on nothing." : $"The pointer rests on \"{label}\".";
     }
 
     public static string Scroll(string label, float delta)

@@ -136,6 +136,10 @@ public sealed class World
                 m_name = "$item_" + token, m_itemType = type, m_maxStackSize = stack,
                 m_food = health, m_foodStamina = stamina, m_foodEitr = eitr, m_weight = stack > 1 ? 0.5f : 2f,
             };
+            // Its icon, named as the item is shown: `item NAME` finds it on screen.
+            var icon = Sprite.Create(new Texture2D(8, 8, TextureFormat.RGBA32, false), new Rect(0, 0, 8, 8), Vector2.zero);
+            icon.name = name;
+            go.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons = [icon];
             // Worn and held items hang on the body (and a stand) by their attach point.
             if (go.GetComponent<ItemDrop>().m_itemData.IsEquipable()) new GameObject("attach").transform.SetParent(go.transform, false);
             db.m_items.Add(go);
