@@ -29,6 +29,7 @@ public static class Program
           give ITEM [N]                   put N of an item (Wood, $item_wood or Wood's shown name) into your inventory
           equip ITEM                      equip an item you carry
           console TEXT                    run a console command and print what it says
+          destroy NAME                    destroy a built piece (stand 1, chest 2 ...) and say what it dropped
           hit CREATURE AMOUNT [KIND]      you hit a creature (slash by default; fire burns, poison poisons)
           burn CREATURE AMOUNT            you set a creature on fire
           poison CREATURE AMOUNT          you poison a creature
@@ -144,6 +145,7 @@ public static class Program
                 break;
             case "equip": said = Equip(world, rest); break;
             case "console": said = Console(world, rest); break;
+            case "destroy": said = Destroy(world, rest); break;
             case "hit": said = Strike(world, world.Me, Creature(world, words[1]), Amount(words), words.Length > 3 ? words[3] : "slash"); break;
             case "burn": said = Strike(world, world.Me, Creature(world, words[1]), Amount(words), "fire"); break;
             case "poison": said = Strike(world, world.Me, Creature(world, words[1]), Amount(words), "poison"); break;
@@ -222,6 +224,17 @@ public static class Program
         world.Terminal.TryRunCommand(text);
         world.Wait(Time.deltaTime);
         return $"Ran \"{text}\"." + string.Concat(world.Terminal.m_chatBuffer.Skip(from).Select(x => "\n  " + x));
+    }
+
+    // As the game destroys a piece (WearNTear.Destroy); what it dropped is what lies on the ground since.
+    static string Destroy(World world, string name)
+    {
+        var piece = Thing(world, name).GetComponent<WearNTear>() ?? throw new ArgumentException($"{name} is no built piece.");
+        var before = UnityEngine.Object.FindObjectsOfType<ItemDrop>().ToHashSet();
+        piece.Destroy();
+        world.Wait(Time.deltaTime);
+        var dropped = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(x => !before.Contains(x)).Select(x => $"{x.m_itemData.m_stack} {Named(x.m_itemData)}");
+        return $"Destroyed {name}; it dropped: {string.Join(", ", dropped.DefaultIfEmpty("nothing"))}.";
     }
 
     static float Amount(string[] words) => words.Length > 2

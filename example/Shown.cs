@@ -46,6 +46,10 @@ public static class Shown
             foreach (var line in Plain(hud.m_messageText.text).Split('\n', StringSplitOptions.RemoveEmptyEntries))
                 text.Append("Top left: ").Append(line).Append('\n');
         }
+        // The hover text of what the player looks at, as the game's HUD shows it: a stand's from its first slot's switch.
+        var looked = Player.m_localPlayer ? Player.m_localPlayer.GetHoverObject() : null;
+        var hover = looked ? looked.GetComponentInChildren<Switch>() : null;
+        if (hover) text.Append("Hover: ").Append(Plain(hover.GetHoverText()).Replace("\n", " / ")).Append('\n');
         if (GUI.Drawn.Count > 0) text.Append("Window:\n").Append(string.Concat(GUI.Drawn.Select(x => "  " + x + "\n")));
         return text.ToString();
     }

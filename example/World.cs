@@ -131,6 +131,7 @@ public sealed class World
         {
             var go = new GameObject(prefab);
             FrameLoop.Asset(go);
+            go.AddComponent<ZNetView>();   // a dropped item is an object of the world
             go.AddComponent<ItemDrop>().m_itemData.m_shared = new()
             {
                 m_name = "$item_" + token, m_itemType = type, m_maxStackSize = stack,

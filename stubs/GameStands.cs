@@ -468,6 +468,15 @@ public partial class Player
 
     public GameObject GetHoverObject() => m_hovering;
     public bool InPlaceMode() => m_placeMode;
+
+    // E uses what the local player points at: a stand's first slot's switch.
+    protected override void Update()
+    {
+        base.Update();
+        Switch use = this == m_localPlayer && m_hovering && TakeInput() && !InventoryGui.IsVisible() && ZInput.GetKeyDown(KeyCode.E)
+            ? m_hovering.GetComponentInChildren<Switch>() : null;
+        if (use) use.Interact(this, false, false);
+    }
 }
 
 public partial class Character
