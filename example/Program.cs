@@ -26,6 +26,7 @@ public static class Program
           show                            print what is on screen, the messages and an open IMGUI window
           look NAME                       look at an object (stand 1, chest 2, Boar ...); look alone: at nothing
           open CHEST | close              open a chest's window (chest 1 ...), close it
+          mark CHEST open|look only|keep out [mods may]   mark a chest yours and say what other players may do with it
           give ITEM [N]                   put N of an item (Wood, $item_wood or Wood's shown name) into your inventory
           equip ITEM                      equip an item you carry
           console TEXT                    run a console command and print what it says
@@ -135,6 +136,7 @@ public static class Program
                 InventoryGui.instance.Hide();
                 said = "Closed the chest's window.";
                 break;
+            case "mark": said = Mark(world, rest); break;
             case "give":
                 var count = 1;
                 var counted = words.Length > 2 && int.TryParse(words[^1], out count);
@@ -206,6 +208,26 @@ public static class Program
         world.Wait(Time.deltaTime);
         return !InventoryGui.IsVisible() ? $"{name} did not open."
             : $"Opened {name}: " + string.Join(", ", chest.GetInventory().GetAllItemsInGridOrder().Select(x => $"{x.m_stack} {Named(x)}")) + ".";
+    }
+
+    // As the pack's chest-marking mod does: the chest's own record holds who marked it, their name and
+    // what the others may do (0 open, 1 look only, 2 keep out; 4: mods may reach it all the same).
+    static string Mark(World world, string text)
+    {
+        var choices = new[] { "open", "look only", "keep out" };
+        var mods = text.EndsWith(" mods may", StringComparison.OrdinalIgnoreCase);
+        text = mods ? text[..^" mods may".Length].Trim() : text;
+        var choice = Array.FindIndex(choices, x => text.EndsWith(" " + x, StringComparison.OrdinalIgnoreCase));
+        if (choice < 0) throw new ArgumentException("Write mark CHEST open|look only|keep out [mods may].");
+        var name = text[..^(choices[choice].Length + 1)].Trim();
+        var view = (Thing(world, name).GetComponent<Container>() ?? throw new ArgumentException($"{name} is no chest.")).GetComponent<ZNetView>();
+        if (!view.IsOwner()) return $"{name} is in another game's hands; open it first.";
+        var zdo = view.GetZDO();
+        zdo.Set("modprojects.drarevex.mine".GetStableHashCode(), world.Me.GetPlayerID());
+        zdo.Set("modprojects.drarevex.minename", world.Me.GetPlayerName());
+        zdo.Set("modprojects.drarevex.mineaccess", choice | (mods ? 4 : 0));
+        ZDOMan.instance.ForceSendZDO(zdo.m_uid);
+        return $"Marked {name} yours: others {choices[choice]}{(mods ? ", mods may reach it" : "")}.";
     }
 
     static string Equip(World world, string name)

@@ -1,0 +1,134 @@
+using System;
+using Xunit;
+using static Tests.TwoGames;
+
+namespace Tests.Outfitter;
+
+/// <summary>001_Outfitter between two example processes: Ann hosts the world and its chests, Bob joins it.</summary>
+public sealed class OutfitterTwoGamesTests
+{
+    // Each test plays in a pair of its own (the jobs move items between the games' inventories and chests); both then leave.
+    static void Play(Action<GameProcess, GameProcess> steps)
+    {
+        var port = FreePort();
+        using var host = new GameProcess("--host", port, "Hosting the world");
+        using var client = new GameProcess("--join", port, "Ann (player 7) is here");
+        steps(host, client);
+        Assert.Equal(0, client.Quit());
+        Assert.Equal(0, host.Quit());
+        Assert.DoesNotContain("Exception", host.Output + client.Output);
+    }
+
+    // Bob saves what he carries, one more item included, as a loadout, and leaves that item in a chest.
+    static void SaveWithItemLeftIn(GameProcess client, string item, string loadout, string chest, string chestCell)
+    {
+        client.Run($"give {item}");
+        client.Run("key F4");
+        client.Run("click Save new");
+        client.Run($"type Name = {loadout}");
+        client.Run("click Save");
+        client.Run("key F4");
+        client.Run($"open {chest}");
+        client.Run("click inventory cell 1,1");
+        client.Run($"click chest cell {chestCell}");
+        client.Run("close");
+    }
+
+    static string Equip(GameProcess client, string loadout, string said)
+    {
+        client.Run("key F4");
+        client.Run($"click {loadout}");
+        client.Run("click Equip");
+        var shown = client.Show(said);
+        client.Run("key F4");
+        return shown;
+    }
+
+    [Fact]
+    public void ABeltOnlyInAChestAnnHasOpenIsTakenByHerGameAndArrivesInBobsInventory()
+    {
+        Play((host, client) =>
+        {
+            SaveWithItemLeftIn(client, "BeltStrength", "Belt", "chest 3", "1,1");
+            host.Run("open chest 3");
+            Assert.Contains("Belt on: 1 from chests.", Equip(client, "Belt", "Belt on"));
+            Assert.Contains("You equip Megingjord", client.Run("equip BeltStrength"));
+            host.Run("close");
+            Assert.Contains("Opened chest 3: 1 Bronze plate leggings, 1 Deer hide cape, 1 Bronze trinket, 10 Magecap, 10 Cooked meat, 1 Megingjord.",
+                host.Run("open chest 3"));
+        });
+    }
+
+    [Fact]
+    public void BobsEquipAndPutAwayClaimAnnsChestWhichRefusesHerWhileHeld()
+    {
+        Play((host, client) =>
+        {
+            SaveWithItemLeftIn(client, "Bow", "Bow", "chest 1", "3,0");
+            host.Run("open chest 1");
+            host.Run("close");
+            client.Run("give Stone 5");
+            client.Run("key F4");
+            client.Run("click Bow");
+            client.Run("click Fully replace");
+            client.Run("key F4");
+            Assert.Contains("Bow on: 1 from chests, 5 put away.", Equip(client, "Bow", "Bow on"));
+            Assert.Contains("chest 1 did not open.", host.Run("open chest 1"));
+            host.Run("wait 3");
+            Assert.Contains("Opened chest 1: 30 Wood, 45 Stone, 10 Resin.", host.Run("open chest 1"));
+        });
+    }
+
+    [Fact]
+    public void AChestBeyondTheHostsHandOutIsClaimedFarOnlyWhileTheSettingAllows()
+    {
+        Play((host, client) =>
+        {
+            // Ann takes Bob's club out of chest 2: the one left lies 200 m away, in chest 4.
+            SaveWithItemLeftIn(client, "Club", "Club", "chest 2", "4,0");
+            host.Run("open chest 2");
+            host.Run("click chest cell 4,0");
+            host.Run("click inventory cell 1,1");
+            host.Run("close");
+            client.Run("set Chests (every mod).Range = 250");
+            client.Run("set ClaimFarChests = false");
+            Assert.Contains("Club on: 1 missing (Club: none nearby).", Equip(client, "Club", "Club on"));
+            client.Run("set ClaimFarChests = true");
+            Assert.Contains("Club on: 1 from chests.", Equip(client, "Club", "Club on: 1 from"));
+        });
+    }
+
+    [Fact]
+    public void AnnsMarkKeepsBobsHandsOutAndLetsHisModsInOnlyWhenSheAllows()
+    {
+        Play((host, client) =>
+        {
+            SaveWithItemLeftIn(client, "AxeBronze", "Axe", "chest 2", "4,0");
+            host.Run("open chest 2");
+            Assert.Contains("Marked chest 2 yours: others keep out.", host.Run("mark chest 2 keep out"));
+            host.Run("close");
+            Assert.Contains("Axe: not put on, missing Bronze axe: none nearby.", Equip(client, "Axe", "Axe: not put on"));
+            Assert.Contains("chest 2 did not open.", client.Run("open chest 2"));
+            Assert.Contains("Ann's personal chest:\nonly they can open it.", client.Run("show"));
+
+            host.Run("open chest 2");
+            host.Run("mark chest 2 look only mods may");
+            host.Run("close");
+            Assert.Contains("Opened chest 2", client.Run("open chest 2"));
+            client.Run("click chest cell 0,0");
+            Assert.Contains("Ann's personal chest:\nlook, don't touch.", client.Run("show"));
+            client.Run("close");
+            Assert.Contains("Axe on: 1 from chests.", Equip(client, "Axe", "Axe on: 1 from"));
+        });
+    }
+
+    [Fact]
+    public void BobsHellosAreAnsweredByTheServersPackAndFarFetched()
+    {
+        Play((host, client) =>
+        {
+            Assert.Contains("The server runs Server pack 1.0: FarFetched 1.0.", client.Output);
+            Assert.Contains("it hands you the chests your game has loaded up to 120 m away", client.Output);
+        });
+    }
+}
