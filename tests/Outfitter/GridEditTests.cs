@@ -38,6 +38,8 @@ public sealed class GridEditTests : IDisposable
         return Example.Shown.Texts().FirstOrDefault(x => x.Contains(": hotbar") || x.Contains(" up, column") || x.Contains("the bottom row")) ?? "";
     }
 
+    string[] Foods() => Example.Shown.Texts().Where(x => x is "Cooked meat" or "Honey" or "Magecap").ToArray();
+
     void Loadout(string name, bool empty = false)
     {
         Run(empty ? "click New empty" : "click Save new");
@@ -162,6 +164,11 @@ public sealed class GridEditTests : IDisposable
         Run("click Stamina #1");
         Assert.Contains("B: Health 20 to 40, Eitr 5 or more, least Stamina, its stat first.", Screen());
         Assert.Contains("Now: Magecap would fill it.", Screen());
+        // The list sorted by a stat: Eitr, the most first, then the least.
+        Run("click Eitr #2");
+        Assert.Equal(new[] { "Magecap", "Cooked meat", "Honey" }, Foods());
+        Run("click Eitr #2");
+        Assert.Equal(new[] { "Cooked meat", "Honey", "Magecap" }, Foods());
         Run("click From a list");
         Run("click Honey");
         Run("click Magecap");
