@@ -21,7 +21,7 @@ public static class Program
                                           a grid cell: cell X,Y (the window's), my cell X,Y, inventory cell X,Y, chest cell X,Y;
                                           an item's icon: item NAME (e.g. item Wood); LABEL #N: the N-th so labelled
           type LABEL = TEXT               type into a shown field found by its placeholder or text, or the first after a label
-          drag A > B                      drag one shown element onto another
+          drag A > B                      drag one shown element onto another (or let go over one that takes no drop)
           wheel N [LABEL]                 turn the mouse wheel (positive is up), over LABEL if given
           hover [LABEL]                   rest the pointer on a shown element (no label: on nothing)
           wait SECONDS                    let game time pass
