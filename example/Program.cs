@@ -35,6 +35,7 @@ public static class Program
           attack CREATURE AMOUNT          a creature hits you
           heal AMOUNT                     you are healed
           set [SECTION.]KEY = VALUE       change a setting as the configuration manager would
+          clipboard [= TEXT]              print the clipboard, or put TEXT on it (\n and \t for line breaks and tabs)
           settings                        open (or close) the configuration manager's window and print what it drew
           quit                            leave the world
         """;
@@ -153,6 +154,10 @@ public static class Program
                 said = $"You are healed: health {world.Me.GetHealth():0.#}.";
                 break;
             case "set": said = Set(world, rest); break;
+            case "clipboard":
+                if (rest.StartsWith('=')) GUIUtility.systemCopyBuffer = rest[1..].Trim().Replace("\\n", "\n").Replace("\\t", "\t");
+                said = "Clipboard: " + GUIUtility.systemCopyBuffer.Replace("\n", "\\n").Replace("\t", "\\t");
+                break;
             case "settings":
                 var manager = (ConfigurationManager.ConfigurationManager)BepInEx.Bootstrap.Chainloader.PluginInfos[ConfigurationManager.ConfigurationManager.GUID].Instance;
                 manager.DisplayingWindow = !manager.DisplayingWindow;
