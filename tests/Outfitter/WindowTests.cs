@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using BepInEx.Logging;
 using Example;
 using Jotunn.Managers;
 using Outfitter;
@@ -168,6 +169,7 @@ public sealed class WindowTests : IDisposable
         Run("click Cancel");
         Assert.Equal(before, Carried());
         Run("set Confirm = true", "click Equip", "click Equip what's here");
+        Assert.Contains("Put Club on? 0 items come from chests, 0 items of yours go away.", Screen);
         Assert.Equal(before, Carried());
         Run("click Equip");   // the confirm question's
         Assert.Contains("Club on: 1 missing (Club: none nearby).", Screen);
@@ -181,7 +183,7 @@ public sealed class WindowTests : IDisposable
         Assert.DoesNotContain(world.Me.GetInventory().GetAllItems(), x => x.m_equipped);
         world.Wait(12);
         Assert.Equal(4, world.Me.GetInventory().GetAllItems().Count(x => x.m_equipped));
-        Assert.Contains("Now on", Screen);
+        lock (ManualLogSource.Written) Assert.Contains(ManualLogSource.Written, x => x.Contains("] Now on: "));
     }
 
     [Fact]
