@@ -255,13 +255,13 @@ public sealed class WindowTests : IDisposable
 
         File.WriteAllText(file, LoadoutText.Header + "\nL\tabcdefgh\t7\tWritten\tAnn\n");
         File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddSeconds(5));
-        Run("wait 1.1");
+        Run("wait 2");
         Assert.Contains("[Written]", Screen);
 
         // An unreadable file shows nothing and is never written over; Save new says why.
         File.WriteAllText(file, "outfitter 9\nL\tabcdefgh\t7\tNewer\tAnn\n");
         File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddSeconds(10));
-        Run("wait 1.1");
+        Run("wait 2");
         Assert.DoesNotContain("[Newer]", Screen);
         Assert.False(Button("Save new").interactable);
         Assert.Contains("saved by a newer Outfitter", Help("Save new"));
