@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Example;
 using Outfitter.Loadouts;
 using Outfitter.Stands;
@@ -256,5 +257,153 @@ public sealed class StandTests : IDisposable
         Run("look stand 2");
         Run("key Alt+Backspace");
         Assert.Equal(0, GameStand.Of(world.Stands[1]).Pose);
+    }
+
+    [Fact]
+    public void TheWindowAtAStandRenamesItMovesItsLoadoutWithTheGearAndUnassignsIt()
+    {
+        Save(1, "Kit");
+        Run("key Alt+E");
+        Run("key F4");
+        Assert.Contains("Holds Kit", Shown());
+        Assert.Contains("Helmet (stored)\n  [Bronze helmet]", Shown());
+        Run("click Rename stand");
+        Run("type Name = Rack");
+        Run("click Save");
+        Assert.Contains("This stand is Rack now.", Shown());
+        Assert.StartsWith("Hover: Rack / Loadout: Kit", Hover());
+
+        Run("click Kit");
+        Run("click Move to stand…");
+        Run("click Armour stand (3 m)");
+        Assert.Contains("Kit moved to the new stand, 4 pieces along.", Shown());
+        Assert.Equal(("", "0:HelmetBronze, 1:ArmorBronzeChest, 5:SwordIron, 6:ShieldWood"), (On(1), On(2)));
+
+        Run("key F4");
+        Run("look stand 2");
+        Run("key F4");
+        Run("click Unassign");
+        Assert.Contains("An ordinary stand again (Kit stays in your list).", Shown());
+    }
+
+    [Fact]
+    public void AssignToStandMarksItSwapsTwoStandsOrReplacesAfterTheQuestion()
+    {
+        Save(1, "Kit");
+        Run("key Alt+E");
+        Run("key F4");
+        Run("click Save new");
+        Run("type Name = Other");
+        Run("click Save");
+        Run("key F4");
+        Run("look stand 2");
+        Run("key F4");
+        Run("click Other");
+        Run("click Assign to stand");
+        Assert.Contains("Other is on this stand now", Shown());
+        Run("click Kit");
+        Run("click Assign to stand");
+        Assert.Contains("Swapped: Kit on the stand you picked, Other on", Shown());
+        Assert.Equal(("", "0:HelmetBronze, 1:ArmorBronzeChest, 5:SwordIron, 6:ShieldWood"), (On(1), On(2)));
+
+        Run("key F4");
+        Run("set OntoAnother = AskThenReplace");
+        Run("look stand 1");
+        Run("key F4");
+        Run("click Kit");
+        Run("click Assign to stand");
+        Assert.Contains("holds Other. Put Kit on it instead?", Shown());
+        Run("click Put it on the stand");
+        Assert.Contains("Kit is on this stand now.", Shown());
+        Assert.Equal(("0:HelmetBronze, 1:ArmorBronzeChest, 5:SwordIron, 6:ShieldWood", ""), (On(1), On(2)));
+        Assert.False(StandMark.Read(GameStand.Of(world.Stands[1])).Marked);
+    }
+
+    [Fact]
+    public void EquipInTheWindowPutsAStandsLoadoutOnAtItsStand()
+    {
+        Save(1, "Kit");
+        Run("key Alt+E");
+        Run("look");
+        Run("key F4");
+        Run("click Kit");
+        Run("click Equip");
+        Assert.Contains("Kit on: 5 stayed with you", Shown());
+        Run("wait 5");
+        Assert.Equal(("", "SwordIron, ShieldWood, HelmetBronze, ArmorBronzeChest"), (On(1), Worn()));
+    }
+
+    [Fact]
+    public void AMarkedStandsFigureShowsWhatItsLoadoutLacks()
+    {
+        Save(1, "Kit");
+        var figure = world.Stands[0].m_visEquipment;
+        Run("wait 0.1");
+        Assert.Equal("HelmetBronze".GetStableHashCode(), figure.m_drawnHash[(int)VisSlot.Helmet]);
+        Assert.Equal("SwordIron".GetStableHashCode(), figure.m_drawnHash[(int)VisSlot.BackRight]);
+        Assert.Contains("Shown, not on it: Bronze helmet, Bronze plate cuirass, Iron sword, and 1 more", Hover());
+        Run("set ShowLacks = Off");
+        Assert.Equal(0, figure.m_drawnHash[(int)VisSlot.Helmet]);
+    }
+
+    // Saves to stand 1 what I wear, a trinket too, and hangs it there.
+    void SaveWithTrinket()
+    {
+        Run("give TrinketBronze");
+        Run("equip TrinketBronze");
+        Run("set Saving = RecordsItAndHangsMyGearNow");
+        Save(1, "Kit");
+        Assert.Contains("7:TrinketBronze", On(1));
+        Assert.Contains("Stored trinket: Bronze trinket (no model)", Hover());
+    }
+
+    static string Ground() => string.Join(", ", UnityEngine.Object.FindObjectsOfType<ItemDrop>().Select(x => x.m_itemData.m_dropPrefab.name).OrderBy(x => x));
+
+    [Fact]
+    public void ATrinketIsStoredBesideTheSlotsAndEGivesItBack()
+    {
+        SaveWithTrinket();
+        Run("key E");
+        Assert.Equal("HelmetBronze, TrinketBronze", Ground());
+        Assert.DoesNotContain("Stored trinket", Hover());
+        Assert.Equal("1:ArmorBronzeChest, 5:SwordIron, 6:ShieldWood", On(1));
+    }
+
+    [Fact]
+    public void TheDrainCommandTakesOnlyTheStoredItems()
+    {
+        Run("look stand 1");
+        Assert.Contains("This stand has no additional equipment stored.", Run("console outfitter-drain"));
+        SaveWithTrinket();
+        Assert.Contains("Requested the stored trinket and utility item.", Run("console outfitter-drain"));
+        Assert.Equal("TrinketBronze", Ground());
+        Assert.Equal("0:HelmetBronze, 1:ArmorBronzeChest, 5:SwordIron, 6:ShieldWood", On(1));
+    }
+
+    [Fact]
+    public void ADestroyedStandDropsItsStoredItemsToo()
+    {
+        SaveWithTrinket();
+        Assert.Contains("it dropped: 1 Bronze trinket, 1 Bronze helmet, 1 Bronze plate cuirass, 1 Iron sword, 1 Wood shield.", Run("destroy stand 1"));
+        Assert.Empty(FrameLoop.Errors);
+    }
+
+    [Fact]
+    public void AStandIsHeldAgainstOtherGamesRequestsForAWhileAfterAChange()
+    {
+        Save(1, "Kit");
+        Run("key Alt+E");
+        var stand = world.Stands[0];
+        var zdo = stand.GetComponent<ZNetView>().GetZDO();
+        void From(string rpc, params object[] args) =>
+            typeof(ArmorStand).GetMethod(rpc, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(stand, args);
+        // Another game's E and its request for the stand go nowhere while it is held.
+        From("RPC_DropItemByName", 99L, "helmet");
+        From("RPC_RequestOwn", 99L);
+        Assert.Equal("0:HelmetBronze, 1:ArmorBronzeChest, 5:SwordIron, 6:ShieldWood", On(1));
+        Assert.NotEqual(99L, zdo.GetOwner());
+        Run("wait 3.5");
+        From("RPC_RequestOwn", 99L);
+        Assert.Equal(99L, zdo.GetOwner());
     }
 }
