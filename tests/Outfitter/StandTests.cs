@@ -194,6 +194,29 @@ public sealed class StandTests : IDisposable
     }
 
     [Fact]
+    public void MyOtherStandNearbyLendsWhatTheStandLacks()
+    {
+        Run("give CapeDeerHide");
+        Run("equip CapeDeerHide");
+        Save(1, "Kit");
+        Run("key Alt+E");
+        Run("set Saves = EverythingICarryAndWear");
+        Save(2, "Spare");
+        // The cape went onto my other stand meanwhile.
+        var (one, two) = (GameStand.Of(world.Stands[0]), GameStand.Of(world.Stands[1]));
+        two.Write(3, one.Read(3));
+        one.Clear(3);
+
+        Run("set Lend = true");
+        Run("look stand 1");
+        Run("key Alt+E");
+        Run("wait 6");
+        Assert.Contains("Deer hide cape came off Spare's stand.", Shown());
+        Assert.Equal(("", ""), (On(1), On(2)));
+        Assert.Equal("SwordIron, ShieldWood, HelmetBronze, ArmorBronzeChest, CapeDeerHide", Worn());
+    }
+
+    [Fact]
     public void TheStandsKeyIsRefusedOnOthersStandsAnEmptyLoadoutAndInAFight()
     {
         Theirs(1);
