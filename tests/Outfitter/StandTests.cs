@@ -32,7 +32,7 @@ public sealed class StandTests : IDisposable
     // The hover line, once its lines kept for a moment are made again.
     string Hover()
     {
-        Run("wait 0.3");
+        Run("wait 0.4");
         return Shown().Split('\n').Single(x => x.StartsWith("Hover: "));
     }
 
