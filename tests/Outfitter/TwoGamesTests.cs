@@ -123,6 +123,30 @@ public sealed class OutfitterTwoGamesTests
     }
 
     [Fact]
+    public void BobsSaveClaimsAnnsStandWhichHisGameHoldsAWhileBeforeHersClaimsItBack()
+    {
+        Play((host, client) =>
+        {
+            client.Run("set BecomePersonal = false");
+            client.Run("look stand 1");
+            client.Run("key Alt+Shift+E");
+            client.Run("type Name = Bobs");
+            client.Run("click Save");
+            Assert.Contains("Saved Bobs to this stand.", client.Show("Saved Bobs"));
+            host.Run("look stand 1");
+            Assert.Contains("This stand holds Bob's loadout Bobs.", host.Run("key Alt+Shift+E") + host.Show("Bob's loadout"));
+            // Bob's game holds the stand a while after its change: Ann's claim goes unanswered, a later one is granted.
+            host.Run("click Save over it");
+            host.Run("click Save");
+            Assert.Contains("The stand didn't answer: someone else is using it.", host.Show("The stand didn't answer"));
+            host.Run("key Alt+Shift+E");
+            host.Run("click Save over it");
+            host.Run("click Save");
+            Assert.Contains("Saved Stand 1 to this stand.", host.Show("Saved Stand 1"));
+        });
+    }
+
+    [Fact]
     public void BobsHellosAreAnsweredByTheServersPackAndFarFetched()
     {
         Play((host, client) =>
