@@ -221,13 +221,9 @@ public sealed class World
         var inventory = new GameObject("InventoryGui", typeof(RectTransform));
         inventory.transform.SetParent(canvas.transform, false);
         var gui = inventory.AddComponent<InventoryGui>();
-        var take = new GameObject("TakeAll", typeof(RectTransform));
-        take.transform.SetParent(inventory.transform, false);
-        gui.m_takeAllButton = take.AddComponent<Button>();
-        var label = new GameObject("Text", typeof(RectTransform));
-        label.transform.SetParent(take.transform, false);
-        label.AddComponent<TextMeshProUGUI>().color = new Color(0.85f, 0.79f, 0.65f, 1f);
-        take.SetActive(false);
+        gui.m_takeAllButton = WindowButton("TakeAll", "Take all", inventory.transform);
+        gui.m_stackAllButton = WindowButton("StackAll", "Place stacks", inventory.transform);
+        gui.m_outside = WindowButton("Outside", "Outside the windows", inventory.transform);
         var panel = new GameObject("Player", typeof(RectTransform));
         panel.transform.SetParent(inventory.transform, false);
         gui.m_player = (RectTransform)panel.transform;
@@ -236,6 +232,20 @@ public sealed class World
         var container = new GameObject("Container", typeof(RectTransform));
         container.transform.SetParent(inventory.transform, false);
         gui.m_containerGrid = Grid("ContainerGrid", container.transform);
+    }
+
+    // A button of the chest window, shown while a chest is open.
+    static Button WindowButton(string name, string text, Transform under)
+    {
+        var button = new GameObject(name, typeof(RectTransform));
+        button.transform.SetParent(under, false);
+        var label = new GameObject("Text", typeof(RectTransform));
+        label.transform.SetParent(button.transform, false);
+        var shown = label.AddComponent<TextMeshProUGUI>();
+        (shown.text, shown.color) = (text, new Color(0.85f, 0.79f, 0.65f, 1f));
+        var click = button.AddComponent<Button>();
+        button.SetActive(false);
+        return click;
     }
 
     static InventoryGrid Grid(string name, Transform under)

@@ -349,15 +349,24 @@ public partial class InventoryGrid : MonoBehaviour
 
 // The chest window: the chest stays in use while it is open, and it closes once this game no longer
 // has the chest or the player walked away. A click picks a stack up or puts the carried one down, a
-// move-click or right-click moves a stack across an open chest's window.
+// move-click or right-click moves a stack across an open chest's window; its Take all and Place
+// stacks buttons show while it is open, and a click outside the windows drops the carried stack.
 public partial class InventoryGui
 {
     public const float CloseDistance = 10f;
     public Button m_stackAllButton;
+    public Button m_outside;
     private GameObject m_dragGo;
     private Inventory m_dragInventory;
     private ItemDrop.ItemData m_dragItem;
     private Container m_currentContainer;
+
+    private void Start()
+    {
+        if (m_takeAllButton) m_takeAllButton.onClick.AddListener(OnTakeAll);
+        if (m_stackAllButton) m_stackAllButton.onClick.AddListener(OnStackAll);
+        if (m_outside) m_outside.onClick.AddListener(OnDropOutside);
+    }
 
     private void Update() => UpdateContainer(Player.m_localPlayer);
 
@@ -367,6 +376,7 @@ public partial class InventoryGui
         Hide();
         m_currentContainer = container;
         if (container) container.SetInUse(true);
+        ShowButtons(container);
     }
 
     public void Hide()
@@ -374,6 +384,13 @@ public partial class InventoryGui
         if (m_currentContainer) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
         SetDrag(null, null);
+        ShowButtons(false);
+    }
+
+    private void ShowButtons(bool shown)
+    {
+        foreach (Button button in new[] { m_takeAllButton, m_stackAllButton, m_outside })
+            if (button) button.gameObject.SetActive(shown);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

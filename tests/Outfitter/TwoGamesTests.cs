@@ -117,6 +117,11 @@ public sealed class OutfitterTwoGamesTests
             Assert.Contains("Opened chest 2", client.Run("open chest 2"));
             client.Run("click chest cell 0,0");
             Assert.Contains("Ann's personal chest:\nlook, don't touch.", client.Run("show"));
+            client.Run("click Take all");
+            client.Run("click Place stacks");
+            client.Run("click Outside the windows");
+            client.Run("close");
+            Assert.Contains("Opened chest 2: 1 Bronze axe, 1 Crude bow, 50 Wood arrow, 1 Antler pickaxe, 1 Bronze axe.", client.Run("open chest 2"));
             client.Run("close");
             Assert.Contains("Axe on: 1 from chests.", Equip(client, "Axe", "Axe on: 1 from"));
         });
