@@ -45,12 +45,19 @@ public sealed class OutfitterTwoGamesTests
     }
 
     [Fact]
-    public void ABeltOnlyInAChestAnnHasOpenIsTakenByHerGameAndArrivesInBobsInventory()
+    public void ABeltOnlyInAChestAnnHasOpenIsTakenByHerGameWhileItSharesAndArrivesInBobsInventory()
     {
         Play((host, client) =>
         {
             SaveWithItemLeftIn(client, "BeltStrength", "Belt", "chest 3", "1,1");
+            // While Ann's game does not share, what she has open is none of Bob's to have.
+            host.Run("set General.Enabled = false");
             host.Run("open chest 3");
+            client.Until("doesn't share its open chests now", 0);
+            Assert.Contains("Belt: not put on, missing Megingjord: none nearby.", Equip(client, "Belt", "Belt: not put on"));
+            var heard = client.Output.Length;
+            host.Run("set General.Enabled = true");
+            client.Until("shares its open chests", heard);
             Assert.Contains("Belt on: 1 from chests.", Equip(client, "Belt", "Belt on"));
             Assert.Contains("You equip Megingjord", client.Run("equip BeltStrength"));
             host.Run("close");
