@@ -177,4 +177,53 @@ public sealed class ChestTests : IDisposable
         FromGame(OtherGame, chest, "RPC_RequestOpen", 8L);
         Assert.Equal(OtherGame, Zdo(chest).GetOwner());
     }
+
+    [Fact]
+    public void AShareIsAnsweredByTheChestsOwnerAndEachRefusalIsToldApart()
+    {
+        var bag = world.Me.GetInventory();
+        Func<bool> reaches = null;
+        var send = ChestShare.Send;
+        // Requests and replies come round to this game, which stands for game 99, the chest's owner, once they do.
+        var handlers = (Dictionary<string, Action<long, object[]>>)typeof(ZRoutedRpc).GetField("m_functions", BindingFlags.NonPublic | BindingFlags.Instance)
+            .GetValue(ZRoutedRpc.instance);
+        ChestShare.Send = (target, name, package) =>
+        {
+            var asking = name == ChestShare.TakeName;
+            if (!asking || reaches()) handlers[name](asking ? ZNet.GetUID() : OtherGame, [new ZPackage(package.GetArray())]);
+        };
+        // Five of a chest's wood asked of game 99; meanwhile befalls the chest before the request reaches its owner.
+        ShareResult Ask(Action<Container> meanwhile, bool lost = false, long player = 7)
+        {
+            var chest = Chest(2, owner: OtherGame, items: [World.NewItem("Wood", 20)]);
+            var take = new ShareTake(chest);
+            take.Add("$item_wood", 5);
+            reaches = () => { meanwhile?.Invoke(chest); return !lost; };
+            return ChestShare.Ask(take, new ChestRules(), new ChestShare.Room(bag), player);
+        }
+        void Handed(Container chest) => Zdo(chest).SetOwner(ZNet.GetUID());
+        try
+        {
+            FrameLoop.Run(0.1);
+            Assert.Equal(ShareStatus.ChestMoved, Ask(null).Status);
+            Assert.Equal(ShareStatus.Refused, Ask(Handed, player: 8).Status);
+            Assert.Equal(ShareStatus.ChestGone, Ask(chest => UnityEngine.Object.Destroy(chest.gameObject)).Status);
+            var unanswered = Ask(Handed, lost: true);
+            // The bag fills up before the wood comes: it lands at the player's feet.
+            var given = Ask(chest =>
+            {
+                Handed(chest);
+                for (var i = 0; i < 32; i++) bag.AddItem(Item("$junk" + i, 1));
+            });
+            Assert.Equal((ShareStatus.Done, 5, 5, 15), (given.Status, given.GivenOf("$item_wood"), given.Dropped, Count(given.Chest.GetInventory(), "$item_wood")));
+            Assert.Equal(0, Count(bag, "$item_wood"));
+            Assert.Equal(ShareStatus.Waiting, unanswered.Status);
+            FrameLoop.Run(ChestShare.ReplyWait + 0.5);
+            Assert.Equal(ShareStatus.NoAnswer, unanswered.Status);
+        }
+        finally
+        {
+            ChestShare.Send = send;
+        }
+    }
 }
