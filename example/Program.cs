@@ -14,6 +14,7 @@ public static class Program
 {
     const string Help = """
         Options: [--folder DIR] [--host [PORT] | --join [PORT]] [--player ID NAME]   (port 2456 on 127.0.0.1)
+                 [--far-fetched METRES]   hosting: the server's Far Fetched hands chests out this far (0: no server modules)
         Commands (each runs at least one frame):
           key [Ctrl+][Alt+][Shift+]KEY   press a key, e.g. key F11, key Alt+Shift+E
           hold KEY | release KEY          hold a key down across commands (e.g. hold RightAlt), let it go
@@ -49,6 +50,12 @@ public static class Program
         var world = World.Build(folder, player >= 0 ? long.Parse(args[player + 1]) : join != null ? 8 : 7,
             player >= 0 ? args[player + 2] : join != null ? "Bob" : "Ann", server: join == null);
         world.LoadPlugins();
+        var far = Array.IndexOf(args, "--far-fetched");
+        if (far >= 0 && world.Net.GetComponent<ServerModules>() is { } modules)
+        {
+            modules.m_farFetchedLimit = float.Parse(args[far + 1], System.Globalization.CultureInfo.InvariantCulture);
+            if (modules.m_farFetchedLimit <= 0) UnityEngine.Object.Destroy(modules);
+        }
         try
         {
             if (host is int listen) world.Host(listen);

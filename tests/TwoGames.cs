@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -20,10 +21,10 @@ public static class TwoGames
         readonly StringBuilder output = new();
         public readonly string Folder = Directory.CreateTempSubdirectory().FullName;
 
-        public GameProcess(string option, int port, string ready)
+        public GameProcess(string option, int port, string ready, params string[] more)
         {
             var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var arg in new[] { typeof(World).Assembly.Location, option, port.ToString(), "--folder", Folder }) start.ArgumentList.Add(arg);
+            foreach (var arg in new[] { typeof(World).Assembly.Location, option, port.ToString(), "--folder", Folder }.Concat(more)) start.ArgumentList.Add(arg);
             process = Process.Start(start);
             process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
             process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };

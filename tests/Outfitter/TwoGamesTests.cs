@@ -8,10 +8,10 @@ namespace Tests.Outfitter;
 public sealed class OutfitterTwoGamesTests
 {
     // Each test plays in a pair of its own (the jobs move items between the games' inventories and chests); both then leave.
-    static void Play(Action<GameProcess, GameProcess> steps)
+    static void Play(Action<GameProcess, GameProcess> steps, params string[] hosting)
     {
         var port = FreePort();
-        using var host = new GameProcess("--host", port, "Hosting the world");
+        using var host = new GameProcess("--host", port, "Hosting the world", hosting);
         using var client = new GameProcess("--join", port, "Ann (player 7) is here");
         steps(host, client);
         Assert.Equal(0, client.Quit());
@@ -159,12 +159,17 @@ public sealed class OutfitterTwoGamesTests
     }
 
     [Fact]
-    public void BobsHellosAreAnsweredByTheServersPackAndFarFetched()
+    public void BobsHellosAreAnsweredByTheServersPackAndFarFetchedAndWithoutThemNothingIsGranted()
     {
         Play((host, client) =>
         {
-            Assert.Contains("The server runs Server pack 1.0: FarFetched 1.0.", client.Output);
-            Assert.Contains("it hands you the chests your game has loaded up to 120 m away", client.Output);
-        });
+            client.Until("The server runs Server pack 1.0: FarFetched 1.0.", 0);
+            client.Until("it hands you the chests your game has loaded up to 100 m away (its own limit is 100 m)", 0);
+        }, "--far-fetched", "100");
+        Play((host, client) =>
+        {
+            client.Run("wait 3");
+            Assert.DoesNotContain("The server runs", client.Output);
+        }, "--far-fetched", "0");
     }
 }
