@@ -8,10 +8,10 @@ namespace Tests.Outfitter;
 public sealed class OutfitterTwoGamesTests
 {
     // Each test plays in a pair of its own (the jobs move items between the games' inventories and chests); both then leave.
-    static void Play(Action<GameProcess, GameProcess> steps)
+    static void Play(Action<GameProcess, GameProcess> steps, params string[] hosting)
     {
         var port = FreePort();
-        using var host = new GameProcess("--host", port, "Hosting the world");
+        using var host = new GameProcess("--host", port, "Hosting the world", hosting);
         using var client = new GameProcess("--join", port, "Ann (player 7) is here");
         steps(host, client);
         Assert.Equal(0, client.Quit());
@@ -45,12 +45,19 @@ public sealed class OutfitterTwoGamesTests
     }
 
     [Fact]
-    public void ABeltOnlyInAChestAnnHasOpenIsTakenByHerGameAndArrivesInBobsInventory()
+    public void ABeltOnlyInAChestAnnHasOpenIsTakenByHerGameWhileItSharesAndArrivesInBobsInventory()
     {
         Play((host, client) =>
         {
             SaveWithItemLeftIn(client, "BeltStrength", "Belt", "chest 3", "1,1");
+            // While Ann's game does not share, what she has open is none of Bob's to have.
+            host.Run("set General.Enabled = false");
             host.Run("open chest 3");
+            client.Until("doesn't share its open chests now", 0);
+            Assert.Contains("Belt: not put on, missing Megingjord: none nearby.", Equip(client, "Belt", "Belt: not put on"));
+            var heard = client.Output.Length;
+            host.Run("set General.Enabled = true");
+            client.Until("shares its open chests", heard);
             Assert.Contains("Belt on: 1 from chests.", Equip(client, "Belt", "Belt on"));
             Assert.Contains("You equip Megingjord", client.Run("equip BeltStrength"));
             host.Run("close");
@@ -117,18 +124,52 @@ public sealed class OutfitterTwoGamesTests
             Assert.Contains("Opened chest 2", client.Run("open chest 2"));
             client.Run("click chest cell 0,0");
             Assert.Contains("Ann's personal chest:\nlook, don't touch.", client.Run("show"));
+            client.Run("click Take all");
+            client.Run("click Place stacks");
+            client.Run("click Outside the windows");
+            client.Run("close");
+            Assert.Contains("Opened chest 2: 1 Bronze axe, 1 Crude bow, 50 Wood arrow, 1 Antler pickaxe, 1 Bronze axe.", client.Run("open chest 2"));
             client.Run("close");
             Assert.Contains("Axe on: 1 from chests.", Equip(client, "Axe", "Axe on: 1 from"));
         });
     }
 
     [Fact]
-    public void BobsHellosAreAnsweredByTheServersPackAndFarFetched()
+    public void BobsSaveClaimsAnnsStandWhichHisGameHoldsAWhileBeforeHersClaimsItBack()
     {
         Play((host, client) =>
         {
-            Assert.Contains("The server runs Server pack 1.0: FarFetched 1.0.", client.Output);
-            Assert.Contains("it hands you the chests your game has loaded up to 120 m away", client.Output);
+            client.Run("set BecomePersonal = false");
+            client.Run("look stand 1");
+            client.Run("key Alt+Shift+E");
+            client.Run("type Name = Bobs");
+            client.Run("click Save");
+            Assert.Contains("Saved Bobs to this stand.", client.Show("Saved Bobs"));
+            host.Run("look stand 1");
+            Assert.Contains("This stand holds Bob's loadout Bobs.", host.Run("key Alt+Shift+E") + host.Show("Bob's loadout"));
+            // Bob's game holds the stand a while after its change: Ann's claim goes unanswered, a later one is granted.
+            host.Run("click Save over it");
+            host.Run("click Save");
+            Assert.Contains("The stand didn't answer: someone else is using it.", host.Show("The stand didn't answer"));
+            host.Run("key Alt+Shift+E");
+            host.Run("click Save over it");
+            host.Run("click Save");
+            Assert.Contains("Saved Stand 1 to this stand.", host.Show("Saved Stand 1"));
         });
+    }
+
+    [Fact]
+    public void BobsHellosAreAnsweredByTheServersPackAndFarFetchedAndWithoutThemNothingIsGranted()
+    {
+        Play((host, client) =>
+        {
+            client.Until("The server runs Server pack 1.0: FarFetched 1.0.", 0);
+            client.Until("it hands you the chests your game has loaded up to 100 m away (its own limit is 100 m)", 0);
+        }, "--far-fetched", "100");
+        Play((host, client) =>
+        {
+            client.Run("wait 3");
+            Assert.DoesNotContain("The server runs", client.Output);
+        }, "--far-fetched", "0");
     }
 }
