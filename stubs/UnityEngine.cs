@@ -883,7 +883,7 @@ namespace UnityEngine
             Registry.objects.Clear();
             Registry.behaviours.Clear();
             Errors.Clear();
-            (Time.now, Time.frameCount, Time.deltaTime) = (0, 0, 1 / 30f);
+            Time.deltaTime = 1 / 30f;   // the clock goes on, as it does in one run of the game
             Input.Reset();
             (Screen.width, Screen.height) = (1920, 1080);
             (Cursor.lockState, Cursor.visible) = (CursorLockMode.None, true);

@@ -343,6 +343,10 @@ namespace Outfitter.Window
 
         private static void Build()
         {
+            // Built once a world: what was highlighted or said in the last one is gone.
+            highlight = false;
+            marked.Clear();
+            status = string.Empty;
             root = Ui.Box("Outfitter_Window", Ui.CanvasRoot(), 0f, 0f, Width, Height);
             RectTransform area = (RectTransform)root.transform;
             area.anchorMin = area.anchorMax = area.pivot = new Vector2(0.5f, 0.5f);
@@ -824,8 +828,9 @@ namespace Outfitter.Window
         {
             Loadout loadout = Selected;
             EquipMode modeNow = Settings.AskMode.Value ? mode : Settings.Mode.Value;
-            if (!StandJob.EquipFromWindow(loadout, modeNow, line => status = line)
-                && !Outfit.Begin(new EquipRequest { Loadout = loadout, Mode = modeNow }, result => status = result.Line))
+            // Once the equip is done, the preview and its weight line are made again at once.
+            if (!StandJob.EquipFromWindow(loadout, modeNow, line => { status = line; nextSlow = 0f; })
+                && !Outfit.Begin(new EquipRequest { Loadout = loadout, Mode = modeNow }, result => { status = result.Line; nextSlow = 0f; }))
             {
                 status = "Outfitter is busy: try again in a moment.";
             }
