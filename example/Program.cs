@@ -209,7 +209,9 @@ public static class Program
     static string Look(World world, string name)
     {
         world.Me.m_hovering = name.Length == 0 ? null : Thing(world, name);
-        return name.Length == 0 ? "You look at nothing." : $"You look at {name} ({world.Me.m_hovering.name}).";
+        var stand = name.Length == 0 ? null : world.Me.m_hovering.GetComponent<ArmorStand>();
+        var held = stand ? $" It holds {Enumerable.Range(0, stand.m_slots.Count).Count(i => stand.GetComponent<ZNetView>().GetZDO().GetInt(i + "_item") != 0)} pieces." : "";
+        return name.Length == 0 ? "You look at nothing." : $"You look at {name} ({world.Me.m_hovering.name}).{held}";
     }
 
     // As the game opens a chest: at once when this game has it, else it asks the chest's owner.

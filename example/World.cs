@@ -173,7 +173,7 @@ public sealed class World
         ZNetScene.instance.AddPrefab(prefab);
     }
 
-    // The game's stand: its view before the stand, a switch per place, the figure and the drop point.
+    // The game's stand: its view before the stand, a switch per place, a support, the figure and the drop point.
     static void StandPrefab()
     {
         var prefab = new GameObject("ArmorStand");
@@ -201,6 +201,10 @@ public sealed class World
             use.m_hoverText = "$piece_armorstand";
             stand.m_slots.Add(new ArmorStand.ArmorStandSlot { m_switch = use, m_slot = slot, m_supportedTypes = types.ToList() });
         }
+        // The sword's rack stands while the figure holds the sword.
+        var rack = Child("sword rack").gameObject;
+        rack.SetActive(false);
+        stand.m_supports.Add(new ArmorStand.ArmorStandSupport { m_items = { ObjectDB.instance.GetItemPrefab("SwordIron").GetComponent<ItemDrop>() }, m_supports = { rack } });
         stand.m_visEquipment = Child("figure").gameObject.AddComponent<VisEquipment>();
         stand.m_visEquipment.m_isArmorStand = true;
         stand.m_dropSpawnPoint = Child("drop");

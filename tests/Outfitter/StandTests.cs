@@ -365,8 +365,11 @@ public sealed class StandTests : IDisposable
         Assert.Equal("HelmetBronze".GetStableHashCode(), figure.m_drawnHash[(int)VisSlot.Helmet]);
         Assert.Equal("SwordIron".GetStableHashCode(), figure.m_drawnHash[(int)VisSlot.BackRight]);
         Assert.Contains("Shown, not on it: Bronze helmet, Bronze plate cuirass, Iron sword, and 1 more", Hover());
+        var rack = world.Stands[0].m_supports[0].m_supports[0];
+        Assert.True(rack.activeSelf);
         Run("set ShowLacks = Off");
         Assert.Equal(0, figure.m_drawnHash[(int)VisSlot.Helmet]);
+        Assert.False(rack.activeSelf);
     }
 
     // Saves to stand 1 what I wear, a trinket too, and hangs it there.

@@ -159,6 +159,30 @@ public sealed class OutfitterTwoGamesTests
     }
 
     [Fact]
+    public void AStandBobsGameHoldsRefusesAnnsTakeUntilTheHoldEnds()
+    {
+        Play((host, client) =>
+        {
+            client.Run("set BecomePersonal = false");
+            client.Run("set Saving = RecordsItAndHangsMyGearNow");
+            client.Run("look stand 1");
+            client.Run("key Alt+Shift+E");
+            client.Run("type Name = Bobs");
+            client.Run("click Save");
+            client.Show("4 pieces went onto it");
+            Assert.Contains("It holds 4 pieces.", host.Run("look stand 1"));
+            host.Run("key E");
+            host.Run("wait 1");
+            Assert.Contains("It holds 4 pieces.", host.Run("look stand 1"));
+            host.Run("wait 2.5");
+            host.Run("key E");
+            var held = "";
+            for (var i = 0; i < 20 && !held.Contains("It holds 3 pieces."); i++) held = host.Run("wait 0.2") + host.Run("look stand 1");
+            Assert.Contains("It holds 3 pieces.", held);
+        });
+    }
+
+    [Fact]
     public void BobsHellosAreAnsweredByTheServersPackAndFarFetchedAndWithoutThemNothingIsGranted()
     {
         Play((host, client) =>
