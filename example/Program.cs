@@ -210,7 +210,7 @@ public static class Program
     {
         world.Me.m_hovering = name.Length == 0 ? null : Thing(world, name);
         var stand = name.Length == 0 ? null : world.Me.m_hovering.GetComponent<ArmorStand>();
-        var held = stand ? $" It holds {Enumerable.Range(0, stand.m_slots.Count).Count(i => stand.GetComponent<ZNetView>().GetZDO().GetInt(i + "_item") != 0)} pieces." : "";
+        var held = stand ? $" It holds {Enumerable.Range(0, stand.m_slots.Count).Count(stand.HaveAttachment)} pieces." : "";
         return name.Length == 0 ? "You look at nothing." : $"You look at {name} ({world.Me.m_hovering.name}).{held}";
     }
 

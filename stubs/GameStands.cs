@@ -119,6 +119,8 @@ public partial class ArmorStand : MonoBehaviour
         m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetVisualItem", index, hash, item == null ? 0 : item.m_variant);
     }
 
+    public bool HaveAttachment(int index) => Record.GetInt(index + "_item") != 0;
+
     // The item a slot's records hold, or null.
     private ItemDrop.ItemData Attached(int index)
     {
