@@ -98,6 +98,18 @@ public sealed class PluginTests : IDisposable
     }
 
     [Fact]
+    public void TheDetailWindowShowsEveryKindTargetAndSkillOfTheSelectedRow()
+    {
+        foreach (var kind in new[] { "slash", "pierce", "blunt", "chop", "frost", "lightning" }) Run($"hit Wolf 2 {kind}");
+        world.Wait(0.6);
+        Run("key F11");
+        var shown = Shown.Texts();
+        Assert.Contains("Lightning", shown);
+        Assert.Contains("Wolf", shown.SkipWhile(x => x != "Targets"));
+        Assert.Contains("Swords", shown.SkipWhile(x => x != "Skills"));
+    }
+
+    [Fact]
     public void TheHostRefusesAClientsReportForATargetTheClientDidNotOwn()
     {
         const long client = 99;

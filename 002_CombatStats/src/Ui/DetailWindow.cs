@@ -53,7 +53,7 @@ internal sealed class DetailWindow : MonoBehaviour
     RectTransform picker;
     TMP_Text page, caption, empty, note;
     Row[] rows;
-    // Three columns of LinesPerColumn lines, column by column.
+    // Three columns of LinesPerColumn lines, column by column; a long list runs on into the next column.
     Line[] lines;
 
     void Awake()
@@ -260,14 +260,20 @@ internal sealed class DetailWindow : MonoBehaviour
             Section(columns[2], "Skills", row.Skills, MeterFormat.Skill);
             Section(columns[2], "Pets", row.Pets, Localization.instance.Localize);
         }
+        // Each list starts its own column while the rest still fits from there; a longer one runs on into the next.
+        var shown = new (string, string, Color)?[lines.Length];
+        for (int c = 0, at = 0; c < columns.Length; c++)
+        {
+            var start = Mathf.Max(c, (at + LinesPerColumn - 1) / LinesPerColumn) * LinesPerColumn;
+            if (start + columns.Skip(c).Sum(x => x.Count) <= lines.Length) at = start;
+            foreach (var entry in columns[c])
+                if (at < lines.Length) shown[at++] = entry;
+        }
         for (var i = 0; i < lines.Length; i++)
         {
-            var entries = columns[i / LinesPerColumn];
             var line = lines[i];
-            var index = i % LinesPerColumn;
-            Show(line.Rect.gameObject, index < entries.Count);
-            if (index >= entries.Count) continue;
-            (line.Label.text, line.Value.text, line.Label.color) = entries[index];
+            Show(line.Rect.gameObject, shown[i] != null);
+            if (shown[i] is { } entry) (line.Label.text, line.Value.text, line.Label.color) = entry;
         }
     }
 
