@@ -23,10 +23,11 @@ public static class Program
                                           an item's icon: item NAME (e.g. item Wood); LABEL #N: the N-th so labelled
           type LABEL = TEXT               type into a shown field found by its placeholder or text, or the first after a label
           drag A > B                      drag one shown element onto another (or let go over one that takes no drop)
-          wheel N [LABEL]                 turn the mouse wheel (positive is up), over LABEL if given
+          wheel N [LABEL]                 turn the mouse wheel for a frame (positive is up), the pointer over LABEL if given;
+                                          says how far the camera is, which the wheel zooms when the game gets it
           hover [LABEL]                   rest the pointer on a shown element (no label: on nothing)
           wait SECONDS                    let game time pass
-          show                            print what is on screen, the messages and an open IMGUI window
+          show                            print what is on screen (not what a list's frame hides), the messages and an open IMGUI window
           look NAME                       look at an object (stand 1, chest 2, Boar ...); look alone: at nothing
           open CHEST | close              open a chest's window (chest 1 ...), close it
           mark CHEST open|look only|keep out [mods may]   mark a chest yours and say what other players may do with it
@@ -99,7 +100,7 @@ public static class Program
 
     static BlockingCollection<string> lines;
 
-    /// <summary>The next typed line; frames run while none is there, and other players coming or leaving are told.</summary>
+    /// <summary>The next typed line; frames run while none is there, and other players coming or leaving are told. None once the host is gone.</summary>
     static string Next(World world)
     {
         if (lines == null)
@@ -112,14 +113,17 @@ public static class Program
                 lines.CompleteAdding();
             }) { IsBackground = true }.Start();
         }
-        string line;
-        while (!lines.TryTake(out line))
+        string line = null;
+        while (world.Net && !lines.TryTake(out line))
         {
             if (lines.IsCompleted) return null;
             world.Wait(Time.deltaTime);
             System.Console.Write(world.News());
         }
-        return line;
+        if (world.Net) return line;
+        // The game logged out when its host went: this session ends as quit ends it.
+        System.Console.Write(world.News() + "The host is gone: you are back at the main menu.\n");
+        return null;
     }
 
     /// <summary>Runs one command and returns what it did.</summary>
@@ -137,7 +141,7 @@ public static class Program
             case "click": world.Wait(Time.deltaTime); said = Shown.Find(rest) == null && Drawn(rest) is >= 0 and var at ? ClickDrawn(world, at) : Shown.Click(rest, false); break;
             case "rclick": world.Wait(Time.deltaTime); said = Shown.Click(rest, true); break;
             case "hover": said = Shown.Hover(rest); break;
-            case "wheel": said = Wheel(words[1], string.Join(' ', words.Skip(2))); break;
+            case "wheel": said = Wheel(world, words[1], string.Join(' ', words.Skip(2))); break;
             case "wait": world.Wait(double.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture)); return $"Waited {words[1]} s.\n";
             case "type": world.Wait(Time.deltaTime); said = Shown.Type(rest); break;
             case "drag": world.Wait(Time.deltaTime); said = Shown.Drag(rest); break;
@@ -319,12 +323,14 @@ public static class Program
     static KeyCode KeyOf(string name) => Enum.TryParse<KeyCode>(name, true, out var key) && key != KeyCode.None ? key
         : throw new ArgumentException($"Unknown key \"{name}\".");
 
-    static string Wheel(string amount, string over)
+    // The wheel turns for one frame, in which the game reads it (the camera for its zoom).
+    static string Wheel(World world, string amount, string over)
     {
         var delta = float.Parse(amount, System.Globalization.CultureInfo.InvariantCulture);
-        if (over.Length > 0) return Shown.Scroll(over, delta);
+        var said = over.Length > 0 ? Shown.Scroll(over, delta) : $"Turned the wheel by {delta}.";
         Input.mouseScrollDelta = new Vector2(0, delta);
-        return $"Turned the wheel by {delta}.";
+        world.Wait(Time.deltaTime);
+        return said + $" The camera is {UnityEngine.Object.FindObjectOfType<GameCamera>()?.m_distance ?? 0:0.#} m away.";
     }
 
     /// <summary>The line of the last IMGUI button or toggle drawn with label ([ ] marks aside), or -1.</summary>

@@ -19,14 +19,14 @@ public static class Shown
 
     public static string Plain(string text) => Markup.Replace(text ?? "", "").Trim();
 
-    /// <summary>Every shown text of the UI, in order; a button's label in brackets.</summary>
+    /// <summary>Every shown text of the UI that no mask hides, in order; a button's label in brackets.</summary>
     public static List<string> Texts()
     {
         var lines = new List<string>();
         foreach (var canvas in Roots())
             foreach (var text in canvas.GetComponentsInChildren<Component>(false).Where(IsText))
             {
-                if (MessageHud.instance && (text == MessageHud.instance.m_messageText || text == MessageHud.instance.m_messageCenterText)) continue;
+                if (MessageHud.instance && (text == MessageHud.instance.m_messageText || text == MessageHud.instance.m_messageCenterText) || Masked(text.gameObject)) continue;
                 var value = Plain(TextOf(text));
                 if (value.Length == 0) continue;
                 value = value.Replace("\n", " / ");
@@ -52,6 +52,22 @@ public static class Shown
         if (hover) text.Append("Hover: ").Append(Plain(hover.GetHoverText()).Replace("\n", " / ")).Append('\n');
         if (GUI.Drawn.Count > 0) text.Append("Window:\n").Append(string.Concat(GUI.Drawn.Select(x => "  " + x + "\n")));
         return text.ToString();
+    }
+
+    /// <summary>The middle of a shown element on the screen.</summary>
+    static Vector3 Middle(GameObject go)
+    {
+        var corners = new Vector3[4];
+        (go.transform as RectTransform)?.GetWorldCorners(corners);
+        return (corners[0] + corners[2]) * 0.5f;
+    }
+
+    /// <summary>Whether a mask above the element (a list's viewport) hides it, its middle lying outside the mask.</summary>
+    static bool Masked(GameObject go)
+    {
+        for (var t = go.transform.parent; t != null; t = t.parent)
+            if (t.GetComponent<RectMask2D>() && !RectTransformUtility.RectangleContainsScreenPoint((RectTransform)t, Middle(go))) return true;
+        return false;
     }
 
     static IEnumerable<Canvas> Roots() =>
@@ -220,16 +236,17 @@ public static class Shown
         foreach (var go in left.Except(came)) foreach (var x in go.GetComponents<Component>().OfType<IPointerExitHandler>().ToList()) x.OnPointerExit(Pointer(PointerEventData.InputButton.Left, to));
         foreach (var go in came.Except(left)) foreach (var x in go.GetComponents<Component>().OfType<IPointerEnterHandler>().ToList()) x.OnPointerEnter(Pointer(PointerEventData.InputButton.Left, to));
         over = to;
+        Input.mousePosition = to ? Middle(to) : new Vector3(-1, -1);
         return label.Length == 0 ? "The pointer rests on nothing." : $"The pointer rests on \"{label}\".";
     }
 
+    /// <summary>The pointer moves onto a shown element and the wheel turns there: the element's scroll handler is told.</summary>
     public static string Scroll(string label, float delta)
     {
-        var go = Find(label) ?? throw new ArgumentException($"Nothing shown is labelled \"{label}\".");
-        var handler = Handler<IScrollHandler>(go) ?? throw new ArgumentException($"\"{label}\" does not scroll.");
-        var data = Pointer(PointerEventData.InputButton.Left, go);
+        Hover(label);
+        var data = Pointer(PointerEventData.InputButton.Left, over);
         data.scrollDelta = new Vector2(0, delta);
-        handler.OnScroll(data);
+        Handler<IScrollHandler>(over)?.OnScroll(data);
         return $"Scrolled \"{label}\" by {delta}.";
     }
 }

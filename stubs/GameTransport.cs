@@ -2,7 +2,7 @@
 // ZSocket carries length-prefixed ZPackages, read by a background thread into a queue; a ZRpc on a
 // socket packs each call (method and typed parameters) and ZNet.Update delivers the calls that came
 // in on the main thread each frame. ZNet hosts (Listen) or joins (Connect), and both ends swap
-// PeerInfo (uid, world, character) before each adds the other as a peer.
+// PeerInfo (uid, world, character) before each adds the other as a peer. A game that loses its host leaves the world.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -247,6 +247,8 @@ public partial class ZNet
             {
                 peer.m_rpc.GetSocket().Close();
                 RemovePeer(peer);
+                // A game that loses its host is logged out to the main menu: the world, with its network, goes.
+                if (peer.m_server) { Destroy(gameObject); return; }
             }
         ZDOMan.instance?.Update();
     }

@@ -1,5 +1,5 @@
 // Stand-in for the game's input and interface classes (global namespace): the ZInput wrapper and
-// ZCursor over UnityEngine.Input/Cursor, the pause Menu, GameCamera's mouse capture, Console,
+// ZCursor over UnityEngine.Input/Cursor, the pause Menu, GameCamera's mouse capture and zoom, Console,
 // TextInput, Chat, Localization, and the InventoryGui and Hud objects that sit under a Canvas.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -47,10 +47,16 @@ public partial class Menu : MonoBehaviour
     }
 }
 
-// Keeps the cursor locked for the camera while nothing asks for it.
+// Keeps the cursor locked for the camera while nothing asks for it; reads the wheel each frame for its zoom.
 public partial class GameCamera : MonoBehaviour
 {
-    private void Update() => UpdateMouseCapture();
+    public float m_distance = 4f, m_minDistance = 1f, m_maxDistance = 10f;
+
+    private void Update()
+    {
+        UpdateMouseCapture();
+        m_distance = Mathf.Clamp(m_distance - ZInput.GetMouseScrollWheel(), m_minDistance, m_maxDistance);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateMouseCapture()

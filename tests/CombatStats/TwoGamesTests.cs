@@ -36,4 +36,19 @@ public sealed class TwoGamesTests
         Assert.DoesNotContain("Exception", host.Output + client.Output);
         Assert.True(File.Exists(Path.Combine(client.Folder, "combat-stats-state", $"world-{World.WorldId}-player-8.dat")));
     }
+
+    [Fact]
+    public void AJoiningGameThatLosesItsHostLeavesTheWorldWithItsHistorySaved()
+    {
+        var port = FreePort();
+        using var host = new GameProcess("--host", port, "Hosting the world");
+        using var client = new GameProcess("--join", port, "Ann (player 7) is here");
+        client.Run("hit Wolf 10");
+        client.Show("Wolf | Active");
+
+        Assert.Equal(0, host.Quit());
+        Assert.Contains("The host is gone", client.Until("Left the world.", 0));
+        Assert.True(File.Exists(Path.Combine(client.Folder, "combat-stats-state", $"world-{World.WorldId}-player-8.dat")));
+        Assert.DoesNotContain("Exception", client.Output);
+    }
 }
