@@ -34,6 +34,8 @@ public sealed class World
     readonly Stopwatch clock = Stopwatch.StartNew();
     readonly Dictionary<long, string> met = new();
     double shown;
+    // The character's file, where the game's player profile keeps the player's custom data between runs.
+    string profile;
 
     // The item catalogue: prefab, $item_ token, shown name, type, stack size, food health/stamina/eitr.
     static readonly (string Prefab, string Token, string Name, ItemType Type, int Stack, float Health, float Stamina, float Eitr)[] Items =
@@ -97,6 +99,12 @@ public sealed class World
         world.Me = ZNetScene.instance.Spawn("Player", server ? Vector3.zero : new Vector3(2, 0, 0)).GetComponent<Player>();
         world.Me.SetPlayerID(playerId, playerName);
         Player.m_localPlayer = world.Me;
+        world.profile = Path.Combine(folder, "characters", playerName.ToLowerInvariant() + ".fch");
+        if (File.Exists(world.profile))
+        {
+            ZPackage saved = new(File.ReadAllBytes(world.profile));
+            for (var i = saved.ReadInt(); i > 0; i--) world.Me.m_customData[saved.ReadString()] = saved.ReadString();
+        }
         foreach (var (name, count) in new[] { ("SwordIron", 1), ("ShieldWood", 1), ("HelmetBronze", 1), ("ArmorBronzeChest", 1), ("Torch", 1),
                      ("Hammer", 1), ("CookedMeat", 5), ("Honey", 10), ("Wood", 20) })
             world.Me.GetInventory().AddItem(NewItem(name, count));
@@ -141,8 +149,8 @@ public sealed class World
             var icon = Sprite.Create(new Texture2D(8, 8, TextureFormat.RGBA32, false), new Rect(0, 0, 8, 8), Vector2.zero);
             icon.name = name;
             go.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons = [icon];
-            // Worn and held items hang on the body (and a stand) by their attach point.
-            if (go.GetComponent<ItemDrop>().m_itemData.IsEquipable()) new GameObject("attach").transform.SetParent(go.transform, false);
+            // Worn and held items hang on the body (and a stand) by their attach point; the utility piece has no model to hang.
+            if (go.GetComponent<ItemDrop>().m_itemData.IsEquipable() && type != ItemType.Utility) new GameObject("attach").transform.SetParent(go.transform, false);
             db.m_items.Add(go);
             Localization.instance.AddWord("item_" + token, name);
         }
@@ -369,9 +377,17 @@ public sealed class World
         return hit;
     }
 
-    /// <summary>Leaves the world as the game does (the network goes, a frame runs), then quits.</summary>
+    /// <summary>Leaves the world as the game does (the character's custom data saved, the network goes, a frame runs), then quits.</summary>
     public void Quit()
     {
+        if (Me)
+        {
+            ZPackage character = new();
+            character.Write(Me.m_customData.Count);
+            foreach (var (key, value) in Me.m_customData) { character.Write(key); character.Write(value); }
+            Directory.CreateDirectory(Path.GetDirectoryName(profile));
+            File.WriteAllBytes(profile, character.GetArray());
+        }
         if (Net) Object.Destroy(Net.gameObject);
         FrameLoop.Frame();
         FrameLoop.Quit();

@@ -163,8 +163,9 @@ public partial class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TakeInput() => !IsDead() && !Typing();
 
+    // A window of a mod that blocks the game's input (the modding library's GUIManager.BlockInput) takes it as a typed-in window does.
     internal static bool Typing() => Console.IsVisible() || TextInput.IsVisible() || Menu.IsVisible()
-        || Chat.instance && Chat.instance.HasFocus();
+        || Chat.instance && Chat.instance.HasFocus() || Jotunn.Managers.GUIManager.IsInputBlocked;
 
     // A player stays in the world when it dies; its effects end.
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -28,7 +28,7 @@ public static partial class ZCursor
     public static void Show() => Cursor.visible = true;
 }
 
-// Esc opens and closes the pause menu; m_root, when given, is shown while it is open.
+// Esc opens and closes the pause menu, unless a mod's window blocks the game's input; m_root, when given, is shown while it is open.
 public partial class Menu : MonoBehaviour
 {
     public static Menu instance;
@@ -41,7 +41,7 @@ public partial class Menu : MonoBehaviour
 
     private void Update()
     {
-        if (!ZInput.GetKeyDown(KeyCode.Escape)) return;
+        if (!ZInput.GetKeyDown(KeyCode.Escape) || Jotunn.Managers.GUIManager.IsInputBlocked) return;
         m_visible = !m_visible;
         if (m_root) m_root.SetActive(m_visible);
     }

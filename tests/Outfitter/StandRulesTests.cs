@@ -28,6 +28,7 @@ public sealed class StandRulesTests : IDisposable
         Item("ChestBare", ItemType.Chest, false);
         Item("HelmetBare", ItemType.Helmet, false);
         Item("BeltBare", ItemType.Utility, false);
+        Item("BeltHung", ItemType.Utility, true);   // and a belt with one
         Item("SwordOnBack", ItemType.OneHandedWeapon, true).m_itemData.m_shared.m_attachOverride = ItemType.Shield;
         stand = GameStand.Of(world.Stands[0]);
         me = new PlayerWearer(world.Me);
@@ -132,10 +133,10 @@ public sealed class StandRulesTests : IDisposable
         // A utility with a model hangs in the game's own slot.
         stand.Clear(4);
         Assert.False(stand.Has(4));
-        Hung(4, "BeltStrength");
+        Hung(4, "BeltHung");
         Assert.NotEqual(0, stand.Record.GetInt("4_item"));
         Assert.False(StandStorage.Has(stand.Record, StandStorage.UtilityKey));
-        Assert.Equal("$item_belt_strength", stand.Read(4).m_shared.m_name);
+        Assert.Equal("$item_belthung", stand.Read(4).m_shared.m_name);
 
         // Stored data that is not what its key holds, or has bytes to spare, is refused and kept.
         var record = stand.Record;

@@ -383,6 +383,18 @@ public sealed class StandTests : IDisposable
         Assert.Contains("Stored trinket: Bronze trinket (no model)", Hover());
     }
 
+    [Fact]
+    public void AUtilityPieceWithNoModelIsShownAsLackingThenStoredOnTheStand()
+    {
+        Run("give BeltStrength");
+        Run("equip BeltStrength");
+        Save(1, "Kit");
+        Assert.Contains("Shown, not on it:", Hover());
+        Run("key Alt+E");
+        Assert.Contains("Stored utility: Megingjord (no model)", Hover());
+        Assert.Empty(FrameLoop.Errors);
+    }
+
     static string Ground() => string.Join(", ", UnityEngine.Object.FindObjectsOfType<ItemDrop>().Select(x => x.m_itemData.m_dropPrefab.name).OrderBy(x => x));
 
     [Fact]

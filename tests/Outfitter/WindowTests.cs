@@ -269,6 +269,18 @@ public sealed class WindowTests : IDisposable
     }
 
     [Fact]
+    public void LoadoutsKeptWithTheCharacterAreThereInTheNextRun()
+    {
+        Save("Save new", "Kit");
+        world.Quit();
+        var next = World.Build(BepInEx.Paths.BepInExRootPath);
+        next.LoadPlugins();
+        Program.Run(next, "key F4");
+        Assert.Contains("[Kit / worn]", Screen);
+        next.Quit();
+    }
+
+    [Fact]
     public void TheStoreRefusesPastItsLimitWithTheReason()
     {
         var many = Enumerable.Range(0, Store.MaxLoadouts - 1).Select(i => new Loadout { Id = Store.NewId(), Name = "L" + i });

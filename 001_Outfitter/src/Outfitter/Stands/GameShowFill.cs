@@ -24,7 +24,7 @@ namespace Outfitter.Stands {
                     LoadoutItem item = piece.Value;
                     ItemDrop.ItemData template = Codes.Template(item.Prefab);
                     if (place >= shown.Stand.m_slots.Count || template == null
-                        || place == shown.Counted.UtilityPlace && !GameStand.HasAttachPoint(template.m_dropPrefab)) {
+                        || place == shown.Counted.UtilityPlace && !GameStand.HasAttachPoint(ObjectDB.instance.GetItemPrefab(item.Prefab))) {
                         continue;
                     }
                     int at = (int)shown.Stand.m_slots[place].m_slot;

@@ -466,7 +466,7 @@ namespace Outfitter.Window
             pasteCode = Make(p, "Paste code", 434f, 644f, 140f, "pasting a share code", () =>
             {
                 Loadout read = Codes.Read(GUIUtility.systemCopyBuffer, out string why);
-                Loadout saved = Apply(read, why ?? "The clipboard holds no share code.");
+                Loadout saved = Apply(read, why != null ? "That code can't be pasted: " + why + "." : "The clipboard holds no share code.");
                 if (saved != null)
                 {
                     Select(saved.Id);
