@@ -31,6 +31,8 @@ public static class Program
           look NAME                       look at an object (stand 1, chest 2, Boar ...); look alone: at nothing
           open CHEST | close              open a chest's window (chest 1 ...), close it
           mark CHEST open|look only|keep out [mods may]   mark a chest yours and say what other players may do with it
+          reserve CHEST                   reserve a chest: the chest library's jobs leave it alone unless allowed
+          setup CHEST = TEXT              write a chest's setup note (e.g. setup chest 2 = picks1|+i:$item_wood)
           give ITEM [N]                   put N of an item (Wood, $item_wood or Wood's shown name) into your inventory
           equip ITEM                      equip an item you carry
           console TEXT                    run a console command and print what it says
@@ -153,6 +155,8 @@ public static class Program
                 said = "Closed the chest's window.";
                 break;
             case "mark": said = Mark(world, rest); break;
+            case "reserve": said = Reserve(world, rest); break;
+            case "setup": said = Setup(world, rest); break;
             case "give":
                 var count = 1;
                 var counted = words.Length > 2 && int.TryParse(words[^1], out count);
@@ -210,6 +214,8 @@ public static class Program
         return Creature(world, name).gameObject;
     }
 
+    static Container Chest(World world, string name) => Thing(world, name).GetComponent<Container>() ?? throw new ArgumentException($"{name} is no chest.");
+
     static string Look(World world, string name)
     {
         world.Me.m_hovering = name.Length == 0 ? null : Thing(world, name);
@@ -221,7 +227,7 @@ public static class Program
     // As the game opens a chest: at once when this game has it, else it asks the chest's owner.
     static string Open(World world, string name)
     {
-        var chest = Thing(world, name).GetComponent<Container>() ?? throw new ArgumentException($"{name} is no chest.");
+        var chest = Chest(world, name);
         if (chest.IsOwner()) InventoryGui.instance.Show(chest);
         else
         {
@@ -243,7 +249,7 @@ public static class Program
         var choice = Array.FindIndex(choices, x => text.EndsWith(" " + x, StringComparison.OrdinalIgnoreCase));
         if (choice < 0) throw new ArgumentException("Write mark CHEST open|look only|keep out [mods may].");
         var name = text[..^(choices[choice].Length + 1)].Trim();
-        var view = (Thing(world, name).GetComponent<Container>() ?? throw new ArgumentException($"{name} is no chest.")).GetComponent<ZNetView>();
+        var view = Chest(world, name).GetComponent<ZNetView>();
         if (!view.IsOwner()) return $"{name} is in another game's hands; open it first.";
         var zdo = view.GetZDO();
         zdo.Set("modprojects.drarevex.mine".GetStableHashCode(), world.Me.GetPlayerID());
@@ -251,6 +257,24 @@ public static class Program
         zdo.Set("modprojects.drarevex.mineaccess", choice | (mods ? 4 : 0));
         ZDOMan.instance.ForceSendZDO(zdo.m_uid);
         return $"Marked {name} yours: others {choices[choice]}{(mods ? ", mods may reach it" : "")}.";
+    }
+
+    // As the maker's other chest mods do: the chest's record says it is reserved, or holds its setup note.
+    static string Reserve(World world, string name)
+    {
+        var view = Chest(world, name).GetComponent<ZNetView>();
+        if (!view.IsOwner()) return $"{name} is in another game's hands; open it first.";
+        view.GetZDO().Set(DrareVex.Chests.ChestReserve.Key.GetStableHashCode(), true);
+        ZDOMan.instance.ForceSendZDO(view.GetZDO().m_uid);
+        return $"Reserved {name}.";
+    }
+
+    static string Setup(World world, string text)
+    {
+        var parts = text.Split('=', 2, StringSplitOptions.TrimEntries);
+        if (parts.Length != 2) throw new ArgumentException("Write setup CHEST = TEXT.");
+        return DrareVex.Chests.ChestSetup.Write(Chest(world, parts[0]), parts[1]) ? $"Set {parts[0]} up: {parts[1]}"
+            : $"{parts[0]} is in another game's hands (open it first), or the note is too long.";
     }
 
     static string Equip(World world, string name)
@@ -269,10 +293,12 @@ public static class Program
         return $"Ran \"{text}\"." + string.Concat(world.Terminal.m_chatBuffer.Skip(from).Select(x => "\n  " + x));
     }
 
-    // As the game destroys a piece (WearNTear.Destroy); what it dropped is what lies on the ground since.
+    // As the player removes a piece: a chest is asked whether it may go, then the game destroys it (WearNTear.Destroy);
+    // what it dropped is what lies on the ground since.
     static string Destroy(World world, string name)
     {
         var piece = Thing(world, name).GetComponent<WearNTear>() ?? throw new ArgumentException($"{name} is no built piece.");
+        if (piece.GetComponent<Container>() is { } chest && !chest.CanBeRemoved()) return $"{name} can't be removed now.";
         var before = UnityEngine.Object.FindObjectsOfType<ItemDrop>().ToHashSet();
         piece.Destroy();
         world.Wait(Time.deltaTime);

@@ -177,6 +177,7 @@ public sealed class World
         FrameLoop.Asset(prefab);
         prefab.AddComponent<ZNetView>();
         prefab.AddComponent<Piece>();
+        prefab.AddComponent<WearNTear>();
         prefab.AddComponent<Container>().m_name = "$piece_chestwood";
         ZNetScene.instance.AddPrefab(prefab);
     }

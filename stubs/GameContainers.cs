@@ -158,7 +158,8 @@ public partial class Ship : MonoBehaviour
 // reads it again when it changed. Another game asks the owner to open, take all or stack; the owner
 // hands the chest over when it isn't in use and the asker may open it, and answers. Every two seconds
 // the server gives a chest nobody has to the game of the nearest player near it (or granted it by Far
-// Fetched, ServerModules.cs), and takes one back from a client whose player went far from it.
+// Fetched, ServerModules.cs), and takes one back from a client whose player went far from it. A
+// destroyed chest drops what it held.
 public partial class Container : MonoBehaviour
 {
     public enum PrivacySetting { Private, Public }
@@ -177,6 +178,7 @@ public partial class Container : MonoBehaviour
         m_nview = GetComponentInParent<ZNetView>();
         m_inventory = new Inventory(m_name, null, m_width, m_height);
         m_inventory.m_onChanged += Save;
+        if (TryGetComponent(out WearNTear wear)) wear.m_onDestroyed += OnDestroyed;
         if (!m_nview) return;
         m_nview.Register("RPC_RequestOpen", (uid, args) => RPC_RequestOpen(uid, (long)args[0]));
         m_nview.Register("RPC_RequestTakeAll", (uid, args) => RPC_RequestTakeAll(uid, (long)args[0]));
@@ -185,6 +187,12 @@ public partial class Container : MonoBehaviour
         m_nview.Register("RPC_TakeAllResponse", (uid, args) => RPC_TakeAllResponse(uid, (bool)args[0]));
         m_nview.Register("RPC_StackResponse", (uid, args) => RPC_StackResponse(uid, (bool)args[0]));
         Load();
+    }
+
+    // A destroyed chest leaves what it held on the ground.
+    private void OnDestroyed()
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToList()) ItemDrop.DropItem(item, item.m_stack, transform.position, Quaternion.identity);
     }
 
     // Picks up what another game wrote; on the server, also the ownership round.
