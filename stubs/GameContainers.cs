@@ -1,6 +1,7 @@
 // Stand-in for the game's chests and what stands around them (global namespace): Container with its
 // inventory kept in its ZDO and the owner's answers to other games' open, take-all and stack
-// requests, the server's ownership round for chests, Piece's creator, wards (PrivateArea), biomes
+// requests, the server's ownership round for chests (a Far Fetched grant counts only within the near
+// zones, where it puts the granted game first), Piece's creator, wards (PrivateArea), biomes
 // (Heightmap.Biome), TombStone, Vagon, Ship with who is aboard, Incinerator, zones (ZoneSystem),
 // dropping a stack (ItemDrop.DropItem), the chest window's part of InventoryGui and InventoryGrid,
 // and the ZNet, ZNetView, ZDO, ZDOMan and Player members the chest library reads.
@@ -157,9 +158,9 @@ public partial class Ship : MonoBehaviour
 // A chest. Its inventory lives in its ZDO: the owning game writes it on every change, and every game
 // reads it again when it changed. Another game asks the owner to open, take all or stack; the owner
 // hands the chest over when it isn't in use and the asker may open it, and answers. Every two seconds
-// the server gives a chest nobody has to the game of the nearest player near it (or granted it by Far
-// Fetched, ServerModules.cs), and takes one back from a client whose player went far from it. A
-// destroyed chest drops what it held.
+// the server gives a chest nobody has to the game of a player whose near zones hold it, one whose Far
+// Fetched grant (ServerModules.cs) reaches it first, then the nearest, and takes one back from a client
+// whose player went far from it. A destroyed chest drops what it held.
 public partial class Container : MonoBehaviour
 {
     public enum PrivacySetting { Private, Public }
@@ -203,9 +204,9 @@ public partial class Container : MonoBehaviour
         if (round == m_round || !ZNet.instance || !ZNet.instance.IsServer() || !m_nview || !m_nview.IsValid()) return;
         m_round = round;
         ZDO zdo = m_nview.GetZDO();
-        List<Player> near = Player.GetAllPlayers().Where(player => GameOf(player) != 0L && (ZoneSystem.Near(player.transform.position, transform.position)
-                || Vector3.Distance(player.transform.position, transform.position) <= ServerModules.GrantedTo(GameOf(player))))
-            .OrderBy(player => Vector3.Distance(player.transform.position, transform.position)).ToList();
+        List<Player> near = Player.GetAllPlayers().Where(player => GameOf(player) != 0L && ZoneSystem.Near(player.transform.position, transform.position))
+            .OrderBy(player => Vector3.Distance(player.transform.position, transform.position) > ServerModules.GrantedTo(GameOf(player)))
+            .ThenBy(player => Vector3.Distance(player.transform.position, transform.position)).ToList();
         if (zdo.GetOwner() == 0L && near.Count > 0) zdo.SetOwner(GameOf(near[0]));
         else if (zdo.GetOwner() != ZNet.GetUID() && Player.GetAllPlayers().Exists(player => GameOf(player) == zdo.GetOwner())
             && !near.Exists(player => GameOf(player) == zdo.GetOwner())) zdo.SetOwner(0L);

@@ -1,7 +1,8 @@
 // Stand-in for the server-side modules the chest library greets (global namespace): the server pack,
 // which answers each hello with what it runs, and its Far Fetched module, also greeted on its own when
 // the pack lacks it, which grants a player's game the chests within a distance. The host adds this to
-// the hosting game; the ownership round (GameContainers.cs) hands out what was granted.
+// the hosting game; the ownership round (GameContainers.cs) counts a grant only within the near zones,
+// where it puts the granted game first.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -86,39 +86,23 @@ public sealed class OutfitterTwoGamesTests
         });
     }
 
-    // Ann takes Bob's club out of chest 2: the one left lies 200 m away, in chest 4.
-    static void ClubOnlyInTheFarChest(GameProcess host, GameProcess client)
-    {
-        SaveWithItemLeftIn(client, "Club", "Club", "chest 2", "4,0");
-        host.Run("open chest 2");
-        host.Run("click chest cell 4,0");
-        host.Run("click inventory cell 1,1");
-        host.Run("close");
-    }
-
     [Fact]
     public void AChestBeyondTheHostsHandOutIsClaimedFarOnlyWhileTheSettingAllows()
     {
         Play((host, client) =>
         {
-            ClubOnlyInTheFarChest(host, client);
+            // Ann takes Bob's club out of chest 2: the one left lies 200 m away, in chest 4.
+            SaveWithItemLeftIn(client, "Club", "Club", "chest 2", "4,0");
+            host.Run("open chest 2");
+            host.Run("click chest cell 4,0");
+            host.Run("click inventory cell 1,1");
+            host.Run("close");
             client.Run("set Chests (every mod).Range = 250");
             client.Run("set ClaimFarChests = false");
             Assert.Contains("Club on: 1 missing (Club: none nearby).", Equip(client, "Club", "Club on"));
             client.Run("set ClaimFarChests = true");
             Assert.Contains("Club on: 1 from chests.", Equip(client, "Club", "Club on: 1 from"));
         });
-    }
-
-    [Fact]
-    public void AFarClaimedChestThatFarFetchedLeavesWithBobsGameIsUsed()
-    {
-        Play((host, client) =>
-        {
-            ClubOnlyInTheFarChest(host, client);
-            client.Run("set Chests (every mod).Range = 210");
-            Assert.Contains("Club on: 1 from chests", Equip(client, "Club", "Club on"));
-        }, "--far-fetched", "250");
     }
 
     [Fact]

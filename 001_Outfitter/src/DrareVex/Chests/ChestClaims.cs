@@ -181,10 +181,9 @@ internal static class ChestClaims
     /// <summary>On a client, a chest the server hands to nobody near this player.</summary>
     internal static bool BeyondHandOut(Container chest) => !Hosting() && !InHandOut(chest) && !ServerReach.Covers(chest, false);
 
-    // A far-claimed chest stays this game's once it has lain within hand-out, or no round has taken it back, that long.
     internal static bool KeptWithHim(Container chest) =>
-        ServerReach.SteadilyCovers(chest) || Far.TryGetValue(chest, out FarClaim far) && (!float.IsNaN(far.NearSince)
-        && Clock() - far.NearSince >= ServerReach.SteadyFor + PingSeconds() || Clock() - far.ClaimedAt >= ServerReach.SteadyFor + PingSeconds());
+        ServerReach.SteadilyCovers(chest) || Far.TryGetValue(chest, out FarClaim far) && !float.IsNaN(far.NearSince)
+        && Clock() - far.NearSince >= ServerReach.SteadyFor + PingSeconds();
 
     internal static bool NeedsFarClaim(Container chest)
     {
@@ -339,14 +338,13 @@ internal static class ChestClaims
 
             if (!Far.TryGetValue(chest, out FarClaim far))
             {
-                Far[chest] = far = new FarClaim();
+                Far[chest] = new FarClaim();
             }
             else if (owner == 0L)
             {
                 far.RoundAt = now; // the server took it back: a round
             }
 
-            far.ClaimedAt = now;
             view.ClaimOwnership();
             return MayChange(chest) ? State.Held : State.Far;
         }
@@ -498,6 +496,5 @@ internal static class ChestClaims
     {
         internal float RoundAt = float.NegativeInfinity; // when the server last took it back
         internal float NearSince = float.NaN;            // since when it has lain within hand-out
-        internal float ClaimedAt;                         // when this game last claimed it
     }
 }
