@@ -147,7 +147,7 @@ namespace DrareVex.ItemMarks
                 ZLog.LogWarning("[CyvaRo Mods item marks] " + Path.GetFileName(otherFile) + " couldn't be read, so it wasn't taken in: " + problem.Message);
                 return -1;
             }
-            int added = 0;
+            List<string> added = new List<string>();
             foreach (string line in read)
             {
                 string name = line.Trim();
@@ -155,19 +155,20 @@ namespace DrareVex.ItemMarks
                 {
                     if (names.Add(name))
                     {
-                        added++;
+                        added.Add(name);
                     }
                 }
             }
             imported.Add(source);
             if (!Save())
             {
-                // The flag was added a moment ago; left on a list that could not be
-                // written, the names read just now would never be offered in again.
+                // The flag and the names were added a moment ago; left on a list that could not
+                // be written, the names read just now would never be offered in again.
                 imported.Remove(source);
+                names.ExceptWith(added);
                 return -1;
             }
-            return added;
+            return added.Count;
         }
 
         internal bool Imported(string source)

@@ -163,9 +163,10 @@ namespace Outfitter.Equip
         {
             ItemDrop.ItemData best = null;
             foreach (Use owned in want.Have)
+                if (EquipPlanner.WornNow(input, owned.Item) == want.Worn) return owned.Item;
+            foreach (Use owned in want.Have)
             {
                 ItemDrop.ItemData stack = owned.Item;
-                if (EquipPlanner.WornNow(input, stack) == want.Worn) return stack;
                 foreach (LoadoutItem li in want.Items)
                     if (li.Worn != WornAs.None && Places.CellFor(li, input.Grid, out int x, out int y)
                         && stack.m_gridPos.x == x && stack.m_gridPos.y == y) return stack;

@@ -827,6 +827,7 @@ internal static class StandJob
 	/// <summary>Puts the stand's gear and the lent pieces back after a cancelled equip, and says what stayed.</summary>
 	private static void Restore(Job current, IStand stand, IWearer wearer, List<IStand> goBack, StandClaimResult held)
 	{
+		if (job != current) { return; }
 		bool answered = held.Held.Contains(stand);
 		bool mayUse = answered && StillMayUse(stand);
 		bool free = mayUse && !StandPersonal.Blocks(stand);

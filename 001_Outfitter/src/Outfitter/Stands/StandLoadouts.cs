@@ -47,7 +47,7 @@ namespace Outfitter.Stands
             {
                 return null;
             }
-            string key = mark.Id + '|' + mark.By + '|' + mark.Name + '|' + mark.Code;
+            string key = mark.Id + '|' + mark.By + '|' + mark.ByName + '|' + mark.Name + '|' + mark.Code;
             if (!Read.TryGetValue(key, out Loadout loadout))
             {
                 loadout = FromCode(mark.Code);

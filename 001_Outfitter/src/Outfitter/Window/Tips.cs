@@ -111,6 +111,7 @@ namespace Outfitter.Window
         /// <summary>Asked again at once: after Forget() the next button holds the	pointer already and sends no Enter of its own.</summary>
         internal static void Clicked(Tip tip)
         {
+            if (resting == null && tip.Over) Rest(tip);
             if (resting == tip) nextAsk = 0f;
         }
 
