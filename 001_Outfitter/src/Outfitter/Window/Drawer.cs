@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using ItemMarks = DrareVex.ItemMarks.Favorites;
+using Favorites = DrareVex.ItemMarks.Favorites;
 using Catalogue = DrareVex.Catalogue;
 using DrareVex.Chests;
 using Jotunn.Managers;
@@ -81,7 +81,7 @@ namespace Outfitter.Window
 		private static object viewFor;
 		internal static bool Shown => panel != null && panel.activeSelf;
 
-		private static readonly Func<string, bool> Favourite = name => ItemMarks.List.Has(name);
+		private static readonly Func<string, bool> Favourite = name => Favorites.List.Has(name);
 		private static readonly string PlainHex = ColorUtility.ToHtmlStringRGB(Ui.Plain);
 		private static readonly string QuietHex = ColorUtility.ToHtmlStringRGB(Ui.Quiet);
 
@@ -334,7 +334,7 @@ namespace Outfitter.Window
 			{
 				renderDue = true;
 			}
-			else if (sortShownId == "count" && CountsChanged(before, survey))
+			else if (sortShownId == DrawerItems.CountSort && CountsChanged(before, survey))
 			{
 				renderDue = true;
 			}

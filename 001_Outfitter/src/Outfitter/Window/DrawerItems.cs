@@ -54,21 +54,21 @@ namespace Outfitter.Window
       DrawerSurvey survey = new DrawerSurvey { Carried = carried != null };
       Dictionary<(string, int), DrawerKind> byKind = new Dictionary<(string, int), DrawerKind>();
       if (chests != null)
-        foreach (DrawerChest pair in chests)
-          if (pair?.Items != null)
+        foreach (DrawerChest chest in chests)
+          if (chest?.Items != null)
           {
             survey.Chests++;
             Dictionary<(string, int), (ItemDrop.ItemData, int)> kept = null;
-            foreach (ItemDrop.ItemData item in pair.Items)
-              if (Usable(item) && item.m_worldLevel >= worldLevel && (pair.Gives == null || pair.Gives(item)))
+            foreach (ItemDrop.ItemData item in chest.Items)
+              if (Usable(item) && item.m_worldLevel >= worldLevel && (chest.Gives == null || chest.Gives(item)))
               {
                 if (leaveOne && item.m_shared.m_maxStackSize > 1)
                 {
                   // The one that stays is kept out of the count.
-                  string kindKey = Outfitter.Loadouts.Capture.PrefabOf(item);
-                  if (!string.IsNullOrEmpty(kindKey))
+                  string prefab = Outfitter.Loadouts.Capture.PrefabOf(item);
+                  if (!string.IsNullOrEmpty(prefab))
                   {
-                    var id = (kindKey, Math.Max(1, item.m_quality));
+                    var id = (prefab, Math.Max(1, item.m_quality));
                     kept = kept ?? new Dictionary<(string, int), (ItemDrop.ItemData, int)>();
                     kept[id] = kept.TryGetValue(id, out var seen) ? (seen.Item1, seen.Item2 + item.m_stack) : (item, item.m_stack);
                   }

@@ -207,7 +207,7 @@ namespace Outfitter.Window
                 return;
             loadoutId = id;
             cell = at;
-            nextNearby = 0f; // REASON: a food slot reopened asks what is near again, not what it asked when it was last open.
+            nextNearby = 0f; // a food slot reopened asks what is near again, not what it asked when it was last open.
             Redraw();
             if (!panel.activeSelf)
                 panel.SetActive(true);
@@ -279,10 +279,10 @@ namespace Outfitter.Window
             {
                 if (!int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int number))
                 {
-                    Redraw(); // REASON: the box may still hold the garbage; the rule must come back unchanged.
+                    Redraw(); // the box may still hold the garbage; the rule must come back unchanged.
                     return;
                 }
-                value = Mathf.Clamp(number, 0, 9999);
+                value = Mathf.Clamp(number, 0, FoodRule.MaxStat);
             }
             Edit(rule =>
             {
@@ -290,7 +290,7 @@ namespace Outfitter.Window
                 FoodRange range = rule.RangeOf(StatAt[stat]);
                 range = from ? new FoodRange(value, range.To) : new FoodRange(range.From, value);
                 rule.SetRange(StatAt[stat], range);
-                // REASON: the first range a food rule is ever given aims its preference
+                // the first range a food rule is ever given aims its preference
                 // at that stat, so "Prefer = Most" without also picking a stat says what
                 // the next read means instead of silently meaning all three.
                 if (wasEmpty && range.Given && rule.Mode == FoodMode.ByStats && rule.Of == FoodStat.All)
@@ -317,10 +317,10 @@ namespace Outfitter.Window
             if (now >= nextNearby)
             {
                 nextNearby = now + NearbyEvery;
-                HashSet<string> at = NearbyFoods();
-                if (!at.SetEquals(nearby))
+                HashSet<string> nearNow = NearbyFoods();
+                if (!nearNow.SetEquals(nearby))
                 {
-                    nearby = at;
+                    nearby = nearNow;
                     Redraw();
                 }
             }
@@ -329,7 +329,7 @@ namespace Outfitter.Window
             FoodRule rule = item?.Food;
             if (rule == null)
             {
-                Done?.Invoke(); // REASON: the slot is not there any more (undone, or its loadout was switched away) -> the panel closes.
+                Done?.Invoke(); // the slot is not there any more (undone, or its loadout was switched away) -> the panel closes.
                 return;
             }
             editing = rule;
@@ -431,7 +431,7 @@ namespace Outfitter.Window
                 ? "by biome"
                 : "by " + SortNames[sortBy] + ", " + (leastFirst ? "the least" : "the most") + " first";
             listHint.text = (pooling
-                    ? $"Tick the foods it may take ({rule.Foods.Count} ticked, {64} at most). "
+                    ? $"Tick the foods it may take ({rule.Foods.Count} ticked, {FoodRule.MaxFoods} at most). "
                     : $"{fits} of these {shown} meet the ranges (green). ")
                 + "Listed: foods you have nearby or know the recipe of, " + ordering + ".";
         }
@@ -544,7 +544,7 @@ namespace Outfitter.Window
             row.Tick.onValueChanged.AddListener(on => Module.Guard("ticking a food", () => Edit(rule =>
             {
                 rule.Foods.Remove(key);
-                if (on && rule.Foods.Count < 64)
+                if (on && rule.Foods.Count < FoodRule.MaxFoods)
                     rule.Foods.Add(key);
             })));
             DrawerUi.Icon(go.transform, food.GetIcon(), 36f, 2f, 30f);

@@ -110,10 +110,10 @@ namespace Outfitter.Window
                     bool shown = x < grid.Width && grid.Usable(x, y) && (y < rows || (y >= grid.Rows && y - grid.Rows < SlotRows));
                     if (shown)
                     {
-                        float center = y < grid.Rows
+                        float cellTop = y < grid.Rows
                             ? top + (y * step)
                             : top + (rows * step) + SlotGap + ((y - grid.Rows) * step);
-                        cell.Move(left + (x * step), center, size);
+                        cell.Move(left + (x * step), cellTop, size);
                     }
 
                     cell.Show(shown);
@@ -442,8 +442,8 @@ namespace Outfitter.Window
 
             foreach (KeyValuePair<string, SlotCell> slot in shape.Slots)
             {
-                string wear = slot.Key.StartsWith("Quick", StringComparison.Ordinal) ? slot.Key.Substring(5) : slot.Key;
-                grid.Label(slot.Value.X, slot.Value.Y, wear);
+                string label = slot.Key.StartsWith("Quick", StringComparison.Ordinal) ? slot.Key.Substring(5) : slot.Key;
+                grid.Label(slot.Value.X, slot.Value.Y, label);
             }
 
             foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())

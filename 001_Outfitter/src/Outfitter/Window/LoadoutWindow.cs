@@ -428,8 +428,7 @@ namespace Outfitter.Window
                 "Copies the highlighted cells of the loadout (or, with none, of your inventory), to paste into a loadout.");
             paste = Make(p, "Paste", BesideX, 322f, 164f, "pasting cells", () =>
             {
-                Loadout loadout = Selected;
-                Apply(CellClipboard.Paste(loadout, shape, CellClipboard.Items(), TemplateOf, out string why), why);
+                Apply(CellClipboard.Paste(Selected, shape, CellClipboard.Items(), TemplateOf, out string why), why);
             }, null);
             Ui.Help(paste, () => CellClipboard.Count == 0 ? "Nothing is copied yet."
                 : "Pastes " + CellClipboard.Count + " copied cell" + (CellClipboard.Count == 1 ? string.Empty : "s")

@@ -268,10 +268,8 @@ namespace Outfitter.Window
             field.characterLimit = 40;
             field.lineType = InputField.LineType.SingleLine;
 
-            var accept = Ui.Button(panel.transform, "Yes", 90f, 266f, 160f, 40f, () => Module.Guard("answering Outfitter's pop-up", () => Settle(true)));
-            var refuse = Ui.Button(panel.transform, "No", 270f, 266f, 160f, 40f, () => Module.Guard("answering Outfitter's pop-up", () => Settle(false)));
-            yesButton = accept;
-            noButton = refuse;
+            yesButton = Ui.Button(panel.transform, "Yes", 90f, 266f, 160f, 40f, () => Module.Guard("answering Outfitter's pop-up", () => Settle(true)));
+            noButton = Ui.Button(panel.transform, "No", 270f, 266f, 160f, 40f, () => Module.Guard("answering Outfitter's pop-up", () => Settle(false)));
 
             shade.SetActive(false);
         }
@@ -350,18 +348,18 @@ namespace Outfitter.Window
         /// </summary>
         private static void Render()
         {
-            var shown = Mathf.Min(StandMenu.shown.Count, MostRows);
-            first = Mathf.Clamp(first, 0, Mathf.Max(0, StandMenu.shown.Count - MostRows));
-            title.text = StandMenu.shown.Count <= MostRows ? heading
-                : string.Format("{0}  ({1} to {2} of {3}: scroll)", heading, first + 1, first + shown, StandMenu.shown.Count);
+            var visibleRows = Mathf.Min(shown.Count, MostRows);
+            first = Mathf.Clamp(first, 0, Mathf.Max(0, shown.Count - MostRows));
+            title.text = shown.Count <= MostRows ? heading
+                : string.Format("{0}  ({1} to {2} of {3}: scroll)", heading, first + 1, first + visibleRows, shown.Count);
             picks.Clear();
             for (var i = 0; i < rows.Count; i++)
             {
                 var (clicks, text) = rows[i];
-                var visible = i < shown;
+                var visible = i < visibleRows;
                 clicks.gameObject.SetActive(visible);
                 if (!visible) continue;
-                var (line, enabled, run) = StandMenu.shown[first + i];
+                var (line, enabled, run) = shown[first + i];
                 text.text = line;
                 text.color = enabled ? Ui.Plain : Ui.Quiet;
                 var row = i;

@@ -44,29 +44,29 @@ namespace Outfitter.Window
             panel.name = "Outfitter_StandSlots";
             Ui.Place(panel, x, y, width, height);
 
-            var T = panel.transform;
-            Ui.Label(T, "Stand slots", Left, 12f, 300f, 34f,
+            var root = panel.transform;
+            Ui.Label(root, "Stand slots", Left, 12f, 300f, 34f,
                 size: 22, color: Ui.Orange);
-            Ui.Help(Ui.Button(T, "Hide", width - 120f, 16f, 100f, 30f,
+            Ui.Help(Ui.Button(root, "Hide", width - 120f, 16f, 100f, 30f,
                 delegate { Module.Guard("hiding the stand slots",
                     () => Hidden?.Invoke()); }), "Hides the stand's slots.");
 
-            subtitle = Ui.Label(T, "", Left, 50f, width - 40f, 50f,
+            subtitle = Ui.Label(root, "", Left, 50f, width - 40f, 50f,
                 14, TextAnchor.UpperLeft, color: Ui.Plain, wrap: false);
 
             for (int row = 0; row < MostRows; row++)
             {
                 float rowTop = RowsTop + row * RowHeight;
-                var icon = Ui.Icon(T, Left, rowTop + 2f, 46f);
-                var name = Ui.Label(T, "", Left + 56f, rowTop, 260f, 22f,
+                var icon = Ui.Icon(root, Left, rowTop + 2f, 46f);
+                var name = Ui.Label(root, "", Left + 56f, rowTop, 260f, 22f,
                     size: 15, color: Ui.Orange);
-                var state = Ui.Label(T, "", Left + 56f, rowTop + 22f,
+                var state = Ui.Label(root, "", Left + 56f, rowTop + 22f,
                     width - 40f - 56f, 26f,
                     size: 14, color: Ui.Plain, wrap: false);
                 rows.Add((icon, name, state));
             }
 
-            notes = Ui.Label(T, "", Left,
+            notes = Ui.Label(root, "", Left,
                 RowsTop + MostRows * RowHeight + 6f, width - 40f,
                 height - (RowsTop + MostRows * RowHeight) - 26f,
                 14, TextAnchor.UpperLeft, color: Ui.Quiet, wrap: false);

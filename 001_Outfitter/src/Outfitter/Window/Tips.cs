@@ -91,13 +91,13 @@ namespace Outfitter.Window
                 return;
             nextAsk = Time.unscaledTime + Reask;
 
-            string words = resting.Words?.Invoke();
-            if (string.IsNullOrEmpty(words))
+            string text = resting.Words?.Invoke();
+            if (string.IsNullOrEmpty(text))
             {
                 Hide();
                 return;
             }
-            Show(words, (RectTransform)resting.transform);
+            Show(text, (RectTransform)resting.transform);
         }
 
         internal static void Rest(Tip tip)

@@ -48,7 +48,7 @@ namespace Outfitter.Window {
                 // One canvas the whole mod draws into, kept in the scene and on
                 // the layer of the game's own GUI, with the game's own factors.
                 Canvas front = GUIManager.CustomGUIFront.GetComponent<Canvas>();
-                Canvas edges = front != null ? front.rootCanvas : null;
+                Canvas gameRoot = front != null ? front.rootCanvas : null;
                 GameObject mine = new GameObject("Outfitter_Canvas",
                     typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
                 mine.layer = GUIManager.CustomGUIFront.layer;
@@ -65,11 +65,11 @@ namespace Outfitter.Window {
                 if (front != null) {
                     ownCanvas.additionalShaderChannels = front.additionalShaderChannels;
                 }
-                if (edges != null) {
+                if (gameRoot != null) {
                     // It adopts the game's own board's factors.
-                    ownCanvas.pixelPerfect = edges.pixelPerfect;
-                    ownCanvas.scaleFactor = edges.scaleFactor;
-                    ownCanvas.referencePixelsPerUnit = edges.referencePixelsPerUnit;
+                    ownCanvas.pixelPerfect = gameRoot.pixelPerfect;
+                    ownCanvas.scaleFactor = gameRoot.scaleFactor;
+                    ownCanvas.referencePixelsPerUnit = gameRoot.referencePixelsPerUnit;
                 }
             }
             return ownCanvas.transform;
@@ -95,15 +95,13 @@ namespace Outfitter.Window {
                 return;
             }
             Canvas front = GUIManager.CustomGUIFront.GetComponent<Canvas>();
-            Canvas edges = front != null ? front.rootCanvas : null;
-            if (edges == null) {
+            Canvas gameRoot = front != null ? front.rootCanvas : null;
+            if (gameRoot == null) {
                 return;
             }
-            WindowSize size = (WindowSize)(Settings.Size != null
-                ? (int)Settings.Size.Value
-                : 0);
-            float factor = edges.scaleFactor * SizeFactor(
-                size, edges.scaleFactor, Screen.width, Screen.height, Content.x, Content.y);
+            WindowSize size = Settings.Size != null ? Settings.Size.Value : WindowSize.Small;
+            float factor = gameRoot.scaleFactor * SizeFactor(
+                size, gameRoot.scaleFactor, Screen.width, Screen.height, Content.x, Content.y);
             if (!Mathf.Approximately(ownCanvas.scaleFactor, factor)) {
                 ownCanvas.scaleFactor = factor;
             }
@@ -130,10 +128,9 @@ namespace Outfitter.Window {
         internal static RectTransform Place(GameObject thing,
                 float x, float y, float width, float height) {
             RectTransform rect = (RectTransform)thing.transform;
-            Vector2 corner;
             Vector2 topLeft = new Vector2(0f, 1f);
             rect.pivot = topLeft;
-            rect.anchorMin = rect.anchorMax = corner = topLeft;
+            rect.anchorMin = rect.anchorMax = topLeft;
             rect.anchoredPosition = new Vector2(x, -y);
             rect.sizeDelta = new Vector2(width, height);
             return rect;
