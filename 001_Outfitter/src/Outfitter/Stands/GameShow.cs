@@ -48,7 +48,7 @@ namespace Outfitter.Stands {
                     }
                     ArmorStand self = figure.GetComponentInParent<ArmorStand>();
                     bool theirs = self != null && self.m_visEquipment == figure
-                        && Utils.GetPrefabName(self.gameObject) == "ArmorStand";
+                        && Utils.GetPrefabName(self.gameObject) == GameStand.Prefab;
                     Known[figure] = shown = new Drawn { Stand = theirs ? self : null };
                 }
                 if (shown.Stand == null) {

@@ -104,8 +104,8 @@ namespace Outfitter.Stands
                 return;
             }
             float until = Clock() + Math.Max(0f, seconds);
-            float exists;
-            if (!Holds.TryGetValue(stand.Key, out exists) || exists < until)
+            float heldUntil;
+            if (!Holds.TryGetValue(stand.Key, out heldUntil) || heldUntil < until)
             {
                 Holds[stand.Key] = until;
             }

@@ -75,7 +75,7 @@ namespace Outfitter.Stands
             }
 
             long me = Stands.Me();
-            IStand theirs = null;
+            IStand unusable = null;
             foreach (IStand stand in Stands.Nearby(at, StandSettings.ListRange.Value))
             {
                 if (stand == null || !stand.Valid || (except != null && stand.Key == except.Key))
@@ -91,11 +91,11 @@ namespace Outfitter.Stands
                     }
                     if (!usableOnly)
                     {
-                        theirs = theirs ?? stand;
+                        unusable = unusable ?? stand;
                     }
                 }
             }
-            return theirs;
+            return unusable;
         }
 
         internal static void AskRename(IStand stand)
@@ -117,7 +117,7 @@ namespace Outfitter.Stands
             }
 
             StandMark seen = StandMark.Read(stand);
-            string plain = Text.Plain(name ?? string.Empty, 40);
+            string plain = Text.Plain(name ?? string.Empty, StandTitle.MaxName);
             if (StandTitle.Read(stand) == plain)
             {
                 Stands.Say(Already(plain), false);
@@ -473,7 +473,7 @@ namespace Outfitter.Stands
                 {
                     return;
                 }
-                IWearer wearer = Outfitter.Equip.Outfit.WearerOf();
+                IWearer wearer = Outfit.WearerOf();
                 if (wearer == null || wearer.Unavailable)
                 {
                     return;

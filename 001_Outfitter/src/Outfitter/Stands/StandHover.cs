@@ -116,7 +116,7 @@ namespace Outfitter.Stands
 
             Personal(stand, text);
 
-            IWearer wearer = Outfitter.Equip.Outfit.WearerOf();
+            IWearer wearer = Outfit.WearerOf();
             if (on == null || wearer == null
                 || (!mine && StandSettings.Others.Value == OthersStands.LeaveThemAlone)
                 || blocked

@@ -119,7 +119,7 @@ internal static class StandJob
 		if (!current.Equipping) { return; }
 
 		// While Outfitter is still busy with the equip the job waits; once it has been idle too long the job is dropped.
-		if (Outfitter.Equip.Outfit.Busy) { current.EquipSeen = now; return; }
+		if (Outfit.Busy) { current.EquipSeen = now; return; }
 		if (now - current.EquipSeen > LostEquip) { End(); }
 	}
 
@@ -153,7 +153,7 @@ internal static class StandJob
 
 	private static bool StillThere(IStand stand)
 	{
-		return Stands.Active && stand != null && stand.Valid && Outfitter.Equip.Outfit.WearerOf() != null;
+		return Stands.Active && stand != null && stand.Valid && Outfit.WearerOf() != null;
 	}
 
 	internal static void Ask(IStand stand, string question, string yes, string no, Action<bool> then)
@@ -171,7 +171,7 @@ internal static class StandJob
 
 	private static void SayGone(IStand stand)
 	{
-		if (Stands.Active && Outfitter.Equip.Outfit.WearerOf() != null && (stand == null || !stand.Valid))
+		if (Stands.Active && Outfit.WearerOf() != null && (stand == null || !stand.Valid))
 		{
 			Stands.Say("The stand is gone.", true);
 		}
@@ -205,7 +205,7 @@ internal static class StandJob
 	internal static bool Claim(IReadOnlyList<IStand> stands, Action<StandClaimResult> inFrame)
 	{
 		if (!Stands.Active || stands == null || stands.Count == 0) { return false; }
-		if (Busy || Outfitter.Equip.Outfit.Busy || StandClaims.Busy)
+		if (Busy || Outfit.Busy || StandClaims.Busy)
 		{
 			Stands.Say("Outfitter is busy: try again in a moment.", true);
 			return false;
@@ -291,11 +291,11 @@ internal static class StandJob
 	{
 		void refused(string text) { Stands.Say(text, true); said?.Invoke(text); }
 
-		IWearer wearer = Outfitter.Equip.Outfit.WearerOf();
+		IWearer wearer = Outfit.WearerOf();
 		IStand found = wearer != null ? WindowStand(loadout, wearer.Position) : null;
 		if (found == null) { return false; }
 
-		if (Busy || Outfitter.Equip.Outfit.Busy || StandClaims.Busy) { refused("Outfitter is busy: try again in a moment."); return true; }
+		if (Busy || Outfit.Busy || StandClaims.Busy) { refused("Outfitter is busy: try again in a moment."); return true; }
 		if (wearer.Unavailable) { refused("Not now: you can't change just then."); return true; }
 		if (loadout.Items.Count == 0) { refused(loadout.Name + " is empty: put items into it first."); return true; }
 		if (!wearer.CanEquipNow) { refused("Not now: you're busy (fighting, dodging, swimming or eating)."); return true; }
@@ -328,12 +328,12 @@ internal static class StandJob
 	/// </summary>
 	internal static IStand PreviewRequest(EquipRequest request)
 	{
-		IWearer wearer = Outfitter.Equip.Outfit.WearerOf();
+		IWearer wearer = Outfit.WearerOf();
 		IStand found = request?.Loadout != null && wearer != null ? WindowStand(request.Loadout, wearer.Position) : null;
 		if (found == null) { return null; }
 		request.Centre = found.Position;
 		request.UseChests = StandSettings.UseChests.Value;
-		request.NearFirst = StandSettings.NearFirst.Value ? found.Position : (Vector3?)null;
+		request.NearFirst = StandSettings.NearFirst.Value ? found.Position : null;
 		request.NearRange = StandSettings.NearRange.Value;
 		List<ItemDrop.ItemData> lent = OnIt(found);
 		foreach (Loan loan in Loans(found, wearer, request)) { lent.Add(loan.Seen); }
@@ -343,9 +343,9 @@ internal static class StandJob
 
 	private static IWearer Ready(IStand stand)
 	{
-		IWearer wearer = Outfitter.Equip.Outfit.WearerOf();
+		IWearer wearer = Outfit.WearerOf();
 		if (!Stands.Active || stand == null || !stand.Valid || wearer == null || wearer.Unavailable) { return null; }
-		if (Busy || Outfitter.Equip.Outfit.Busy || StandClaims.Busy)
+		if (Busy || Outfit.Busy || StandClaims.Busy)
 		{
 			Stands.Say("Outfitter is busy: try again in a moment.", true);
 			return null;
@@ -425,7 +425,7 @@ internal static class StandJob
 			Mode = mode,
 			Centre = centre,
 			UseChests = StandSettings.UseChests.Value,
-			NearFirst = StandSettings.NearFirst.Value ? stand.Position : (Vector3?)null,
+			NearFirst = StandSettings.NearFirst.Value ? stand.Position : null,
 			NearRange = StandSettings.NearRange.Value,
 			TakenOff = TakenOffGoes.Away,
 			Source = "the stand"
@@ -439,16 +439,16 @@ internal static class StandJob
 		if (StandPersonal.Blocks(stand)) { End(); Refuse(current, StandPersonal.Refusal(stand)); return; }
 
 		Refresh(stand, loadout, mine);
-		int blocked, overLimit;
-		List<Moved> removed = StandMoves.TakeAll(stand, wearer.Inventory, out blocked, out overLimit);
-		if (removed == null) { End(); stand.Send(); Refuse(current, "No room in your inventory for the stand's " + Pieces(blocked) + ": make room, then try again."); return; }
+		int needed, unreadable;
+		List<Moved> removed = StandMoves.TakeAll(stand, wearer.Inventory, out needed, out unreadable);
+		if (removed == null) { End(); stand.Send(); Refuse(current, "No room in your inventory for the stand's " + Pieces(needed) + ": make room, then try again."); return; }
 		current.Moved = removed;
 		stand.Send();
 		StandClaims.Hold(stand, StandSettings.HoldSeconds.Value);
 
-		if (overLimit > 0)
+		if (unreadable > 0)
 		{
-			Stands.Say(Capital(Items(overLimit)) + " on the stand " + (overLimit == 1 ? "isn't one" : "aren't ones") + " the stands move (from a mod your game doesn't have, or another mod's stack): " + (overLimit == 1 ? "it stays" : "they stay") + " on it.", false);
+			Stands.Say(Capital(Items(unreadable)) + " on the stand " + (unreadable == 1 ? "isn't one" : "aren't ones") + " the stands move (from a mod your game doesn't have, or another mod's stack): " + (unreadable == 1 ? "it stays" : "they stay") + " on it.", false);
 		}
 
 		Borrow(current, loans, held, wearer, rules);
@@ -456,7 +456,7 @@ internal static class StandJob
 
 		// What came off the stands, and what is to be hung up afterwards, stays with the wearer during the equip.
 		HashSet<ItemDrop.ItemData> standGear = new HashSet<ItemDrop.ItemData>();
-		foreach (Moved moved in removed) { if (Outfitter.Equip.Matching.Single(moved.Item)) { standGear.Add(moved.Item); } }
+		foreach (Moved moved in removed) { if (Matching.Single(moved.Item)) { standGear.Add(moved.Item); } }
 		foreach (Lent lent in current.Lent) { standGear.Add(lent.Moved.Item); }
 		foreach (ItemDrop.ItemData item in home.Keys)
 		{
@@ -468,11 +468,11 @@ internal static class StandJob
 		}
 
 		EquipRequest request = Request(stand, loadout, mode, centre);
-		request.KeepsTakenOff = home.Count > 0 ? item => Stands.Active && job == current && home.ContainsKey(item) : (Func<ItemDrop.ItemData, bool>)null;
-		request.Stays = standGear.Count > 0 ? item => Stands.Active && job == current && standGear.Contains(item) : (Func<ItemDrop.ItemData, bool>)null;
+		request.KeepsTakenOff = home.Count > 0 ? item => Stands.Active && job == current && home.ContainsKey(item) : null;
+		request.Stays = standGear.Count > 0 ? item => Stands.Active && job == current && standGear.Contains(item) : null;
 		current.Equipping = true;
 		current.EquipSeen = Stands.Clock();
-		if (!Outfitter.Equip.Outfit.Begin(request, result =>
+		if (!Outfit.Begin(request, result =>
 		{
 			Equipped(current, stand, wearer, home, result);
 		}))
@@ -497,15 +497,15 @@ internal static class StandJob
 		HashSet<LoadoutItem> answered = new HashSet<LoadoutItem>();
 		foreach (Lent lent in current.Lent)
 		{
-			LoadoutItem aPiece = lent.Loan.Piece?.Item;
-			if (aPiece != null && pieces.Contains(aPiece) && (rules.Mode != EquipMode.SwapGearOnly || Outfitter.Equip.Matching.IsGear(lent.Moved.Item.m_shared.m_itemType, rules)) && answered.Add(aPiece))
+			LoadoutItem piece = lent.Loan.Piece?.Item;
+			if (piece != null && pieces.Contains(piece) && (rules.Mode != EquipMode.SwapGearOnly || Matching.IsGear(lent.Moved.Item.m_shared.m_itemType, rules)) && answered.Add(piece))
 			{
-				current.Carries[lent.Moved.Item] = aPiece;
+				current.Carries[lent.Moved.Item] = piece;
 			}
 		}
 		foreach (Moved moved in current.Moved)
 		{
-			LoadoutItem piece = (rules.Mode != EquipMode.SwapGearOnly || Outfitter.Equip.Matching.IsGear(moved.Item.m_shared.m_itemType, rules)) ? pieces.Find(each => !answered.Contains(each) && StandPlan.Answers(moved.Item, each, rules)) : null;
+			LoadoutItem piece = (rules.Mode != EquipMode.SwapGearOnly || Matching.IsGear(moved.Item.m_shared.m_itemType, rules)) ? pieces.Find(each => !answered.Contains(each) && StandPlan.Answers(moved.Item, each, rules)) : null;
 			if (piece != null)
 			{
 				answered.Add(piece);
@@ -550,50 +550,50 @@ internal static class StandJob
 		if (wanted.Count == 0) { return loans; }
 
 		// Only the pieces the equip would still be missing.
-		EquipPlan plan = Outfitter.Equip.Outfit.Preview(Previewing(request, OnIt(stand)));
+		EquipPlan plan = Outfit.Preview(Previewing(request, OnIt(stand)));
 		if (plan == null) { return loans; }
 
-		List<StandPiece> short_ = new List<StandPiece>();
+		List<StandPiece> stillMissing = new List<StandPiece>();
 		foreach (StandPiece piece in wanted)
 		{
 			foreach (Want want in plan.Wants)
 			{
 				if (!want.Items.Contains(piece.Item)) { continue; }
-				if (want.Missing > 0) { short_.Add(piece); }
+				if (want.Missing > 0) { stillMissing.Add(piece); }
 				break;
 			}
 		}
 
 		long me = Stands.Me();
 		bool onlyMine = StandSettings.Which.Value == WhichStands.OnlyOnesIBuilt;
-		foreach (IStand other in short_.Count > 0 && me != 0 ? Stands.Nearby(stand.Position, StandSettings.LendRange.Value) : new List<IStand>())
+		foreach (IStand other in stillMissing.Count > 0 && me != 0 ? Stands.Nearby(stand.Position, StandSettings.LendRange.Value) : new List<IStand>())
 		{
-			if (short_.Count == 0) { break; }
+			if (stillMissing.Count == 0) { break; }
 			if (other == null || !other.Valid || other.Key == stand.Key || !other.MayUse(onlyMine, false) || StandPersonal.Blocks(other)) { continue; }
 			StandMark mark = StandMark.Read(other);
 			if (!mark.Marked || mark.By != me) { continue; }
 
 			string called = null;
-			for (int place = 0; place < other.Places && short_.Count > 0; place++)
+			for (int place = 0; place < other.Places && stillMissing.Count > 0; place++)
 			{
 				if (!other.Has(place)) { continue; }
-				ItemDrop.ItemData aPiece = other.Read(place);
-				if (!StandMoves.OneOf(aPiece) || !StandPlan.Wearable(aPiece, rules)) { continue; }
+				ItemDrop.ItemData item = other.Read(place);
+				if (!StandMoves.OneOf(item) || !StandPlan.Wearable(item, rules)) { continue; }
 
-				foreach (StandPiece piece in short_)
+				foreach (StandPiece piece in stillMissing)
 				{
-					if (StandPlan.Answers(aPiece, piece.Item, rules))
+					if (StandPlan.Answers(item, piece.Item, rules))
 					{
 						loans.Add(new Loan
 						{
 							From = other,
 							Place = place,
 							Piece = piece,
-							Seen = aPiece,
+							Seen = item,
 							Mark = mark,
 							Where = called ?? (called = Called(other, mark))
 						});
-						short_.Remove(piece);
+						stillMissing.Remove(piece);
 						break;
 					}
 				}
@@ -605,13 +605,13 @@ internal static class StandJob
 	/// <summary>What a stand has on it that the stands move.</summary>
 	internal static List<ItemDrop.ItemData> OnIt(IStand stand)
 	{
-		List<ItemDrop.ItemData> folks = new List<ItemDrop.ItemData>();
+		List<ItemDrop.ItemData> items = new List<ItemDrop.ItemData>();
 		for (int place = 0; stand != null && stand.Valid && place < stand.Places; place++)
 		{
-			ItemDrop.ItemData bench = stand.Has(place) ? stand.Read(place) : null;
-			if (StandMoves.OneOf(bench)) { folks.Add(bench); }
+			ItemDrop.ItemData item = stand.Has(place) ? stand.Read(place) : null;
+			if (StandMoves.OneOf(item)) { items.Add(item); }
 		}
-		return folks;
+		return items;
 	}
 
 	private static EquipRequest Previewing(EquipRequest request, List<ItemDrop.ItemData> lent)
@@ -649,7 +649,7 @@ internal static class StandJob
 		foreach (Loan loan in loans)
 		{
 			IStand from = loan.From;
-			string piece = Outfitter.Equip.Messages.NameOf(loan.Piece.Item);
+			string piece = Messages.NameOf(loan.Piece.Item);
 			string refused = null;
 			if (!held.Held.Contains(from)) { refused = from.Valid ? "the stand didn't answer" : "the stand is gone"; }
 			else if (!StillMayUse(from)) { refused = "you may not use that stand any more"; }
@@ -694,7 +694,7 @@ internal static class StandJob
 		foreach (Lent lent in pieces)
 		{
 			IStand stand = lent.Loan.From;
-			string piece = Outfitter.Equip.Messages.NameOf(lent.Loan.Piece.Item);
+			string piece = Messages.NameOf(lent.Loan.Piece.Item);
 			string refused =
 				!held.Held.Contains(stand) ? (stand.Valid ? "its stand didn't answer" : "its stand is gone") :
 				!StillMayUse(stand) ? "you may not use its stand any more" :
@@ -734,7 +734,7 @@ internal static class StandJob
 
 	private static string Names(List<Lent> pieces)
 	{
-		List<string> names = pieces.ConvertAll(each => Outfitter.Equip.Messages.NameOf(each.Loan.Piece.Item));
+		List<string> names = pieces.ConvertAll(each => Messages.NameOf(each.Loan.Piece.Item));
 		return names.Count == 1 ? names[0] : string.Join(", ", names.GetRange(0, names.Count - 1)) + " and " + names[names.Count - 1];
 	}
 
@@ -772,8 +772,8 @@ internal static class StandJob
 			homing++;
 		}
 		// What came off the stands and is neither worn nor still carried for the loadout goes back.
-		List<Moved> leftover = current.Moved.Where(moved => Outfitter.Equip.Matching.Single(moved.Item) && wearer.Inventory.ContainsItem(moved.Item) && !Worn(wearer, moved.Item) && !StaysCarried(current, wearer, moved.Item)).ToList();
-		List<Lent> lentBack = current.Lent.FindAll(lent => Outfitter.Equip.Matching.Single(lent.Moved.Item) && wearer.Inventory.ContainsItem(lent.Moved.Item) && !Worn(wearer, lent.Moved.Item) && !StaysCarried(current, wearer, lent.Moved.Item));
+		List<Moved> leftover = current.Moved.Where(moved => Matching.Single(moved.Item) && wearer.Inventory.ContainsItem(moved.Item) && !Worn(wearer, moved.Item) && !StaysCarried(current, wearer, moved.Item)).ToList();
+		List<Lent> lentBack = current.Lent.FindAll(lent => Matching.Single(lent.Moved.Item) && wearer.Inventory.ContainsItem(lent.Moved.Item) && !Worn(wearer, lent.Moved.Item) && !StaysCarried(current, wearer, lent.Moved.Item));
 
 		List<IStand> backTo = new List<IStand>(going.Keys);
 		if (leftover.Count > 0 && !going.ContainsKey(stand)) { backTo.Add(stand); }
@@ -806,10 +806,10 @@ internal static class StandJob
 				}
 			}
 			GiveBack(lentBack.FindAll(lent => !Worn(wearer, lent.Moved.Item)), held, wearer, "you couldn't put on went back onto", "you couldn't put on stayed with you");
-			foreach (IStand refto in held.Held)
+			foreach (IStand claimed in held.Held)
 			{
-				refto.Send();
-				StandClaims.Hold(refto, StandSettings.HoldSeconds.Value);
+				claimed.Send();
+				StandClaims.Hold(claimed, StandSettings.HoldSeconds.Value);
 			}
 			End();
 			bool original = going.Count == 1 && going.ContainsKey(stand);
@@ -884,7 +884,7 @@ internal static class StandJob
 		Loadout current = mark.Marked ? StandLoadouts.Of(mark, Stands.Me(), out bool _) : null;
 		if (current != null)
 		{
-			foreach (int keptplace in StandPlan.OnStand(stand, StandPlan.Pieces(current, stand), Rules()).Keys) { kept.Add(keptplace); }
+			foreach (int place in StandPlan.OnStand(stand, StandPlan.Pieces(current, stand), Rules()).Keys) { kept.Add(place); }
 		}
 		return kept;
 	}
@@ -920,12 +920,12 @@ internal static class StandJob
 
 		List<ItemDrop.ItemData> elsewhere = new List<ItemDrop.ItemData>();
 		HashSet<ItemDrop.ItemData> wornNow = new HashSet<ItemDrop.ItemData>(StandPlan.Worn(wearer));
-		Func<ItemDrop.ItemData, bool> favourite = Outfitter.Equip.Exchange.FavouriteOf();
+		Func<ItemDrop.ItemData, bool> favourite = Exchange.FavouriteOf();
 		foreach (ItemDrop.ItemData item in rules.Mode == EquipMode.FullyReplace ? wearer.Inventory.GetAllItemsInGridOrder() : new List<ItemDrop.ItemData>())
 		{
-			if (item == null || item.m_stack <= 0 || wornNow.Contains(item) || !Outfitter.Equip.Matching.Single(item) || item.m_shared.m_questItem) { continue; }
-			if (!rules.FavouritesGoFor(loadout) && rules.LeaveFavourites && favourite != null && favourite(item) && !(rules.FavouriteGearSwaps && Outfitter.Equip.Matching.IsGear(item.m_shared.m_itemType, rules))) { continue; }
-			string prefab = Outfitter.Loadouts.Capture.PrefabOf(item);
+			if (item == null || item.m_stack <= 0 || wornNow.Contains(item) || !Matching.Single(item) || item.m_shared.m_questItem) { continue; }
+			if (!rules.FavouritesGoFor(loadout) && rules.LeaveFavourites && favourite != null && favourite(item) && !(rules.FavouriteGearSwaps && Matching.IsGear(item.m_shared.m_itemType, rules))) { continue; }
+			string prefab = Capture.PrefabOf(item);
 			if (loadout.Items.Exists(li => li.Food == null && li.Prefab == prefab)) { continue; }
 			// A piece in a quick slot stays there unless the rules include quick slots.
 			string slot = wearer.Grid?.SlotAt(item.m_gridPos.x, item.m_gridPos.y);
@@ -956,10 +956,10 @@ internal static class StandJob
 			if (there == null || !mine) { continue; }
 
 			// Only the pieces that stand's loadout still wants, in places not already taken by what it has.
-			List<StandPiece> benchGear = StandPlan.Pieces(there, other);
-			Dictionary<int, StandPiece> wornThere = StandPlan.OnStand(other, benchGear, rules);
+			List<StandPiece> pieces = StandPlan.Pieces(there, other);
+			Dictionary<int, StandPiece> wornThere = StandPlan.OnStand(other, pieces, rules);
 			List<StandPiece> needing = new List<StandPiece>();
-			foreach (StandPiece piece in benchGear)
+			foreach (StandPiece piece in pieces)
 			{
 				if (!wornThere.ContainsValue(piece)) { needing.Add(piece); }
 			}
@@ -998,7 +998,7 @@ internal static class StandJob
 			if (job != current) { return; }
 			End();
 			if (!held.Held.Contains(stand)) { Stands.Say(NotHeld(held), true); return; }
-			IWearer wearer = Outfitter.Equip.Outfit.WearerOf();
+			IWearer wearer = Outfit.WearerOf();
 			if (wearer == null || wearer.Unavailable) { return; }
 
 			// Re-check what the claim doesn't cover.
@@ -1023,7 +1023,7 @@ internal static class StandJob
 	/// onto this stand, the stand's other pieces come to the wearer and are put on.</summary>
 	private static void HangNow(IStand stand, IWearer wearer, List<StandPiece> pieces, EquipRules rules, Tally tally)
 	{
-		bool afterstand = StandSettings.WhatIWore.Value == WhatIWoreGoes.OntoThisStand;
+		bool ontoThisStand = StandSettings.WhatIWore.Value == WhatIWoreGoes.OntoThisStand;
 
 		List<ItemDrop.ItemData> taken = new List<ItemDrop.ItemData>();
 		Dictionary<int, StandPiece> wanted = StandPlan.OnStand(stand, pieces, rules);
@@ -1044,10 +1044,10 @@ internal static class StandJob
 			if (moved != null)
 			{
 				taken.Add(moved.Item);
-				if (!afterstand) { tally.Strays++; }
+				if (!ontoThisStand) { tally.Strays++; }
 			}
 		}
-		if (!afterstand) { return; }
+		if (!ontoThisStand) { return; }
 
 		// The stand's other pieces come to the wearer.
 		for (int place = 0; place < stand.Places; place++)
@@ -1077,7 +1077,7 @@ internal static class StandJob
 		{
 			if (!wearer.Inventory.ContainsItem(item) || !item.IsEquipable()) { continue; }
 			// A body place already taken is left as it is; ammo is always put on.
-			WornAs place = Outfitter.Equip.Matching.BodyPlace(item.m_shared.m_itemType);
+			WornAs place = Matching.BodyPlace(item.m_shared.m_itemType);
 			if (place != WornAs.None && place != WornAs.Ammo && Wears(wearer, place)) { continue; }
 			// A hand item that would push something else out of a hand is left in the inventory.
 			if (place == WornAs.None && TakesAHandOff(wearer, item)) { continue; }
@@ -1128,7 +1128,7 @@ internal static class StandJob
 
 		Loadout was = StandLoadouts.Of(seen, Stands.Me(), out bool mine);
 
-		bool markMine = StandSettings.Saving.Value == StandSaving.RecordsItAndHangsMyGearNow;
+		bool hangsNow = StandSettings.Saving.Value == StandSaving.RecordsItAndHangsMyGearNow;
 		if (mine)
 		{
 			string name = was != null ? was.Name : seen.Name;
@@ -1150,7 +1150,7 @@ internal static class StandJob
 			return;
 		}
 
-		string arriving = markMine ? " Where your gear goes on, theirs comes to you." : string.Empty;
+		string arriving = hangsNow ? " Where your gear goes on, theirs comes to you." : string.Empty;
 		Ask(stand,
 			"This stand holds " + Whose(seen) + Named(seen) + ".\n\nSave yours over it? It becomes your stand." + arriving,
 			"Save over it", "Cancel", answer =>
@@ -1195,7 +1195,7 @@ internal static class StandJob
 	private static void Record(IStand stand, StandMark seen, string id, string name, bool saveOver, Loadout was = null)
 	{
 		if (!Stands.Active) { return; }
-		if (Busy || Outfitter.Equip.Outfit.Busy || StandClaims.Busy)
+		if (Busy || Outfit.Busy || StandClaims.Busy)
 		{
 			Stands.Say("Outfitter is busy: try again in a moment.", true);
 			return;
@@ -1215,7 +1215,7 @@ internal static class StandJob
 			if (StandPersonal.Refused(stand)) { return; }
 			if (!StillSeen(stand, seen)) { return; }
 
-			IWearer wearer = Outfitter.Equip.Outfit.WearerOf();
+			IWearer wearer = Outfit.WearerOf();
 			Loadout captured = (wearer != null && !wearer.Unavailable) ? Stands.CaptureFor(StandSettings.Saves.Value, name) : null;
 			string kept = null;
 			if (captured == null) { return; }
@@ -1228,14 +1228,14 @@ internal static class StandJob
 			if (saveOver && id != null)
 			{
 				captured.Id = id;
-				Loadout aims = Store.Find(id) ?? was;
-				captured = LoadoutEdit.KeepFoodSlots(aims, captured, wearer.Grid, out string refusal, out kept, Settings.FoodStatAtLeast.Value);
+				Loadout old = Store.Find(id) ?? was;
+				captured = LoadoutEdit.KeepFoodSlots(old, captured, wearer.Grid, out string refusal, out kept, Settings.FoodStatAtLeast.Value);
 				if (captured == null)
 				{
 					Stands.Say("Not saved: " + refusal, true);
 					return;
 				}
-				captured = LoadoutEdit.KeepOwnSettings(aims, captured);
+				captured = LoadoutEdit.KeepOwnSettings(old, captured);
 			}
 			if (!Store.Save(captured))
 			{

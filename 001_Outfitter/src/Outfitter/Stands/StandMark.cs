@@ -44,10 +44,10 @@ namespace Outfitter.Stands
             mark.Id = id;
             mark.By = stand.GetLong(ByKey);
             mark.ByName = Text.Plain(stand.GetString(ByNameKey), 40);
-            mark.Name = Text.Plain(stand.GetString(NameKey), 40);
+            mark.Name = Text.Plain(stand.GetString(NameKey), Loadout.MaxName);
             string code = stand.GetString(CodeKey) ?? "";
             // A code over the length bound is read as none.
-            mark.Code = code.Length <= 4000 ? code : "";
+            mark.Code = code.Length <= ShareCode.MaxCode ? code : "";
             return mark;
         }
 
@@ -62,9 +62,9 @@ namespace Outfitter.Stands
                 Id = loadout.Id,
                 By = by,
                 ByName = Text.Plain(byName, 40),
-                Name = Text.Plain(loadout.Name, 40),
+                Name = Text.Plain(loadout.Name, Loadout.MaxName),
                 // Without a code, the stand still says which loadout it keeps and whose it is.
-                Code = code.Length <= 4000 ? code : ""
+                Code = code.Length <= ShareCode.MaxCode ? code : ""
             };
         }
 

@@ -351,7 +351,7 @@ namespace Outfitter.Stands
             bool letGo = false;
             bool removed = false;
             bool ok = false;
-            bool aftermath = false;
+            bool succeeded = false;
             try
             {
                 stand.Write(place, written);
@@ -374,8 +374,8 @@ namespace Outfitter.Stands
             }
             finally
             {
-                aftermath = (ok ? removed : letGo) && Carried(inventory, from, byObject) <= before - 1;
-                if (!aftermath)
+                succeeded = (ok ? removed : letGo) && Carried(inventory, from, byObject) <= before - 1;
+                if (!succeeded)
                 {
                     try
                     {
@@ -393,7 +393,7 @@ namespace Outfitter.Stands
                 {
                 }
             }
-            return aftermath;
+            return succeeded;
         }
 
         /// <summary>
@@ -414,7 +414,7 @@ namespace Outfitter.Stands
                 return false;
             }
             bool letGo = false;
-            bool aftermath = false;
+            bool succeeded = false;
             try
             {
                 to.Write(toPlace, item);
@@ -427,8 +427,8 @@ namespace Outfitter.Stands
             }
             finally
             {
-                aftermath = letGo && !Holds(from, fromPlace);
-                if (!aftermath)
+                succeeded = letGo && !Holds(from, fromPlace);
+                if (!succeeded)
                 {
                     try
                     {
@@ -447,7 +447,7 @@ namespace Outfitter.Stands
                 {
                 }
             }
-            return aftermath;
+            return succeeded;
         }
 
         /// <summary>

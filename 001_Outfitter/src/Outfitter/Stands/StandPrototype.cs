@@ -25,8 +25,8 @@ internal static partial class StandPrototype
         Read();
         if (Types.Count == 0) return -1;
         var asset = string.IsNullOrEmpty(prefab) || ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab(prefab);
-        var piece = asset != null ? asset.GetComponent<ItemDrop>() : null;
-        return piece == null ? -1 : StandStorage.Fit(Types, piece.m_itemData, asset);
+        var drop = asset != null ? asset.GetComponent<ItemDrop>() : null;
+        return drop == null ? -1 : StandStorage.Fit(Types, drop.m_itemData, asset);
     }
 
     /// <summary>A label for a place, the one past the typed places being the trinket place.</summary>

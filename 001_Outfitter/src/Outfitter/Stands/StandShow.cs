@@ -44,16 +44,16 @@ namespace Outfitter.Stands
             long me = Stands.Me();
             if (!ShowsOn(mark, me))
                 return shown;
-            bool foreign;
-            Loadout loadout = StandLoadouts.Of(mark, me, out foreign);
+            bool mine;
+            Loadout loadout = StandLoadouts.Of(mark, me, out mine);
             if (loadout == null)
                 return shown;
             List<StandPiece> pieces = StandPlan.Pieces(loadout, stand);
-            HashSet<StandPiece> fed = new HashSet<StandPiece>(
+            HashSet<StandPiece> onStand = new HashSet<StandPiece>(
                 StandPlan.OnStand(stand, pieces, StandJob.Rules()).Values);
             foreach (StandPiece piece in pieces)
             {
-                if (fed.Contains(piece))
+                if (onStand.Contains(piece))
                     continue;                       // already on the stand
                 if (stand.Has(piece.Place))
                     continue;                       // that place is taken
