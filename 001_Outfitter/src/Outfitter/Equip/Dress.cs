@@ -24,9 +24,9 @@ namespace Outfitter.Equip
 
             // What each hand holds now, and what it should hold back: a kept-on
             // piece taken off for the swap returns to its hand.
-            ItemDrop.ItemData now = wearer.RightItem ?? wearer.HiddenRight;
+            ItemDrop.ItemData right = wearer.RightItem ?? wearer.HiddenRight;
             ItemDrop.ItemData left = wearer.LeftItem ?? wearer.HiddenLeft;
-            ItemDrop.ItemData back = Back(offHands, stayOn, wearer, WornAs.RightHand) ?? now;
+            ItemDrop.ItemData back = Back(offHands, stayOn, wearer, WornAs.RightHand) ?? right;
             ItemDrop.ItemData backLeft = Back(offHands, stayOn, wearer, WornAs.LeftHand) ?? left;
 
             ItemDrop.ItemData pickRight = HandItem(plan, input, WornAs.RightHand, out bool loadoutRight);
@@ -47,13 +47,13 @@ namespace Outfitter.Equip
                 && Keeps(plan, back, stayOn) && back.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Torch
                 && Beside(pickRight, back)) pickLeft = back;
 
-            bool offHand = back != now || backLeft != left;
+            bool offHand = back != right || backLeft != left;
             if (plan.HandsChange || offHand)
             {
                 // The game can move an axe between the hands while it adds the
                 // shield; taking the weapon off first is what keeps the one
                 // offhand slot free for it.
-                if (pickRight != now || pickLeft != left)
+                if (pickRight != right || pickLeft != left)
                 {
                     foreach (ItemDrop.ItemData held in new[] { wearer.RightItem, wearer.LeftItem, wearer.HiddenRight, wearer.HiddenLeft })
                         if (held != null)
@@ -493,10 +493,10 @@ namespace Outfitter.Equip
             foreach (KeyValuePair<string, SlotCell> slot in grid.Slots)
             {
                 if (!slot.Value.Equipment) continue;
-                ItemDrop.ItemData bodyguard = inventory.GetItemAt(slot.Value.X, slot.Value.Y);
-                if (bodyguard == null || input.WornAs(bodyguard) != WornAs.None) continue;
-                if (!FreeCell(inventory, grid, input, bodyguard, out int fx, out int fy)) continue;
-                bodyguard.m_gridPos = new Vector2i(fx, fy);
+                ItemDrop.ItemData item = inventory.GetItemAt(slot.Value.X, slot.Value.Y);
+                if (item == null || input.WornAs(item) != WornAs.None) continue;
+                if (!FreeCell(inventory, grid, input, item, out int fx, out int fy)) continue;
+                item.m_gridPos = new Vector2i(fx, fy);
                 moved = true;
             }
             return moved;

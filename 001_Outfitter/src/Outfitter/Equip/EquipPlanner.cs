@@ -189,10 +189,10 @@ namespace Outfitter.Equip
         {
             if (food?.Template == null)
             {
-                Want recipe = new Want { Count = Math.Max(1, slot.Count), Why = food?.Why ?? "no food nearby meets it" };
-                recipe.Missing = recipe.Count;
-                recipe.Items.Add(slot);
-                return recipe;
+                Want want = new Want { Count = Math.Max(1, slot.Count), Why = food?.Why ?? "no food nearby meets it" };
+                want.Missing = want.Count;
+                want.Items.Add(slot);
+                return want;
             }
             return SlotWant(slot, food.Prefab, food.Template);
         }
@@ -290,12 +290,12 @@ namespace Outfitter.Equip
                 if (want.HaveCount >= want.Count) return;
                 if (item.m_stack <= 0 || !SameKind(input, item, want)) continue;
                 if (!Matching.Answers(item, want.First, input.Rules)) continue;
-                bool propose = false;
-                foreach (LoadoutItem li in want.Items) propose |= InSavedCell(input, li, item);
+                bool inSavedCell = false;
+                foreach (LoadoutItem li in want.Items) inSavedCell |= InSavedCell(input, li, item);
                 int taken;
                 used.TryGetValue(item, out taken);
                 int amount = Math.Min(item.m_stack - taken, want.Count - want.HaveCount);
-                if (!propose || amount <= 0) continue;
+                if (!inSavedCell || amount <= 0) continue;
                 used[item] = taken + amount;
                 want.Have.Add(new Use { Item = item, Amount = amount });
                 want.HaveCount += amount;
@@ -373,8 +373,7 @@ namespace Outfitter.Equip
                 return;
             }
             chosen.Add(bestItem);
-            Take take = new Take { Chest = bestChest, Copy = bestChest.Shared ? null : bestItem, Key = KeyOf(bestItem), Amount = 1, Want = want };
-            want.Takes.Add(take);
+            want.Takes.Add(new Take { Chest = bestChest, Copy = bestChest.Shared ? null : bestItem, Key = KeyOf(bestItem), Amount = 1, Want = want });
             want.TakeCount = 1;
         }
 
@@ -739,7 +738,7 @@ namespace Outfitter.Equip
                 int want = Math.Min(entry.Value, amount - arrived);
                 int space = Math.Min(want, room.Space(item));
                 room.Use(item, space);
-                int overspill = want;
+                int arriving = want;
                 int overflow = want - space;
                 if (overflow > 0)
                 {
@@ -748,12 +747,12 @@ namespace Outfitter.Equip
                         room.Free--;
                         room.Add(item, item.m_shared.m_maxStackSize - overflow);
                     }
-                    else overspill = space;
+                    else arriving = space;
                 }
                 takenFrom.TryGetValue(item, out int had);
-                takenFrom[item] = had + overspill;
-                arrived += overspill;
-                if (overspill < want) break;
+                takenFrom[item] = had + arriving;
+                arrived += arriving;
+                if (arriving < want) break;
             }
             return arrived;
         }

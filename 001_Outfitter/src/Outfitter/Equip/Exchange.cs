@@ -5,8 +5,6 @@ using Outfitter.Loadouts;
 using DrareVex.Chests;
 using UnityEngine;
 using UnityEngine.UI;
-using Dressing = Outfitter.Loadouts.Capture;
-using Sites = Outfitter.Loadouts.Codes;
 
 namespace Outfitter.Equip
 {
@@ -44,7 +42,7 @@ namespace Outfitter.Equip
         /// </summary>
         internal static System.Func<Func<ItemDrop.ItemData, bool>> FavouriteOf = () =>
             DrareVex.ItemMarks.Favorites.List.Readable
-                ? (Func<ItemDrop.ItemData, bool>)DrareVex.ItemMarks.Favorites.IsFavorite
+                ? DrareVex.ItemMarks.Favorites.IsFavorite
                 : Everything;
 
         internal bool Over { get; private set; }
@@ -147,7 +145,7 @@ namespace Outfitter.Equip
                 return true;
             }
 
-            if (this.round >= 3
+            if (this.round >= Rounds
                 || !Module.IsOn
                 || this.cancelled
                 || this.wearer.Gone) {
@@ -252,7 +250,7 @@ namespace Outfitter.Equip
 
             this.round++;
             this.asked = ask;
-            bool shouldBeforeDeferring = this.deferredBefore;
+            bool wasDeferredBefore = this.deferredBefore;
             this.deferredBefore = this.deferredBefore || this.sharesDeferred;
             this.pendingShared = this.sharesDeferred ? defer : new List<ChestView>();
 
@@ -266,7 +264,7 @@ namespace Outfitter.Equip
             if (!ChestClaims.Start(Module.Chests, ask, shared.Values, Settings.ChestRules(),
                           this.Settled, Exchange.Task)) {
                 this.round--;
-                this.deferredBefore = shouldBeforeDeferring;
+                this.deferredBefore = wasDeferredBefore;
                 this.pendingShared = new List<ChestView>();
 
                 if (this.round == 0) {
@@ -403,7 +401,7 @@ namespace Outfitter.Equip
             }
 
             foreach (ChestView live in this.pendingShared) {
-                if (live.Chest is Container packed && !this.failed.Contains(packed) && !this.notOwner.Contains(packed)) {
+                if (live.Chest is Container chest && !this.failed.Contains(chest) && !this.notOwner.Contains(chest)) {
                     views.Add(live);
                 }
             }
@@ -425,10 +423,10 @@ namespace Outfitter.Equip
                 gettingPut.Add(each.Away.Item);
             }
 
-            Dictionary<ItemDrop.ItemData, Away> mine = new Dictionary<ItemDrop.ItemData, Away>();
+            Dictionary<ItemDrop.ItemData, Away> aways = new Dictionary<ItemDrop.ItemData, Away>();
 
             foreach (Away away in plan.Aways) {
-                mine[away.Item] = away;
+                aways[away.Item] = away;
             }
 
             HashSet<ItemDrop.ItemData> reused = new HashSet<ItemDrop.ItemData>();
@@ -454,12 +452,12 @@ namespace Outfitter.Equip
                 }
 
                 foreach (ItemDrop.ItemData one in plan.TakeOff) {
-                    bool back = this.Replaced(plan, one);
-                    bool mineToGive = mine.ContainsKey(one);
-                    bool cantPutAnyway = this.rules.OffWithoutChestFor(one);
+                    bool replaced = this.Replaced(plan, one);
+                    bool goesAway = aways.ContainsKey(one);
+                    bool offWithoutChest = this.rules.OffWithoutChestFor(one);
 
-                    if (ComesOff.InExchange(mineToGive, gettingPut.Contains(one), back, cantPutAnyway)) {
-                        if (mineToGive) {
+                    if (ComesOff.InExchange(goesAway, gettingPut.Contains(one), replaced, offWithoutChest)) {
+                        if (goesAway) {
                             this.OffToGo.Add(one);
                         }
 
@@ -478,7 +476,7 @@ namespace Outfitter.Equip
                             this.OffHands[one] = where;
                         }
 
-                        if (ComesOff.BackOnIfStillHere(mineToGive, back, cantPutAnyway)) {
+                        if (ComesOff.BackOnIfStillHere(goesAway, replaced, offWithoutChest)) {
                             prefer.Add(one);
                         }
 
@@ -639,13 +637,13 @@ namespace Outfitter.Equip
                     continue;
                 }
 
-                bool jamming = false;
+                bool byOther = false;
 
                 foreach (Use use in want.Have) {
-                    jamming |= use.Item != item;
+                    byOther |= use.Item != item;
                 }
 
-                if (!jamming && want.TakeCount == 0) {
+                if (!byOther && want.TakeCount == 0) {
                     continue;
                 }
 
@@ -757,8 +755,8 @@ namespace Outfitter.Equip
                 HiddenRight = this.wearer.HiddenRight,
                 HiddenLeft = this.wearer.HiddenLeft,
                 Favourite = Exchange.FavouriteOf(),
-                PrefabOf = Dressing.PrefabOf,
-                Template = Sites.Template,
+                PrefabOf = Capture.PrefabOf,
+                Template = Codes.Template,
                 TakenOff = this.request.TakenOff,
                 KeepsTakenOff = this.request.KeepsTakenOff,
                 Stays = this.request.Stays,
@@ -846,13 +844,13 @@ namespace Outfitter.Equip
                 boxes.Add(box);
             }
 
-            StackRules came = Exchange.PutRules();
+            StackRules putRules = Exchange.PutRules();
 
-            List<IList<IList<int>>> tiers = StackRouting.Tiers(items, chests, inventories, came, awayNow)
+            List<IList<IList<int>>> tiers = StackRouting.Tiers(items, chests, inventories, putRules, awayNow)
                 .ConvertAll(each => (IList<IList<int>>)each.ConvertAll(tier => (IList<int>)tier));
 
             foreach (StackPlanner.Put pair in StackPlanner.Plan(find, boxes, i => tiers[i],
-                                                              came.TopUpFirst)) {
+                                                              putRules.TopUpFirst)) {
                 puts.Add(new Planned {
                     Chest = chests[pair.Chest],
                     Away = plan.Aways[pair.Item],

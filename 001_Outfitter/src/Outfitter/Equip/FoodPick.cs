@@ -219,9 +219,9 @@ namespace Outfitter.Equip
                     continue;
                 }
                 // Whether the kind totals enough for what the slot wants.
-                var short_ = food.Total >= Enough(slots[slot], food.Template, statAtLeast) ? 1L : 0L;
-                weight[slot, kind] = meets + short_;
-                tiebreak[slot, kind] = meets * meets + meets * short_ + (food.Carried > 0 ? 1L : 0L);
+                var enough = food.Total >= Enough(slots[slot], food.Template, statAtLeast) ? 1L : 0L;
+                weight[slot, kind] = meets + enough;
+                tiebreak[slot, kind] = meets * meets + meets * enough + (food.Carried > 0 ? 1L : 0L);
             }
 
             // Each slot in turn keeps its best worth level that still reaches the best total.

@@ -108,8 +108,8 @@ namespace Outfitter.Equip
             EquipRules rules = EquipRules.FromSettings(Settings.Mode.Value);
 
             bool any = false;
-            var worn = GameHooks.HiddenRight(player);
-            var off = GameHooks.HiddenLeft(player);
+            var hiddenRight = GameHooks.HiddenRight(player);
+            var hiddenLeft = GameHooks.HiddenLeft(player);
 
             foreach (LoadoutItem li in loadout.Items)
             {
@@ -124,7 +124,7 @@ namespace Outfitter.Equip
                     ////
                     //// Counts what's hidden away in the hands as well as what's equipped.
                     ////
-                    if (!player.IsItemEquiped(it) && it != worn && it != off)
+                    if (!player.IsItemEquiped(it) && it != hiddenRight && it != hiddenLeft)
                         continue;
 
                     ////

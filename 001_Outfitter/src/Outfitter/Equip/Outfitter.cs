@@ -152,6 +152,6 @@ namespace Outfitter.Equip
         }
 
         // Put away beyond his loadout when the setting says so, or, with no setting, under Fully replace.
-        internal bool ExtraGoesAway { get { return Extra == MoreThanCount.PutAway || (Extra == 0 && Mode == EquipMode.FullyReplace); } }
+        internal bool ExtraGoesAway { get { return Extra == MoreThanCount.PutAway || (Extra == MoreThanCount.PutAwayInFullyReplace && Mode == EquipMode.FullyReplace); } }
     }
 }

@@ -24,7 +24,7 @@ namespace Outfitter.Loadouts
             Loadout loadout = new Loadout
             {
                 Id = Store.NewId(),
-                Name = Text.Plain(name, 40),
+                Name = Text.Plain(name, Loadout.MaxName),
                 SavedBy = player.GetPlayerID(),
                 SavedByName = Text.Plain(player.GetPlayerName(), 40),
             };
@@ -39,7 +39,7 @@ namespace Outfitter.Loadouts
                 // Only items with a prefab name, up to the record cap; others
                 // are left out, not refused.
                 string prefab = PrefabOf(item);
-                if (prefab == null || loadout.Items.Count >= 128)
+                if (prefab == null || loadout.Items.Count >= Loadout.MaxItems)
                     continue;
                 LoadoutItem li = new LoadoutItem
                 {

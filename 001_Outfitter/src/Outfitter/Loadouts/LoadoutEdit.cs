@@ -112,9 +112,9 @@ namespace Outfitter.Loadouts
             {
                 copy.Items.Remove(covered);
             }
-            if (copy.Items.Count >= 128)
+            if (copy.Items.Count >= Loadout.MaxItems)
             {
-                why = "A loadout holds at most " + 128 + " items.";
+                why = "A loadout holds at most " + Loadout.MaxItems + " items.";
                 return null;
             }
             LoadoutItem item = new LoadoutItem
@@ -218,7 +218,7 @@ namespace Outfitter.Loadouts
             // A food slot's amount is how many of the chosen food get carried.
             if (item?.Food != null)
             {
-                int amount = System.Math.Max(1, System.Math.Min(count, 100));
+                int amount = System.Math.Max(1, System.Math.Min(count, FoodRule.MaxCount));
                 if (amount == item.Count)
                 {
                     return null;
@@ -322,7 +322,7 @@ namespace Outfitter.Loadouts
         // Stores a shown setting only where it differs from the default, which is shown when worn and
         // hidden when not; otherwise the setting is left unset.
         internal static void KeepDisplayed(LoadoutItem item, bool displayed) =>
-            item.Shown = displayed == (item.Worn != WornAs.None) ? null : (bool?)displayed;
+            item.Shown = displayed == (item.Worn != WornAs.None) ? null : displayed;
 
         // The settings of the loadout being replaced, copied onto the one saved in its place: the
         // favourites setting, and each item's own shown setting onto a matching item of the same prefab,
@@ -384,8 +384,8 @@ namespace Outfitter.Loadouts
                     left = other;
                 }
             }
-            ItemDrop.ItemData.ItemType? rightType = right == null ? (ItemDrop.ItemData.ItemType?)null : HandType(right);
-            ItemDrop.ItemData.ItemType? leftType = left == null ? (ItemDrop.ItemData.ItemType?)null : HandType(left);
+            ItemDrop.ItemData.ItemType? rightType = right == null ? null : HandType(right);
+            ItemDrop.ItemData.ItemType? leftType = left == null ? null : HandType(left);
             switch (type)
             {
                 case ItemDrop.ItemData.ItemType.Torch:
@@ -648,10 +648,10 @@ namespace Outfitter.Loadouts
             }
             copy.Items.RemoveAll(item => item.Food != null && copies.Contains(item));
             copy.Items.AddRange(copies);
-            if (copy.Items.Count > 128)
+            if (copy.Items.Count > Loadout.MaxItems)
             {
                 why = "With its " + slots.Count + " food slot" + (slots.Count == 1 ? "" : "s") + " kept, " + into.Name +
-                    " would hold more than " + 128 + " items: pick fewer cells.";
+                    " would hold more than " + Loadout.MaxItems + " items: pick fewer cells.";
                 return null;
             }
             List<string> parts = new List<string> { "its " + slots.Count + " food slot" + (slots.Count == 1 ? "" : "s") + " kept" };
@@ -740,20 +740,20 @@ namespace Outfitter.Loadouts
             }
             else
             {
-                if (loadout.Items.Count >= 128)
+                if (loadout.Items.Count >= Loadout.MaxItems)
                 {
-                    why = "A loadout holds at most " + 128 + " items.";
+                    why = "A loadout holds at most " + Loadout.MaxItems + " items.";
                     return null;
                 }
                 slot.Food = FoodRule.AnyFood();
                 slot.Count = count;
             }
-            if (copy.FoodSlots >= 16)
+            if (copy.FoodSlots >= Loadout.MaxFoodSlots)
             {
-                why = "A loadout holds at most " + 16 + " food slots.";
+                why = "A loadout holds at most " + Loadout.MaxFoodSlots + " food slots.";
                 return null;
             }
-            slot.Count = System.Math.Max(1, System.Math.Min(slot.Count, 100));
+            slot.Count = System.Math.Max(1, System.Math.Min(slot.Count, FoodRule.MaxCount));
             Places.Of(x, y, grid, slot);
             if (item != null)
             {
@@ -883,8 +883,8 @@ namespace Outfitter.Loadouts
                     leftItem = item;
                 }
             }
-            ItemDrop.ItemData.ItemType? right = rightItem == null ? (ItemDrop.ItemData.ItemType?)null : HandType(rightItem);
-            ItemDrop.ItemData.ItemType? left = leftItem == null ? (ItemDrop.ItemData.ItemType?)null : HandType(leftItem);
+            ItemDrop.ItemData.ItemType? right = rightItem == null ? null : HandType(rightItem);
+            ItemDrop.ItemData.ItemType? left = leftItem == null ? null : HandType(leftItem);
             switch (type)
             {
                 case ItemDrop.ItemData.ItemType.Torch:

@@ -32,12 +32,12 @@ namespace Outfitter.Loadouts
         internal static string Write(IEnumerable<Loadout> loadouts)
         {
             var all = new List<Loadout>(loadouts);
-            bool names = all.Exists(NeedsThree);
-            var text = new StringBuilder(names ? Header3 : Header);
+            bool three = all.Exists(NeedsThree);
+            var text = new StringBuilder(three ? Header3 : Header);
             foreach (var loadout in all)
             {
                 text.Append('\n');
-                if (names) Join(text, "L", loadout.Id, Number(loadout.SavedBy), loadout.Name, loadout.SavedByName, FavouritesField(loadout.FavouritesGo));
+                if (three) Join(text, "L", loadout.Id, Number(loadout.SavedBy), loadout.Name, loadout.SavedByName, FavouritesField(loadout.FavouritesGo));
                 else Join(text, "L", loadout.Id, Number(loadout.SavedBy), loadout.Name, loadout.SavedByName);
                 foreach (var item in loadout.Items)
                 {
@@ -51,7 +51,7 @@ namespace Outfitter.Loadouts
                             item.Cell.ToString(), Number(item.Column), Number(item.RowsUp), item.SlotId, item.Worn.ToString(),
                             Number(item.CrafterId), item.CrafterName, item.Data == null ? "?" : item.Data
                         };
-                        if (names) fields.Add(ShownField(item.Shown));
+                        if (three) fields.Add(ShownField(item.Shown));
                         Join(text, fields.ToArray());
                     }
                 }
@@ -138,14 +138,14 @@ namespace Outfitter.Loadouts
                 {
                     loadout = new Loadout
                     {
-                        Id = fields[1], SavedBy = savedBy, Name = Text.Plain(fields[3], 40),
+                        Id = fields[1], SavedBy = savedBy, Name = Text.Plain(fields[3], Loadout.MaxName),
                         SavedByName = Text.Plain(fields[4], 40), FavouritesGo = favourite
                     };
                     ids.Add(loadout.Id);
                     all.Loadouts.Add(loadout);
                     continue;
                 }
-                if (fields[0] == "I" && loadout != null && fields.Count >= 12 && loadout.Items.Count < 128
+                if (fields[0] == "I" && loadout != null && fields.Count >= 12 && loadout.Items.Count < Loadout.MaxItems
                     && TryItem(fields, threeHere, out var item))
                 {
                     loadout.Items.Add(item);
@@ -188,7 +188,7 @@ namespace Outfitter.Loadouts
             return true;
         }
 
-        private static bool RoomForSlot(Loadout loadout) => loadout.Items.Count < 128 && loadout.FoodSlots < 16;
+        private static bool RoomForSlot(Loadout loadout) => loadout.Items.Count < Loadout.MaxItems && loadout.FoodSlots < Loadout.MaxFoodSlots;
 
         private static bool TrySlot(List<string> fields, bool three, out LoadoutItem slot)
         {
@@ -204,7 +204,7 @@ namespace Outfitter.Loadouts
                 || !TryEnd(fields[11], out int? eitrFrom) || !TryEnd(fields[12], out int? eitrTo)
                 || !TryName(fields[13], out FoodPrefer prefer) || !TryName(fields[14], out FoodStat of))
                 return false;
-            if (count < 1 || count > 100 || column < 0 || column > MaxPlace || rowsUp < 0 || rowsUp > MaxPlace
+            if (count < 1 || count > FoodRule.MaxCount || column < 0 || column > MaxPlace || rowsUp < 0 || rowsUp > MaxPlace
                 || (cell == CellKind.Slot && !IsSlotId(fields[4])))
                 return false;
             var rule = new FoodRule

@@ -35,7 +35,7 @@ namespace Outfitter.Loadouts
                 var cell = places ? item.Cell : CellKind.None;
                 if (item.Food != null)
                 {
-                    if (foodSlots++ >= 16) continue;
+                    if (foodSlots++ >= Loadout.MaxFoodSlots) continue;
                     text.Append('\n');
                     WriteSlot(text, item, cell, places);
                     continue;
@@ -120,14 +120,14 @@ namespace Outfitter.Loadouts
             if (raw == null) { why = "the code is damaged (some of it is missing or changed)"; return null; }
             string[] lines = raw.Split('\n');
             if (lines.Length - 1 > MaxItems) { why = $"the code holds more than {MaxItems} items"; return null; }
-            string name = Text.Plain(LoadoutText.Split(lines[0])[0], 40);
+            string name = Text.Plain(LoadoutText.Split(lines[0])[0], Loadout.MaxName);
             var loadout = new Loadout { Id = Loadout.NewId(random), Name = name.Length > 0 ? name : "Shared loadout" };
             int foodSlots = 0;
             for (int i = 1; i < lines.Length; i++)
             {
                 var fields = LoadoutText.Split(lines[i]);
                 bool slot = food && fields[0] == SlotMark;
-                if (slot && ++foodSlots > 16) { why = $"the code holds more than {16} food slots"; return null; }
+                if (slot && ++foodSlots > Loadout.MaxFoodSlots) { why = $"the code holds more than {Loadout.MaxFoodSlots} food slots"; return null; }
                 LoadoutItem item = slot ? ReadSlot(fields) : ReadItem(fields);
                 if (item == null) { why = $"item {i} of the code can't be read"; return null; }
                 loadout.Items.Add(item);
@@ -168,7 +168,7 @@ namespace Outfitter.Loadouts
                 || !LoadoutText.TryEnd(fields[11], out int? eitrFrom) || !LoadoutText.TryEnd(fields[12], out int? eitrTo)
                 || (fields[13] != "M" && fields[13] != "L" && fields[13] != "m" && fields[13] != "l") || !TryStat(fields[14], out FoodStat of))
                 return null;
-            if (count < 1 || count > 100 || column < 0 || column > LoadoutText.MaxPlace || rowsUp < 0 || rowsUp > LoadoutText.MaxPlace) return null;
+            if (count < 1 || count > FoodRule.MaxCount || column < 0 || column > LoadoutText.MaxPlace || rowsUp < 0 || rowsUp > LoadoutText.MaxPlace) return null;
             if (cell == CellKind.Slot ? !LoadoutText.IsSlotId(fields[4]) : fields[4].Length != 0) return null;
             var rule = new FoodRule
             {

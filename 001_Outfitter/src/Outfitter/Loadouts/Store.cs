@@ -116,16 +116,16 @@ namespace Outfitter.Loadouts
             }
 
             Loadout copy = loadout.Clone();
-            copy.Name = Text.Plain(copy.Name, 40);
+            copy.Name = Text.Plain(copy.Name, Loadout.MaxName);
 
             if (copy.Name.Length == 0)
             {
                 copy.Name = "Loadout";
             }
 
-            if (copy.Items.Count > 128)
+            if (copy.Items.Count > Loadout.MaxItems)
             {
-                copy.Items.RemoveRange(128, copy.Items.Count - 128);
+                copy.Items.RemoveRange(Loadout.MaxItems, copy.Items.Count - Loadout.MaxItems);
             }
 
             int at = Loadouts.FindIndex(each => each.Id == copy.Id);
@@ -353,7 +353,7 @@ namespace Outfitter.Loadouts
                 ? KeptWhere.OnThisPC
                 : (Player.m_localPlayer != null
                     ? KeptWhere.WithTheCharacter
-                    : (KeptWhere?) null);
+                    : null);
         }
 
         private static string FilePath()
