@@ -150,12 +150,12 @@ namespace DrareVex.Chests
         internal static string PlaceMessage(List<ShortItem> items)
         {
             // Items with no holding chest drop out here. If none is left, the caller gets null.
-            List<ShortItem> short_ = items.Where(item => item.Chest).ToList();
-            if (short_.Count == 0) return null;
+            List<ShortItem> held = items.Where(item => item.Chest).ToList();
+            if (held.Count == 0) return null;
             // The worst standing picks the wording, and distance only breaks ties. Every item with
             // that standing is then named together, whatever its distance.
-            ShortItem worst = short_.OrderByDescending(item => item.Standing).ThenByDescending(item => item.Distance).First();
-            List<ShortItem> matching = short_.Where(item => item.Standing == worst.Standing).ToList();
+            ShortItem worst = held.OrderByDescending(item => item.Standing).ThenByDescending(item => item.Distance).First();
+            List<ShortItem> matching = held.Where(item => item.Standing == worst.Standing).ToList();
             string what = Named(matching), chest = Chests(matching);
             switch (worst.Standing)
             {
@@ -178,10 +178,10 @@ namespace DrareVex.Chests
         /// chest didn't give them.</summary>
         internal static string ShortReason(List<ShortItem> items)
         {
-            List<ShortItem> short_ = items.Where(item => item.Chest).ToList();
-            if (short_.Count == 0) return null;
-            ShortItem worst = short_.OrderByDescending(item => item.Standing).ThenByDescending(item => item.Distance).First();
-            List<ShortItem> matching = short_.Where(item => item.Standing == worst.Standing).ToList();
+            List<ShortItem> held = items.Where(item => item.Chest).ToList();
+            if (held.Count == 0) return null;
+            ShortItem worst = held.OrderByDescending(item => item.Standing).ThenByDescending(item => item.Distance).First();
+            List<ShortItem> matching = held.Where(item => item.Standing == worst.Standing).ToList();
             // The singular or plural follows the number of distinct chests, not the number of
             // items.
             string what = Named(matching), chest = Chests(matching), were = SeveralChests(matching) ? "weren't" : "wasn't";
@@ -295,12 +295,12 @@ namespace DrareVex.Chests
             // item.Chests was only filled if logging was on during Shortfall. An empty list prints
             // as "no chest within range holds it".
             if (!ChestSettings.Logs || user == null || items == null || items.Count == 0) return;
-            List<string> short_ = new List<string>();
+            List<string> lines = new List<string>();
             foreach (ShortItem item in items)
-                short_.Add(item.Chests.Count == 0
+                lines.Add(item.Chests.Count == 0
                     ? string.Format("{0} {1}: no chest within range holds it", item.Amount, item.Label)
                     : string.Format("{0} {1}: ", item.Amount, item.Label) + string.Join("; ", item.Chests));
-            Write(user, what + ": short of " + string.Join(". ", short_) + ".");
+            Write(user, what + ": short of " + string.Join(". ", lines) + ".");
         }
 
         /// <summary>With logging on, writes the chests (up to six) a task couldn't have in time, one

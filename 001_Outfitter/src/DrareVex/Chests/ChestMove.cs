@@ -174,15 +174,15 @@ namespace DrareVex.Chests
                 stacks.Sort((a, b) => ChestStock.TakeOrder(a, b, a.m_stack, b.m_stack));
 
                 int remaining = o.Amount;
-                var moved = new List<Container>();
-                // Both ends are recorded as changed before anything moves; moved keeps only the
+                var added = new List<Container>();
+                // Both ends are recorded as changed before anything moves; added keeps only the
                 // ones this order added, so they can be withdrawn later.
-                foreach (var from in new[] { o.From, o.To })
+                foreach (var end in new[] { o.From, o.To })
                 {
-                    if (!changed.Contains(from))
+                    if (!changed.Contains(end))
                     {
-                        changed.Add(from);
-                        moved.Add(from);
+                        changed.Add(end);
+                        added.Add(end);
                     }
                 }
                 bool shorted = false;
@@ -215,7 +215,7 @@ namespace DrareVex.Chests
                 // Chests this order added that ended up with nothing moved are not sent.
                 if (remaining == o.Amount)
                 {
-                    foreach (var chest in moved)
+                    foreach (var chest in added)
                     {
                         changed.Remove(chest);
                     }

@@ -21,7 +21,7 @@ internal static class ChestRangeDrawer
         bool on = entry?.BoxedValue is true;
         float now = Time.realtimeSinceStartup;
         bool armed = now < confirmUntil;
-        int follows = ChestSettings.NotFollowing();
+        int notFollowing = ChestSettings.NotFollowing();
         Color colour = GUI.contentColor;
         bool enabled = GUI.enabled;
 
@@ -34,15 +34,15 @@ internal static class ChestRangeDrawer
             : "A mod uses \"Chest range\" above only where its own range below is 0.", Note());
         GUI.contentColor = colour;
 
-        GUI.enabled = enabled && follows > 0;
+        GUI.enabled = enabled && notFollowing > 0;
         bool clicked = GUILayout.Button(armed
-            ? "Click again to set " + follows + " setting" + (follows == 1 ? string.Empty : "s") + " below to 0"
+            ? "Click again to set " + notFollowing + " setting" + (notFollowing == 1 ? string.Empty : "s") + " below to 0"
             : "Make every mod follow \"Chest range\" for good",
             GUILayout.ExpandWidth(false));
         GUI.enabled = enabled;
         GUI.contentColor = Dim(colour);
-        GUILayout.Label(follows > 0
-            ? "The button sets each mod's own range below to 0, which follows \"Chest range\" above."
+        GUILayout.Label(notFollowing > 0
+            ? "The button sets each mod's own range below to 0, which notFollowing \"Chest range\" above."
             : "Every mod's own range below is 0: each follows \"Chest range\" above.", Note());
         GUI.contentColor = colour;
 

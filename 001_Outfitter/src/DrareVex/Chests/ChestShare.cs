@@ -610,17 +610,17 @@ namespace DrareVex.Chests
                 {
                     Fault("Another mod failed while items from a friend's open chest went into his inventory", error);
                 }
-                int local = Mathf.Clamp(ChestStock.CountSame(inventory, item) - before, 0, amount);
-                if (local < amount)
+                int added = Mathf.Clamp(ChestStock.CountSame(inventory, item) - before, 0, amount);
+                if (added < amount)
                 {
-                    fell += amount - local;
+                    fell += amount - added;
                     try
                     {
-                        DropAtFeet(item, amount - local);
+                        DropAtFeet(item, amount - added);
                     }
                     catch (Exception error)
                     {
-                        Lost(amount - local + " " + item.m_shared.m_name + " from a friend's open chest didn't fit and couldn't be dropped at his feet: they are lost", error);
+                        Lost(amount - added + " " + item.m_shared.m_name + " from a friend's open chest didn't fit and couldn't be dropped at his feet: they are lost", error);
                     }
                 }
             }
@@ -813,25 +813,25 @@ namespace DrareVex.Chests
                     }
                     int amount = Mathf.Min(want.Value, stock - (leaveOne && keepsOne ? 1 : 0));
                     available.Sort((a, b) => ChestStock.TakeOrder(a, b, a.m_stack - PlannedOf(a), b.m_stack - PlannedOf(b)));
-                    int left2 = 0;
+                    int taking = 0;
                     foreach (ItemDrop.ItemData item in available)
                     {
-                        if (left2 >= amount)
+                        if (taking >= amount)
                         {
                             break;
                         }
-                        int stays = Mathf.Min(item.m_stack - PlannedOf(item), amount - left2);
-                        int moved = Place(item, stays);
+                        int part = Mathf.Min(item.m_stack - PlannedOf(item), amount - taking);
+                        int moved = Place(item, part);
                         planned[item] = PlannedOf(item) + moved;
-                        left2 += moved;
-                        if (moved < stays)
+                        taking += moved;
+                        if (moved < part)
                         {
                             break;
                         }
                     }
-                    if (left2 > 0)
+                    if (taking > 0)
                     {
-                        take.Add(new KeyValuePair<string, int>(want.Key, left2));
+                        take.Add(new KeyValuePair<string, int>(want.Key, taking));
                     }
                 }
                 return take;

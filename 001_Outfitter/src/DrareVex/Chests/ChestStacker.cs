@@ -31,8 +31,7 @@ namespace DrareVex.Chests
         {
             // Each call builds a fresh Stack, so a retry after false starts from empty state; on
             // false, done has not been called.
-            var stack = new Stack(user, rules, only, done);
-            return stack.NextRound(true);
+            return new Stack(user, rules, only, done).NextRound(true);
         }
 
         private sealed class Stack
@@ -219,7 +218,7 @@ namespace DrareVex.Chests
                     int rank = StackRouting.Rank(chest, inventory, item, rules);
                     // A rank from 0 to 2 means the chest is meant for the item; a negative rank or
                     // 3 and up doesn't, and one match is enough.
-                    if (rank >= 0 && rank < 3) return true;
+                    if (rank >= 0 && rank < StackRouting.AnyChest) return true;
                 }
 
                 return false;
@@ -279,8 +278,8 @@ namespace DrareVex.Chests
 
                 // If any asked chest was in use, unanswered or gone, every asked chest not held is
                 // marked failed and away, so the next round plans without it.
-                bool somebodysIn = held.InUse + held.NoAnswer + held.Gone > 0;
-                if (somebodysIn)
+                bool someMissing = held.InUse + held.NoAnswer + held.Gone > 0;
+                if (someMissing)
                 {
                     foreach (Container chest in AskedButNotHeld(held))
                     {
@@ -320,10 +319,10 @@ namespace DrareVex.Chests
                 }
 
                 // Nearby chests that weren't held count as away for this plan.
-                var opened = Away();
+                var awayNow = Away();
                 foreach (Container chest in lastNearby)
                 {
-                    if (!held.Held.Contains(chest)) opened.Add(chest);
+                    if (!held.Held.Contains(chest)) awayNow.Add(chest);
                 }
 
                 var sent = new List<Container>();
@@ -333,7 +332,7 @@ namespace DrareVex.Chests
                     // claims were pending; this plan uses only held, unreserved chests.
                     List<ItemDrop.ItemData> items = StackItems.Choose(player, rules);
                     Inventory carried = player.GetInventory();
-                    foreach (StackPlanner.Put put in Plan(items, asked, opened))
+                    foreach (StackPlanner.Put put in Plan(items, asked, awayNow))
                     {
                         Container chest = asked[put.Chest];
                         ItemDrop.ItemData item = items[put.Item];
@@ -390,7 +389,7 @@ namespace DrareVex.Chests
 
                 // Another round starts only when chests were missing or refused; NextRound(false)
                 // finishes by itself on the round cap, a busy service or nothing left.
-                if (somebodysIn || someoneSaidNo) NextRound(false);
+                if (someMissing || someoneSaidNo) NextRound(false);
                 else Finish();
             }
 

@@ -29,8 +29,8 @@ namespace DrareVex.Chests
             foreach (KeyValuePair<string, int> pair in wanted)
             {
                 if (pair.Value <= 0) continue;
-                ChestStock.Parse(pair.Key, out string _, out int question);
-                (question >= 0 ? plain : modified)[pair.Key] = pair.Value;
+                ChestStock.Parse(pair.Key, out string _, out int quality);
+                (quality >= 0 ? plain : modified)[pair.Key] = pair.Value;
             }
             List<Take> plan = Plan(plain, sources);
             // What the plain round takes from a source is not offered a second time.
@@ -39,8 +39,8 @@ namespace DrareVex.Chests
             foreach (Dictionary<string, int> source in sources) remaining.Add(new Dictionary<string, int>(source));
             foreach (Take take in plan)
             {
-                ChestStock.Parse(take.Item, out string colour, out int _);
-                if (remaining[take.Source].TryGetValue(colour, out int had)) remaining[take.Source][colour] = had > take.Amount ? had - take.Amount : 0;
+                ChestStock.Parse(take.Item, out string name, out int _);
+                if (remaining[take.Source].TryGetValue(name, out int had)) remaining[take.Source][name] = had > take.Amount ? had - take.Amount : 0;
             }
             plan.AddRange(Plan(modified, remaining));
             return plan;
@@ -50,14 +50,14 @@ namespace DrareVex.Chests
         internal static List<Take> Plan(IDictionary<string, int> wanted, IList<Dictionary<string, int>> sources)
         {
             List<Take> plan = new List<Take>();
-            foreach (KeyValuePair<string, int> colour in wanted)
+            foreach (KeyValuePair<string, int> want in wanted)
             {
-                int left = colour.Value;
+                int left = want.Value;
                 for (int s = 0; s < sources.Count && left > 0; s++)
                 {
-                    if (!sources[s].TryGetValue(colour.Key, out int have) || have <= 0) continue;
+                    if (!sources[s].TryGetValue(want.Key, out int have) || have <= 0) continue;
                     int fetch = have < left ? have : left;
-                    plan.Add(new Take(s, colour.Key, fetch));
+                    plan.Add(new Take(s, want.Key, fetch));
                     left -= fetch;
                 }
             }

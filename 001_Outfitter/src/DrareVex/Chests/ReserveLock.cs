@@ -62,17 +62,17 @@ namespace DrareVex.Chests
             float body = Box(at, new Vector2(16f, 9f), new Vector2(10f, 7f), 2.5f);
             float keyhole = Mathf.Min(Circle(at, new Vector2(16f, 10.5f), 2.2f),
                 Box(at, new Vector2(16f, 7.3f), new Vector2(0.9f, 3f), 0f));
-            float body2 = Mathf.Max(body, -keyhole);
+            float cutBody = Mathf.Max(body, -keyhole);
             float rise = shut ? 0f : 3f;
             Vector2 arcCentre = new Vector2(16f, 19.5f + rise);
             float arc = Mathf.Max(Mathf.Abs((at - arcCentre).magnitude - 6f) - 1.6f, arcCentre.y - at.y);
-            float legBottom = arcCentre.y + 0.6f;
-            float shackle = Box(at, new Vector2(10f, (14f + legBottom) / 2f), new Vector2(1.6f, (legBottom - 14f) / 2f), 0f);
-            float leftHigh = shut ? 14f : arcCentre.y - 2.5f;
-            float right = Box(at, new Vector2(22f, (leftHigh + legBottom) / 2f), new Vector2(1.6f, (legBottom - leftHigh) / 2f), 0f);
-            float shackle2 = Mathf.Min(arc, Mathf.Min(shackle, right));
+            float legTop = arcCentre.y + 0.6f;
+            float left = Box(at, new Vector2(10f, (14f + legTop) / 2f), new Vector2(1.6f, (legTop - 14f) / 2f), 0f);
+            float rightLow = shut ? 14f : arcCentre.y - 2.5f;
+            float right = Box(at, new Vector2(22f, (rightLow + legTop) / 2f), new Vector2(1.6f, (legTop - rightLow) / 2f), 0f);
+            float shackle = Mathf.Min(arc, Mathf.Min(left, right));
 
-            return Mathf.Min(body2, shackle2);
+            return Mathf.Min(cutBody, shackle);
         }
 
         /// <summary>Signed distance to a rounded box: negative inside, zero on the edge.</summary>

@@ -71,7 +71,7 @@ namespace DrareVex.Chests
             {
                 return 0f;
             }
-            return Math.Min(stated, 250f);
+            return Math.Min(stated, ChestSettings.MostRange);
         }
 
         internal static string WantedText()
@@ -304,7 +304,7 @@ namespace DrareVex.Chests
                 float serverLimit = package.ReadSingle();
                 grantedBy = sender;
                 ServerReach.on = protocol == Protocol && wants && granted > 0f;
-                ServerReach.granted = ServerReach.on ? Math.Min(granted, 250f) : 0f;
+                ServerReach.granted = ServerReach.on ? Math.Min(granted, ChestSettings.MostRange) : 0f;
                 ServerReach.serverLimit = serverLimit;
                 if (ServerReach.on && !toldOfGrant)
                 {

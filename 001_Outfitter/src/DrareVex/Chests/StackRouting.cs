@@ -515,13 +515,13 @@ namespace DrareVex.Chests
             List<ChestOrder> order,
             bool homeAway)
         {
-            bool sort = homes.Count > 0 || homeAway;
+            bool hasHome = homes.Count > 0 || homeAway;
             var places = new List<Place>(homes.Count + rest.Count);
             places.AddRange(homes);
             foreach (Place place in rest)
             {
                 if (setups == null
-                    || (sort
+                    || (hasHome
                         ? setups.Overflow
                         : setups.Others || place.SetUp))
                 {
