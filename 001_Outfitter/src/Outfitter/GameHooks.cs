@@ -71,7 +71,7 @@ namespace Outfitter
             if (rows <= 0)
             {
                 rows = 4;
-                if (player.TryGetUniqueKeyValue("invrows", out string text) && LoadoutText.TryInt(text, out int saved))
+                if (player.TryGetUniqueKeyValue(DrareVex.Chests.StackItems.RowsKey, out string text) && LoadoutText.TryInt(text, out int saved))
                 {
                     rows = saved;
                 }

@@ -34,7 +34,7 @@ namespace Outfitter
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static BepInEx.BaseUnityPlugin PluginFromJotunn()
+        private static BaseUnityPlugin PluginFromJotunn()
         {
             return Jotunn.Utils.ConfigManagerUtils.Plugin;
         }
@@ -43,7 +43,7 @@ namespace Outfitter
         // ConfigurationManager's plugin as Jotunn finds it; null, and not asked
         // again, once reaching it has failed.
         // </summary>
-        internal static BepInEx.BaseUnityPlugin Plugin()
+        internal static BaseUnityPlugin Plugin()
         {
             if (broken) return null;
             try

@@ -138,13 +138,13 @@ namespace Outfitter
             // Read per chest: nothing is cached, so the slider and any
             // rewritten cfg take effect on the next search.
             null,
-            () => (float)(Settings.Range == null ? 0f : ChestSettings.RangeOf(Settings.Range)));
+            () => Settings.Range == null ? 0f : ChestSettings.RangeOf(Settings.Range));
 
         internal override void Resolve(List<string> missing, List<string> missingOptional)
         {
             foreach (var (guid, label) in Rivals)
             {
-                if (Chainloader.PluginInfos.TryGetValue(guid, out BepInEx.PluginInfo plugin)
+                if (Chainloader.PluginInfos.TryGetValue(guid, out PluginInfo plugin)
                     && plugin?.Instance != null)
                 {
                     missing.Add(RivalMark + label);

@@ -9,7 +9,7 @@ namespace Outfitter
     /// Outfitter's BepInEx plug-in — shell only. It initializes the stands' storage in every process and starts the
     /// module wherever there is a graphics device.
     /// </summary>
-    [BepInPlugin("sylerel.outfitter", "Outfitter", "0.7.0")]
+    [BepInPlugin(Module.Guid, Module.Name, Module.Version)]
     [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("randyknapp.mods.equipmentandquickslots", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("Azumatt.AzuExtendedPlayerInventory", BepInDependency.DependencyFlags.SoftDependency)]

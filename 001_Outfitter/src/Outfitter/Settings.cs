@@ -153,7 +153,7 @@ namespace Outfitter
       FavouritesGo = own.Add(EquipPart, "FavouritesGo", true,
         "Equip modes put away my favourites", "On: putting a loadout on puts your favourites (StoreStash: Left Shift + right-click) away like any other item, in all three modes: Fully replace stores every favourite the loadout doesn't hold, the swap modes your favourite gear. This is where each loadout's own \"Favourites go too\" switch (beside the modes in the window) starts; a loadout you've switched keeps its own. Off: favourites follow \"Leave my favourites alone\" (Which copy) and \"My favourite gear in an equip\" above, as in 0.4.");
       FoodStatAtLeast = own.Add(EquipPart, "FoodStatAtLeast", 3, "Food slots by stat: at least",
-        "A food slot set to \"Its stat\" first (its rule, beside the window) takes the food it prefers as long as at least this many are nearby (or its whole count, if that's fewer), even when another food would fill its count: 3 Honey glazed chickens before 10 Cooked deer meats for a slot of 10 wanting the most Health. With fewer than this, a food that fills the count comes first. A slot set to \"Amount\" first always fills its count first.", new AcceptableValueRange<int>(1, StandsBottom));
+        "A food slot set to \"Its stat\" first (its rule, beside the window) takes the food it prefers as long as at least this many are nearby (or its whole count, if that's fewer), even when another food would fill its count: 3 Honey glazed chickens before 10 Cooked deer meats for a slot of 10 wanting the most Health. With fewer than this, a food that fills the count comes first. A slot set to \"Amount\" first always fills its count first.", new AcceptableValueRange<int>(1, Loadouts.FoodRule.MaxCount));
       Timing = own.Add(EquipPart, "EquipTime", EquipTime.TheGamesOwn, "Equip time",
         "Instant: every piece is on at once (the game's own way takes about 12.5 s for a full set of armour). TheGamesOwn: each piece goes on through the game's own queue, with its animation, one after another (a jump, a dodge or a run clears the queue, as it does in the game); taking off stays instant.");
       Effects = own.Add(EquipPart, "Effects", true,
@@ -169,7 +169,7 @@ namespace Outfitter
       own.EndFold();
       own.BeginFold(ChestsPart);
       Range = own.Add(ChestsPart, "Range", 0f,
-        "Chest range (metres)", "How far from you a chest may be for Outfitter to take from it and put into it. 0 (out of the box): the range in \"Chests (every mod)\". Another number: this mod's own range, in metres (at least 5), unless \"Use this range in every mod\" is on there (card B13).", new AcceptableValueRange<float>(0f, 250f));
+        "Chest range (metres)", "How far from you a chest may be for Outfitter to take from it and put into it. 0 (out of the box): the range in \"Chests (every mod)\". Another number: this mod's own range, in metres (at least 5), unless \"Use this range in every mod\" is on there (card B13).", new AcceptableValueRange<float>(0f, ChestSettings.MostRange));
       settings.MovedDefault(Range, 150f, 1);
       ChestSettings.Reaches("Outfitter, Chests", "Chest range (metres)", Range);
       Chests = own.Add(ChestsPart, ChestsPart, WhichChests.AnyChestICanOpen, "Which chests",
@@ -237,7 +237,7 @@ namespace Outfitter
       CodesCarryPlaces = own.Add(SavingPart, "CodesCarryPlaces", true,
         "Codes carry each item's place", "On: a code says where each item sits. Off: only what and how many.");
       FoodSlotCount = own.Add(SavingPart, "FoodSlotCount", 10,
-        "Food slots: count at first", "How many of its food a new food slot brings (the window's \"Make a food slot\" on an empty cell; a food made into a slot keeps its own count). Change a slot's count beside the grid. At most one stack of the food comes, whatever the count.", new AcceptableValueRange<int>(1, StandsBottom));
+        "Food slots: count at first", "How many of its food a new food slot brings (the window's \"Make a food slot\" on an empty cell; a food made into a slot keeps its own count). Change a slot's count beside the grid. At most one stack of the food comes, whatever the count.", new AcceptableValueRange<int>(1, Loadouts.FoodRule.MaxCount));
       own.EndFold();
       Outfitter.Stands.Stands.Bind(new SettingsBinder(settings, StandsTop, StandsBottom));
     }

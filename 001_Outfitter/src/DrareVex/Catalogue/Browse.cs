@@ -155,7 +155,7 @@ namespace DrareVex.Catalogue
             if (by == Dimension.None)
                 return new[] { new KeyValuePair<string, List<Listing>>(whole, Sorted(listings, order).ToList()) };
             Func<Listing, string> key = by == Dimension.Family ? listing => listing.Family
-                : by == Dimension.Section ? listing => listing.Section : (Func<Listing, string>)(listing => listing.Biome);
+                : by == Dimension.Section ? listing => listing.Section : listing => listing.Biome;
             IEnumerable<IGrouping<string, Listing>> groups = listings.GroupBy(key);
             if (by == Dimension.Biome) groups = groups.OrderBy(group => Taxonomy.BiomeRank(group.Key));
             return groups.Select(group => new KeyValuePair<string, List<Listing>>(group.Key, Sorted(group.ToList(), order).ToList())).ToList();

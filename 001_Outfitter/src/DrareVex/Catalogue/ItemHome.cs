@@ -14,10 +14,10 @@ namespace DrareVex.Catalogue
         internal readonly string KindSub;
         internal readonly int ExplicitOrder;
         // The groups the item stands under.
-        internal readonly System.Collections.Generic.IReadOnlyList<string> Groups;
+        internal readonly IReadOnlyList<string> Groups;
         private static readonly string[] NoGroups = new string[0];
 
-        internal ItemHome(string family, string section, string sub, string slot, string preparation, string kind, string kindSub, int explicitOrder, System.Collections.Generic.IReadOnlyList<string> groups = null)
+        internal ItemHome(string family, string section, string sub, string slot, string preparation, string kind, string kindSub, int explicitOrder, IReadOnlyList<string> groups = null)
         {
             Family = family ?? "Other";
             Section = section ?? string.Empty;

@@ -56,7 +56,7 @@ namespace DrareVex.Catalogue
                     case PickLevel.Family: return 2;
                     case PickLevel.Member: return 3;
                     case PickLevel.Kind:   return 4;
-                    case PickLevel.Item:   return 5;
+                    case PickLevel.Item:   return ItemPicks.ItemStrength;
                     default:
                         // Only the Group level reaches here. A group whose quick pick has a
                         // non-empty Member ranks 4, and a missing quick pick or an empty Member

@@ -62,7 +62,7 @@ internal static class ChestSettings
         distances.Clear(); // a new load registers its distances afresh
         Range = settings.BindShared(Section, "Range", DefaultRange,
             "Chest range (metres)",
-            to: 30, how: "How far from you a chest may be for the pack's mods to count, take from and put " +
+            order: 30, description: "How far from you a chest may be for the pack's mods to count, take from and put " +
                          "into it: Add to Cart, Craft from Chests (crafting, building, filling stations), " +
                          "StoreStash's quick stack, Outfitter and Topper-Upper. Each of them can have its " +
                          "own range instead (its own \"Chest range\"; 0 there follows this one), unless " +
@@ -76,7 +76,7 @@ internal static class ChestSettings
 
         ForEveryMod = settings.BindShared(Section, "RangeForEveryMod", false,
             "Use this range in every mod",
-            to: 29, how: "On: every mod of the pack looks for chests as far as \"Chest range\" above, whatever its own range says; each mod's own " +
+            order: 29, description: "On: every mod of the pack looks for chests as far as \"Chest range\" above, whatever its own range says; each mod's own " +
                          "range is kept, and rules again once this is off. Off (out of the box): a " +
                          "mod uses the range above only where its own range is 0. Below it: a button that sets every mod's own " +
                          "range to 0, so they all follow the range above for good, and the list " +
@@ -93,7 +93,7 @@ internal static class ChestSettings
 
         BeyondReach = settings.BindShared(Section, "ClaimFarChests", true,
             "Chests beyond the server's reach",
-            to: 20, how: "On a server, the game hands a chest only to a player within about 64 to 128 m of it (it depends on " +
+            order: 20, description: "On a server, the game hands a chest only to a player within about 64 to 128 m of it (it depends on " +
                          "where you stand), and only that player's game can open it for anyone, so a chest farther away with " +
                          "nobody near it answers no one. On: your own game claims such a chest when a mod needs it, as the " +
                          "game's own portals do (never a cart's or a ship's), and changes it only in the half " +
@@ -106,7 +106,7 @@ internal static class ChestSettings
 
         LogProblems = settings.BindShared(Section,
             "LogProblems", true, "Write chest problems to the log",
-            to: 10, how: "Whenever building, crafting, a fetch or a quick stack can't get what it needs from the chests, writes a line to " +
+            order: 10, description: "Whenever building, crafting, a fetch or a quick stack can't get what it needs from the chests, writes a line to " +
                          "the game's log (BepInEx\\LogOutput.log) naming each chest it needed, how far it is and why it couldn't be used then (whose game " +
                          "has it, whether the server hands it to you). For finding out why something failed. Off: no such lines.");
 

@@ -90,7 +90,7 @@ namespace DrareVex.ItemMarks
                 //// A high priority, so a marking right-click is taken before other prefixes.
                 ////
                 harmony.Patch(rightClick, prefix: new HarmonyMethod(AccessTools.Method(
-                    typeof(ItemMarks), "RightClickPrefix")) { priority = 800 });
+                    typeof(ItemMarks), "RightClickPrefix")) { priority = Priority.First });
                 ////
                 //// After the game has drawn the grid for this redraw.
                 ////
@@ -125,11 +125,10 @@ namespace DrareVex.ItemMarks
                 ////
                 //// Marks go by the item's name, so every item of that kind is marked.
                 ////
-                bool on;
-                bool toggled = user.List.Toggle(__1.m_shared.m_name, out on);
+                bool marked = user.List.Toggle(__1.m_shared.m_name, out bool saved);
                 took = true;
                 if (user.Toggled != null)
-                    user.Toggled(__1, toggled, on);
+                    user.Toggled(__1, marked, saved);
             });
             return !took;
         }

@@ -24,10 +24,10 @@ namespace DrareVex.Kit
         }
 
         // A setting the pack's mods share. Standalone there is no pack, so it sits in this file.
-        internal ConfigEntry<T> BindShared<T>(string section, string key, T value, string name, int to, string how,
+        internal ConfigEntry<T> BindShared<T>(string section, string key, T value, string name, int order, string description,
             AcceptableValueBase acceptableValues = null, Action<ConfigEntryBase> drawer = null)
         {
-            return Bind(section, key, value, name, to, how, acceptableValues, drawer);
+            return Bind(section, key, value, name, order, description, acceptableValues, drawer);
         }
 
         // The section a part's fold switches sit in. Standalone, the part's own.
