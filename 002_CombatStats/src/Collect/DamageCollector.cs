@@ -206,14 +206,14 @@ namespace CombatStats.Collect
             // Only the owning client reports a character, so each event is queued once. Tamed
             // creatures are never reported as targets.
             if (!Owns(target) || (!target.IsPlayer() && target.IsTamed())) return null;
-            Character creatureAttacker = hit?.GetAttacker();
+            Character attacker = hit?.GetAttacker();
             // Player-versus-player hits are ignored.
-            if (creatureAttacker && creatureAttacker.IsPlayer() && target.IsPlayer()) return null;
+            if (attacker && attacker.IsPlayer() && target.IsPlayer()) return null;
 
-            Source actor = Actor(creatureAttacker);
+            Source actor = Actor(attacker);
             // When the attacker's object is not loaded here but the hit still carries its ZDOID,
             // Plugin.Sync may know who that was.
-            if (!creatureAttacker && hit != null && !hit.m_attacker.IsNone()
+            if (!attacker && hit != null && !hit.m_attacker.IsNone()
                 && Plugin.Sync.FindCharacter(hit.m_attacker.ToString()) is { } decoded) actor = decoded;
 
             Vector3 position = target.transform.position;
@@ -225,7 +225,7 @@ namespace CombatStats.Collect
                 Actor = actor.Id,
                 ActorName = actor.Name,
                 Pet = actor.Pet,
-                Skill = SkillOf(hit, creatureAttacker),
+                Skill = SkillOf(hit, attacker),
                 Victim = target is Player victim ? victim.GetPlayerID() : 0,
                 X = position.x,
                 Y = position.y,
@@ -240,12 +240,12 @@ namespace CombatStats.Collect
             {
                 Track(observation.Target, target);
             }
-            else if (creatureAttacker && !creatureAttacker.IsPlayer() && !creatureAttacker.IsTamed())
+            else if (attacker && !attacker.IsPlayer() && !attacker.IsTamed())
             {
-                observation.Enemy = Key(creatureAttacker);
-                observation.EnemyName = Name(creatureAttacker);
-                observation.Boss = creatureAttacker.IsBoss();
-                if (creatureAttacker.IsOwner()) Track(observation.Enemy, creatureAttacker);
+                observation.Enemy = Key(attacker);
+                observation.EnemyName = Name(attacker);
+                observation.Boss = attacker.IsBoss();
+                if (attacker.IsOwner()) Track(observation.Enemy, attacker);
             }
             return observation;
         }
@@ -406,7 +406,7 @@ namespace CombatStats.Collect
                 if (character.IsDead()) { Death(character); continue; }
                 Source actor = EngagedActor(character);
                 long actorId = actor?.Id ?? 0;
-                if (pair.Value.Reported && actorId == pair.Value.Actor && now - pair.Value.Sent < 1d)
+                if (pair.Value.Reported && actorId == pair.Value.Actor && now - pair.Value.Sent < Stats.EncounterRecorder.EngagementKeepAlive)
                     continue;
                 pair.Value.Reported = true;
                 pair.Value.Actor = actorId;

@@ -22,25 +22,25 @@ internal sealed partial class FightSync : MonoBehaviour
     private void Hello(long sender, string json)
     {
         if (!ZNet.instance.IsServer()) return;
-        var value = Decode<PlayerIdentity>(json);
+        var identity = Decode<PlayerIdentity>(json);
         var peer = ZNet.instance.GetPeer(sender);
-        if (value == null || peer == null || value.Id == 0 || value.Name == null || value.Name.Length > 160 || value.Character != peer.m_characterID.ToString()) return;
-        players[sender] = value;
-        bound.InvokeRoutedRPC(sender, ClockRpc, Encode(new ClockReply { Session = session, Echo = value.Sent, Time = Now }));
+        if (identity == null || peer == null || identity.Id == 0 || identity.Name == null || identity.Name.Length > 160 || identity.Character != peer.m_characterID.ToString()) return;
+        players[sender] = identity;
+        bound.InvokeRoutedRPC(sender, ClockRpc, Encode(new ClockReply { Session = session, Echo = identity.Sent, Time = Now }));
     }
 
     private void SetClock(long sender, string json)
     {
         if (ZNet.instance.IsServer() || sender != ServerPeerOf(bound)) return;
-        var value = Decode<ClockReply>(json);
-        if (value == null || string.IsNullOrEmpty(value.Session)) return;
+        var clock = Decode<ClockReply>(json);
+        if (clock == null || string.IsNullOrEmpty(clock.Session)) return;
         var now = Clock.Elapsed.TotalSeconds;
-        var delay = now - value.Echo;
-        if (delay < 0 || delay > 5 || double.IsNaN(value.Time) || double.IsInfinity(value.Time)) return;
-        var next = value.Time + delay * 0.5 - now;
+        var delay = now - clock.Echo;
+        if (delay < 0 || delay > 5 || double.IsNaN(clock.Time) || double.IsInfinity(clock.Time)) return;
+        var next = clock.Time + delay * 0.5 - now;
         foreach (var observation in pending) observation.Time += next - offset;
         offset = next;
-        session = value.Session;
+        session = clock.Session;
         synchronized = true;
     }
 
@@ -72,7 +72,7 @@ internal sealed partial class FightSync : MonoBehaviour
             var player = receiver.Value;
             var feed = new CombatFeed { Session = session, Time = Now, Redirects = recorder.Redirects, Players = known,
                 Fights = recorder.Fights.Where(x => (x.Participants.ContainsKey(player.Id) || revisions.ContainsKey(x.Id) ||
-                    x.Active && EncounterRecorder.Distance(x.X, x.Y, x.Z, player.X, player.Y, player.Z) <= 9216) &&
+                    x.Active && EncounterRecorder.Distance(x.X, x.Y, x.Z, player.X, player.Y, player.Z) <= EncounterRecorder.Radius * EncounterRecorder.Radius) &&
                     (x.Active || !revisions.TryGetValue(x.Id, out var revision) || revision != x.Revision)).ToList() };
             var encoded = Encode(feed);
             if (receiver.Key == ZNet.GetUID()) AcceptFeed(Decode<CombatFeed>(encoded));

@@ -310,7 +310,7 @@ namespace CombatStats.Net
             // the window Events accepts.
             if (!net.IsServer() && !synchronized)
             {
-                double oldest = Now - 60;
+                double oldest = Now - EncounterRecorder.LateReportSeconds;
                 pending.RemoveAll(x => x.Time < oldest);
                 return;
             }
@@ -349,7 +349,7 @@ namespace CombatStats.Net
                 // A report is queued only if it is valid and its time falls from 60 s before to 2
                 // s after host receipt, with at most 4096 waiting per sender.
                 if (queue.Count < 4096 && report.Valid() &&
-                    report.Time >= received - 60 && report.Time <= received + 2)
+                    report.Time >= received - EncounterRecorder.LateReportSeconds && report.Time <= received + 2)
                 {
                     queue.Enqueue(new ValueTuple<Observation, double>(report, received));
                 }

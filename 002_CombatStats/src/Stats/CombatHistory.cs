@@ -222,7 +222,7 @@ namespace CombatStats.Stats
         {
             // The first 40 fights are always kept; later ones only if from this session and ended
             // within 60 of now, e.g. index 45, now 500, End 450 gives 50 and is kept.
-            return index < 40 || (fight.Session == session && now - fight.End <= 60.0);
+            return index < EncounterRecorder.CorrectionHistory || (fight.Session == session && now - fight.End <= EncounterRecorder.LateReportSeconds);
         }
 
         private bool Kept(string session, double now)
@@ -289,13 +289,13 @@ namespace CombatStats.Stats
                 // A fresh Encounter is filled so Saved.Overall is never changed by adding the
                 // active fights.
                 var fight = new Encounter { Name = "Overall", Result = "", End = Saved.Overall.End };
-                foreach (var total in CombatChannels.All)
-                    EncounterRecorder.CombineRows(fight.Rows(total), Saved.Overall.Rows(total), 1.0f);
+                foreach (var each in CombatChannels.All)
+                    EncounterRecorder.CombineRows(fight.Rows(each), Saved.Overall.Rows(each), 1.0f);
                 foreach (var active in Active)
                 {
                     fight.End += active.Duration(Now);
-                    foreach (var total in CombatChannels.All)
-                        EncounterRecorder.CombineRows(fight.Rows(total), active.Rows(total), 1.0f);
+                    foreach (var each in CombatChannels.All)
+                        EncounterRecorder.CombineRows(fight.Rows(each), active.Rows(each), 1.0f);
                 }
                 return EncounterSnapshot.From(fight, channel, Now);
             }

@@ -7,6 +7,6 @@ namespace CombatStats.Stats
     // Joins periodic hits to the actor and original damage kind that started them.
     public sealed partial class DotLedger
     {
-        private const int ChannelCount = 11;
+        private const int KindCount = 11;
     }
 }

@@ -27,7 +27,7 @@ namespace CombatStats.Stats
         public sealed class Credit
         {
             public string Name = "";
-            public float[] Amounts = new float[11];
+            public float[] Amounts = new float[KindCount];
             public Dictionary<string, float> Pets = new Dictionary<string, float>();
         }
 
@@ -100,7 +100,7 @@ namespace CombatStats.Stats
         public Dictionary<long, Credit> Tick(Observation hit)
         {
             var result = new Dictionary<long, Credit>();
-            for (int kind = 0; kind < 11; kind++)
+            for (int kind = 0; kind < KindCount; kind++)
             {
                 if (hit.Amounts[kind] <= 0) continue;
                 Pool pool;
@@ -143,6 +143,6 @@ namespace CombatStats.Stats
         }
 
         public void Clear(string target, int kind) { pools.Remove(Key(target, kind)); }
-        public void ClearTarget(string target) { for (int kind = 0; kind < 11; kind++) Clear(target, kind); }
+        public void ClearTarget(string target) { for (int kind = 0; kind < KindCount; kind++) Clear(target, kind); }
     }
 }

@@ -430,11 +430,11 @@ namespace CombatStats.Stats
         /// </summary>
         static void AddTaken(Encounter fight, Observation hit)
         {
-            string actor = hit.TargetName;
+            string victim = hit.TargetName;
             hit.TargetName = hit.EnemyName.Length > 0 ? hit.EnemyName :
                 (hit.Periodic ? "Damage over time" : "Environment");
-            Encounter.Row(fight.Taken, hit.Victim, actor).Add(hit, hit.Amounts);
-            hit.TargetName = actor;
+            Encounter.Row(fight.Taken, hit.Victim, victim).Add(hit, hit.Amounts);
+            hit.TargetName = victim;
         }
 
         public void Tick(double now)
@@ -564,20 +564,20 @@ namespace CombatStats.Stats
         public static void CombineRows(Dictionary<long, Combatant> into,
             Dictionary<long, Combatant> source, float factor = 1)
         {
-            foreach (var source_row in source.Values)
+            foreach (var sourceRow in source.Values)
             {
-                var row = Encounter.Row(into, source_row.Id, source_row.Name);
+                var row = Encounter.Row(into, sourceRow.Id, sourceRow.Name);
                 for (int i = 0; i < 11; i++)
-                    row.ByKind[i] += source_row.ByKind[i] * factor;
-                row.Hits += (int)(source_row.Hits * factor);
-                row.Ticks += (int)(source_row.Ticks * factor);
-                row.Overkill += source_row.Overkill * factor;
-                row.Max = Math.Max(row.Max, source_row.Max);
-                foreach (var x in source_row.Targets)
+                    row.ByKind[i] += sourceRow.ByKind[i] * factor;
+                row.Hits += (int)(sourceRow.Hits * factor);
+                row.Ticks += (int)(sourceRow.Ticks * factor);
+                row.Overkill += sourceRow.Overkill * factor;
+                row.Max = Math.Max(row.Max, sourceRow.Max);
+                foreach (var x in sourceRow.Targets)
                     Combatant.AddTo(row.Targets, x.Key, x.Value * factor);
-                foreach (var x in source_row.Skills)
+                foreach (var x in sourceRow.Skills)
                     Combatant.AddTo(row.Skills, x.Key, x.Value * factor);
-                foreach (var x in source_row.Pets)
+                foreach (var x in sourceRow.Pets)
                     Combatant.AddTo(row.Pets, x.Key, x.Value * factor);
             }
         }
